@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+
+namespace ZalleRia
+{
+    public class Fase
+    {
+        public List<Controllo> Controlli = new List<Controllo>();
+
+        public string Name { get; }
+
+        public Fase(string name)
+        {
+            Name = name;
+        }
+
+        public Fase Clona()
+        {
+            // The copy gets its own list, so adding or removing its checks leaves this phase
+            // untouched.
+            Fase a = new Fase(Name);
+            foreach (Controllo c in Controlli)
+            {
+                a.Controlli.Add(c.Clona());
+            }
+            return a;
+        }
+    }
+}
