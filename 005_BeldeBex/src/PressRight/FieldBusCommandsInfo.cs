@@ -1,11 +1,3 @@
-using Alfamatic.Common;
-using Alfamatic.Common.Communication;
-using Alfamatic.Common.Communication.Protocols;
-using Alfamatic.Common.Communication.Protocols.MarcoPressRightV1Protocol;
-using Alfamatic.Common.Lib;
-using Alfamatic.Common.Lib.ActivityLogger;
-using Alfamatic.Common.Lib.Async;
-using Alfamatic.Common.Planning;
 using PressRight;
 using System.ComponentModel;
 using System.Windows.Forms;

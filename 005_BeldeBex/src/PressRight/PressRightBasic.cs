@@ -1,3 +1,4 @@
+using CommLibrary;
 namespace PressRight
 {
 

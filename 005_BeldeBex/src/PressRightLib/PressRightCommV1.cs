@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.IO.Ports;
 using System.Threading;
+using CommLibrary;
 
 
 namespace PressRightLib

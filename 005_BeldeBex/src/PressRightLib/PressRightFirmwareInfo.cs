@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BeldeBex.Fundamental;
+using static BeldeBex.Fundamental;
 
 namespace PressRightLib
 {

@@ -1,4 +1,4 @@
-using BeldeBex.Fundamental;
+using static BeldeBex.Fundamental;
 
 namespace PressRightLib
 {

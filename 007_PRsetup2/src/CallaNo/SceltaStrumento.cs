@@ -354,6 +354,16 @@ private async void timer1_Tick(object sender, System.EventArgs e)
 			//Scansione della porta seriale
         if (ShowSerialPorts)
         {
+            foreach (string nome in System.IO.Ports.SerialPort.GetPortNames())
+            {
+                if (!dataGridViewInstruments.Rows.Cast<DataGridViewRow>().Any(r => (r.Tag as string) == "COM:" + nome))
+                {
+                    DataGridViewRow riga = new DataGridViewRow();
+                    riga.CreateCells(dataGridViewInstruments, new object[] { nome, "COM", "" });
+                    riga.Tag = "COM:" + nome;
+                    dataGridViewInstruments.Rows.Add(riga);
+                }
+            }
         }
 			
 			//SCansione dei dispositivi USB

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
-using Microsoft.WindowsAPICodePack.Shell;
 
 namespace PRsetup2
 {

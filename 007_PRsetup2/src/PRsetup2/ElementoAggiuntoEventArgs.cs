@@ -1,5 +1,4 @@
 using System;
-using PRsetup;
 using PressRight;
 using PRSetup2;
 

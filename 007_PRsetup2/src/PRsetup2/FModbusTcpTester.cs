@@ -1,8 +1,6 @@
 using CallaNo;
 using JalriNo;
 using Microsoft.VisualBasic;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using PressRight;
 using System;
 using System.Collections.Generic;

@@ -85,7 +85,7 @@ namespace PRsetup2
 				// DECIMAL.
 				var showType = splitted.Length > 6 ? GetShowMode( splitted[ 6 ] ) : showMode.DECIMAL;
 
-				FieldBusRegisterInfo fbRegInfo = new FieldBusRegisterInfo( registerName, description, size, valType, regAccess );
+				FieldBusRegisterInfo fbRegInfo = new FieldBusRegisterInfo( registerName, description, size, valType, regAccess, FieldBusRegisterInfo.FieldbusType.NORMAL );
 				FieldBusRegister reg = new FieldBusRegister( address, fbRegInfo );
 				baseInfo = new RegisterData( reg );
 				viewMode = showType;

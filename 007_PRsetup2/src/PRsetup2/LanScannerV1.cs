@@ -8,20 +8,14 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
-using PressRight.UserControl;
 using PressRight;
-using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
-using Lanvotro.BasicForm;
 using System.Drawing.Drawing2D;
 using System.Net;
 using System.Net.Sockets;
 using System.Diagnostics;
-using System.Net.Http;
 using System.IO.Pipes;
 using System.Runtime.InteropServices.ComTypes;
 
-using Newtonsoft.Json;
 
 
 #pragma warning disable CS8618, CS8600, CS8625, CS8604, CS8602

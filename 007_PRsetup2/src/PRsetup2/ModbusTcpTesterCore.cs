@@ -149,25 +149,25 @@ namespace PRsetup2
 
                     switch (registro.Info.ModbusType)
                     {
-                        case FieldBusRegisterInfo.ModbusRegisterType.ModbusHolding:
+                        case FieldBusRegisterInfo.ModbusRegisterType.UINT16:
                             datiRegistro.SetValue(modbus.ReadUInt16(registro.Address));
                             break;
 
-                        case FieldBusRegisterInfo.ModbusRegisterType.ModbusHoldingInt16:
+                        case FieldBusRegisterInfo.ModbusRegisterType.INT16:
                             datiRegistro.SetValue(modbus.ReadInt16(registro.Address));
                             break;
 
                         // 32-bit values span two consecutive 16-bit holding registers starting at
                         // Address.
-                        case FieldBusRegisterInfo.ModbusRegisterType.LongHolding:
+                        case FieldBusRegisterInfo.ModbusRegisterType.UINT32:
                             datiRegistro.SetValue(modbus.ReadUInt32(registro.Address));
                             break;
 
-                        case FieldBusRegisterInfo.ModbusRegisterType.LongHoldingInt32:
+                        case FieldBusRegisterInfo.ModbusRegisterType.INT32:
                             datiRegistro.SetValue(modbus.ReadInt32(registro.Address));
                             break;
 
-                        case FieldBusRegisterInfo.ModbusRegisterType.StringHolding:
+                        case FieldBusRegisterInfo.ModbusRegisterType.TEXT:
                             datiRegistro.SetValue(modbus.ReadString(registro.Address, registro.Info.Size));
                             break;
                     }
@@ -496,23 +496,23 @@ namespace PRsetup2
 
                     switch (registro.Info.ModbusType)
                     {
-                        case FieldBusRegisterInfo.ModbusRegisterType.ModbusHolding:
+                        case FieldBusRegisterInfo.ModbusRegisterType.UINT16:
                             datiRegistro.SetValue(modbus.ReadUInt16(registro.Address));
                             break;
 
-                        case FieldBusRegisterInfo.ModbusRegisterType.ModbusHoldingInt16:
+                        case FieldBusRegisterInfo.ModbusRegisterType.INT16:
                             datiRegistro.SetValue(modbus.ReadInt16(registro.Address));
                             break;
 
-                        case FieldBusRegisterInfo.ModbusRegisterType.LongHolding:
+                        case FieldBusRegisterInfo.ModbusRegisterType.UINT32:
                             datiRegistro.SetValue(modbus.ReadUInt32(registro.Address));
                             break;
 
-                        case FieldBusRegisterInfo.ModbusRegisterType.LongHoldingInt32:
+                        case FieldBusRegisterInfo.ModbusRegisterType.INT32:
                             datiRegistro.SetValue(modbus.ReadInt32(registro.Address));
                             break;
 
-                        case FieldBusRegisterInfo.ModbusRegisterType.StringHolding:
+                        case FieldBusRegisterInfo.ModbusRegisterType.TEXT:
                             datiRegistro.SetValue(modbus.ReadString(registro.Address, registro.Info.Size));
                             break;
                     }

@@ -22,34 +22,29 @@ namespace PRsetup2
         {
             switch (tipo.Type)
             {
-                case RegisterShowMode.type.UInt16:
-                    return FieldBusRegisterInfo.xRegType.Standard;
+                case RegisterShowMode.type.UINT16:
+                    return FieldBusRegisterInfo.xRegType.UINT16;
 
-                case RegisterShowMode.type.Int16:
-                    return FieldBusRegisterInfo.xRegType.Standard;
+                case RegisterShowMode.type.INT16:
+                    return FieldBusRegisterInfo.xRegType.INT16;
 
-                case RegisterShowMode.type.UInt32:
-                    return FieldBusRegisterInfo.xRegType.Long;
+                case RegisterShowMode.type.UINT32:
+                    return FieldBusRegisterInfo.xRegType.UINT32;
 
-                case RegisterShowMode.type.Int32:
-                    return FieldBusRegisterInfo.xRegType.Standard;
+                case RegisterShowMode.type.INT32:
+                    return FieldBusRegisterInfo.xRegType.INT32;
 
-                case RegisterShowMode.type.Float32:
-                    return FieldBusRegisterInfo.xRegType.Float32;
 
-                case RegisterShowMode.type.cSQUARE_10:
-                    return FieldBusRegisterInfo.xRegType.cSQUARE_10;
+                case RegisterShowMode.type.STRING15L:
+                    return FieldBusRegisterInfo.xRegType.STRING15L;
 
-                case RegisterShowMode.type.Stringa15:
-                    return FieldBusRegisterInfo.xRegType.String16;
+                case RegisterShowMode.type.STRING24L:
+                    return FieldBusRegisterInfo.xRegType.STRING24L;
 
-                case RegisterShowMode.type.Stringa24:
-                    return FieldBusRegisterInfo.xRegType.String24;
-
-                case RegisterShowMode.type.Stringa28:
-                    return FieldBusRegisterInfo.xRegType.String28;
+                case RegisterShowMode.type.STRING28L:
+                    return FieldBusRegisterInfo.xRegType.STRING28L;
                 default:
-                    return FieldBusRegisterInfo.xRegType.Standard;
+                    return FieldBusRegisterInfo.xRegType.UINT16;
             }
         }
 
@@ -61,31 +56,26 @@ namespace PRsetup2
         {
             switch (tipo.Type)
             {
-                case RegisterShowMode.type.UInt16:
+                case RegisterShowMode.type.UINT16:
                     return 2;
 
-                case RegisterShowMode.type.Int16:
+                case RegisterShowMode.type.INT16:
                     return 2;
 
-                case RegisterShowMode.type.UInt32:
+                case RegisterShowMode.type.UINT32:
                     return 2;
 
-                case RegisterShowMode.type.Int32:
+                case RegisterShowMode.type.INT32:
                     return 2;
 
-                case RegisterShowMode.type.Float32:
-                    return 4;
 
-                case RegisterShowMode.type.cSQUARE_10:
-                    return 4;
-
-                case RegisterShowMode.type.Stringa15:
+                case RegisterShowMode.type.STRING15L:
                     return 15;
 
-                case RegisterShowMode.type.Stringa24:
+                case RegisterShowMode.type.STRING24L:
                     return 24;
 
-                case RegisterShowMode.type.Stringa28:
+                case RegisterShowMode.type.STRING28L:
                     return 28;
                 default:
                     return 2;
@@ -100,34 +90,29 @@ namespace PRsetup2
             switch (tipo.Type)
             {
 
-                case RegisterShowMode.type.UInt16:
-                    return FieldBusRegisterInfo.ValType.UInt16;
+                case RegisterShowMode.type.UINT16:
+                    return FieldBusRegisterInfo.ValType.UNSIGNED;
 
-                case RegisterShowMode.type.Int16:
-                    return FieldBusRegisterInfo.ValType.UInt16;
+                case RegisterShowMode.type.INT16:
+                    return FieldBusRegisterInfo.ValType.SIGNED;
 
-                case RegisterShowMode.type.UInt32:
-                    return FieldBusRegisterInfo.ValType.UInt32;
+                case RegisterShowMode.type.UINT32:
+                    return FieldBusRegisterInfo.ValType.UNSIGNED;
 
-                case RegisterShowMode.type.Int32:
-                    return FieldBusRegisterInfo.ValType.UInt16;
+                case RegisterShowMode.type.INT32:
+                    return FieldBusRegisterInfo.ValType.SIGNED;
 
-                case RegisterShowMode.type.Float32:
-                    return FieldBusRegisterInfo.ValType.UInt16;
 
-                case RegisterShowMode.type.cSQUARE_10:
-                    return FieldBusRegisterInfo.ValType.UInt32;
+                case RegisterShowMode.type.STRING15L:
+                    return FieldBusRegisterInfo.ValType.TEXT;
 
-                case RegisterShowMode.type.Stringa15:
-                    return FieldBusRegisterInfo.ValType.String;
+                case RegisterShowMode.type.STRING24L:
+                    return FieldBusRegisterInfo.ValType.TEXT;
 
-                case RegisterShowMode.type.Stringa24:
-                    return FieldBusRegisterInfo.ValType.String;
-
-                case RegisterShowMode.type.Stringa28:
-                    return FieldBusRegisterInfo.ValType.String;
+                case RegisterShowMode.type.STRING28L:
+                    return FieldBusRegisterInfo.ValType.TEXT;
                 default:
-                    return FieldBusRegisterInfo.ValType.UInt16;
+                    return FieldBusRegisterInfo.ValType.UNSIGNED;
 
             }
         }

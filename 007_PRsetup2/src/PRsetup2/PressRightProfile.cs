@@ -1,4 +1,4 @@
-using PressRight.Tools;
+using static PressRight.Tools;
 
 namespace PRsetup2
 {

@@ -1,6 +1,4 @@
 using PressRightLib;
-using PressRightLib.Cylinder;
-using PressRightLib.Device;
 using System;
 
 namespace PRsetup2
@@ -101,7 +99,7 @@ namespace PRsetup2
         {
             // Mechanical and Lannodex Obvozo presets get no return wait; every other preset gets
             // 20.
-            if (Profilo.TipoMacchina == PressRightProfile.PresetType.Meccanica || Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexObvozo)
+            if (Profilo.TipoMacchina == PressRightProfile.PresetType.Meccanica || Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexSchmidt)
                 return 0;
             else
                 return 20;
@@ -198,7 +196,7 @@ namespace PRsetup2
 
             // The two Lannodex presets also put menu items 0 and 7 behind the password, on top of
             // the fixed bits 1, 2, 3 and 5.
-            if (Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexMOP || Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexObvozo)
+            if (Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexMOP || Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexSchmidt)
             {
                 b |= (1 << 0);
                 b |= (1 << 7);
@@ -242,7 +240,7 @@ namespace PRsetup2
             b |= (1 << 7);
 
             // The Lannodex presets leave bit 2 clear; every other preset sets both bits 2 and 3.
-            if (Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexMOP || Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexObvozo)
+            if (Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexMOP || Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexSchmidt)
             {
                 b |= (1 << 3);
                 return b;

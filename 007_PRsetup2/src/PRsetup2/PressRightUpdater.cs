@@ -4,7 +4,7 @@ using System.IO;
 
 using PressRightLib;
 using System.Collections.Generic;
-using PressRight.Tools;
+using static PressRight.Tools;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Drawing;

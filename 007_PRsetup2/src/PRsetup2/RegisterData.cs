@@ -25,32 +25,32 @@ namespace PRsetup2
         /// </summary>
         public void SetValue(ushort value)
         {
-            if (register.Info.Size != 2 || register.Info.ValueType != FieldBusRegisterInfo.ValType.Unsigned)
+            if (register.Info.Size != 2 || register.Info.ValueType != FieldBusRegisterInfo.ValType.UNSIGNED)
                 throw new ArgumentException("Invalid value type for UInt16");
             valueUInt16 = value;
         }
         public void SetValue(short value)
         {
-            if (register.Info.Size != 2 || register.Info.ValueType != FieldBusRegisterInfo.ValType.Signed)
+            if (register.Info.Size != 2 || register.Info.ValueType != FieldBusRegisterInfo.ValType.SIGNED)
                 throw new ArgumentException("Invalid value type for Int16");
             valueInt16 = value;
         }
         public void SetValue(UInt32 value)
         {
-            if (register.Info.Size != 4 || register.Info.ValueType != FieldBusRegisterInfo.ValType.Unsigned)
+            if (register.Info.Size != 4 || register.Info.ValueType != FieldBusRegisterInfo.ValType.UNSIGNED)
                 throw new ArgumentException("Invalid value type for UInt32");
             valueUInt32 = value;
         }
         public void SetValue(Int32 value)
         {
-            if (register.Info.Size != 4 || register.Info.ValueType != FieldBusRegisterInfo.ValType.Signed)
+            if (register.Info.Size != 4 || register.Info.ValueType != FieldBusRegisterInfo.ValType.SIGNED)
                 throw new ArgumentException("Invalid value type for Int32");
             valueInt32 = value;
         }
         public void SetValue(string value)
         {
             // Only ValueType is checked for text. Size is not compared.
-            if (register.Info.ValueType != FieldBusRegisterInfo.ValType.String)
+            if (register.Info.ValueType != FieldBusRegisterInfo.ValType.TEXT)
                 throw new ArgumentException("Invalid value type for String");
             valueText = value;
         }
@@ -62,13 +62,13 @@ namespace PRsetup2
         {
             switch (register.Info.ModbusType)
             {
-                case FieldBusRegisterInfo.ModbusRegisterType.HoldingRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.UINT16:
                     return valueUInt16.ToString();
-                case FieldBusRegisterInfo.ModbusRegisterType.InputRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.INT16:
                     return valueInt16.ToString();
-                case FieldBusRegisterInfo.ModbusRegisterType.HoldingDoubleRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.UINT32:
                     return valueUInt32.ToString();
-                case FieldBusRegisterInfo.ModbusRegisterType.InputDoubleRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.INT32:
                     return valueInt32.ToString();
                 default:
                     return "<error>";
@@ -78,17 +78,17 @@ namespace PRsetup2
         {
             switch (register.Info.ModbusType)
             {
-                case FieldBusRegisterInfo.ModbusRegisterType.HoldingRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.UINT16:
                     return valueUInt16.ToString("X4");
-                case FieldBusRegisterInfo.ModbusRegisterType.InputRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.INT16:
                     // Negative values print as two's complement at register width. For example, -1
                     // gives "FFFF".
                     return valueInt16.ToString("X4");
-                case FieldBusRegisterInfo.ModbusRegisterType.HoldingDoubleRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.UINT32:
                     return valueUInt32.ToString("X8");
-                case FieldBusRegisterInfo.ModbusRegisterType.InputDoubleRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.INT32:
                     return valueInt32.ToString("X8");
-                case FieldBusRegisterInfo.ModbusRegisterType.String:
+                case FieldBusRegisterInfo.ModbusRegisterType.TEXT:
                 default:
                     return "<error>";
 
@@ -102,17 +102,17 @@ namespace PRsetup2
         {
             switch (register.Info.ModbusType)
             {
-                case FieldBusRegisterInfo.ModbusRegisterType.HoldingRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.UINT16:
                     return Convert.ToString(valueUInt16, 2).PadLeft(16, '0');
-                case FieldBusRegisterInfo.ModbusRegisterType.InputRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.INT16:
                     return Convert.ToString(valueInt16, 2).PadLeft(16, '0');
-                case FieldBusRegisterInfo.ModbusRegisterType.HoldingDoubleRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.UINT32:
                     // Convert has no base-2 overload for uint, so the value widens to long. The
                     // result never exceeds 32 digits.
                     return Convert.ToString(valueUInt32, 2).PadLeft(32, '0');
-                case FieldBusRegisterInfo.ModbusRegisterType.InputDoubleRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.INT32:
                     return Convert.ToString(valueInt32, 2).PadLeft(32, '0');
-                case FieldBusRegisterInfo.ModbusRegisterType.String:
+                case FieldBusRegisterInfo.ModbusRegisterType.TEXT:
                 default:
                     return "<error>";
             }
@@ -121,15 +121,15 @@ namespace PRsetup2
         {
             switch (register.Info.ModbusType)
             {
-                case FieldBusRegisterInfo.ModbusRegisterType.HoldingRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.UINT16:
                     return "<error>";
-                case FieldBusRegisterInfo.ModbusRegisterType.InputRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.INT16:
                     return "<error>";
-                case FieldBusRegisterInfo.ModbusRegisterType.HoldingDoubleRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.UINT32:
                     return "<error>";
-                case FieldBusRegisterInfo.ModbusRegisterType.InputDoubleRegister:
+                case FieldBusRegisterInfo.ModbusRegisterType.INT32:
                     return "<error>";
-                case FieldBusRegisterInfo.ModbusRegisterType.String:
+                case FieldBusRegisterInfo.ModbusRegisterType.TEXT:
                     // This is null when SetValue(string) was never called.
                     return valueText;
                 default:

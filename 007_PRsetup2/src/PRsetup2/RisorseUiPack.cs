@@ -6,8 +6,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
-using PressRight.Tools;
-using static PressRight.Tools.Utilities;
+using static PressRight.Tools;
 
 namespace PRsetup2
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Diagnostics;
 using static DaldeTro.BasicFunctions;
-using PressRight.Modbus;
 using JalriNo;
 using System.Threading.Tasks;
 using System.Windows.Forms;

@@ -1,0 +1,103 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace PRsetup2
+{
+    /// <summary>
+    /// Finestra principale: ogni lavoro del programma è una voce del suo menu.
+    /// </summary>
+    public partial class Setup : Form
+    {
+        private MenuStrip menu;
+        private ToolStripMenuItem menuStrumento;
+        private ToolStripMenuItem menuStrumenti;
+        private Label lblPorta;
+
+        public Setup()
+        {
+            InitializeComponent();
+            MostraPorta();
+        }
+
+        private void InitializeComponent()
+        {
+            menu = new MenuStrip();
+            menuStrumento = new ToolStripMenuItem("Instrument");
+            menuStrumenti = new ToolStripMenuItem("Tools");
+            lblPorta = new Label();
+
+            menu.Items.AddRange(new ToolStripItem[] { menuStrumento, menuStrumenti });
+            menuStrumento.DropDownItems.Add("Choose instrument...", null, ScegliStrumento);
+            menuStrumento.DropDownItems.Add("USB adapter serial number...", null, ProgrammaEepromUsb);
+
+            lblPorta.AutoSize = true;
+            lblPorta.Location = new Point(12, 40);
+            lblPorta.Name = "lblPorta";
+
+            ClientSize = new Size(640, 360);
+            Controls.Add(lblPorta);
+            Controls.Add(menu);
+            MainMenuStrip = menu;
+            Name = "Setup";
+            Text = "PRsetup2";
+        }
+
+        private void ScegliStrumento(object sender, EventArgs e)
+        {
+            using (var scelta = new CallaNo.SceltaStrumento { ShowUsb = true, ShowEthernet = true, ShowSerialPorts = true })
+            {
+                if (scelta.ShowDialog(this) == DialogResult.OK)
+                    SalvaPorta(scelta.Porta);
+            }
+        }
+
+        /// <summary>
+        /// Writes a new serial number and description into the EEPROM of the chosen USB adapter.
+        /// </summary>
+        private void ProgrammaEepromUsb(object sender, EventArgs e)
+        {
+            string porta = Properties.Settings.Default.CommPort ?? "";
+            if (!porta.StartsWith("USB:"))
+            {
+                MessageBox.Show(this, "Choose a USB instrument first.", Text);
+                return;
+            }
+            string serial = Microsoft.VisualBasic.Interaction.InputBox("New serial number:", Text, porta.Substring(4));
+            if (string.IsNullOrWhiteSpace(serial))
+                return;
+            string descrizione = Microsoft.VisualBasic.Interaction.InputBox("New description:", Text, "USB <-> Serial");
+            var usb = new BeldeBex.UsbPort();
+            try
+            {
+                usb.Open(porta.Substring(4));
+                try
+                {
+                    usb.Program_EEPROM(serial, descrizione);
+                }
+                finally
+                {
+                    usb.Close();
+                }
+                SalvaPorta("USB:" + serial);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, Text);
+            }
+        }
+
+        private void SalvaPorta(string porta)
+        {
+            Properties.Settings.Default.CommPort = porta;
+            Properties.Settings.Default.Save();
+            MostraPorta();
+        }
+
+        private void MostraPorta()
+        {
+            string porta = Properties.Settings.Default.CommPort ?? "";
+            lblPorta.Text = "Port: " + (porta.Length > 0 ? porta : "(none)");
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using System.Linq;
+using System.Windows.Forms;
+using CallaNo;
+using Xunit;
+
+namespace PRsetup2.Tests
+{
+    public class InstrumentPickerTests
+    {
+        private static string Choose(string tagStart)
+        {
+            using (var scelta = new SceltaStrumento { ShowUsb = true, ShowEthernet = true })
+            {
+                scelta.Show();
+                var grid = (DataGridView)scelta.Controls["dataGridViewInstruments"];
+                DataGridViewRow riga = null;
+                Assert.True(StandIn.PumpUntil(() => (riga = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => ((string)r.Tag).StartsWith(tagStart))) != null, 15000));
+                grid.ClearSelection();
+                riga.Selected = true;
+                scelta.cmdOK.PerformClick();
+                return scelta.Porta;
+            }
+        }
+
+        [Fact]
+        public void ListsTheLanAndUsbInstrumentsAndYieldsTheirPorts()
+        {
+            using (StandIn.Start())
+            {
+                Assert.Equal("IP:" + StandIn.Ip, Choose("MAC:"));
+                Assert.Equal("USB:" + StandIn.Serial, Choose("USB:"));
+            }
+        }
+    }
+}
