@@ -31,5 +31,29 @@ namespace PRsetup2.Tests
                 Assert.Equal("USB:" + StandIn.Serial, Choose("USB:"));
             }
         }
+
+        [Fact]
+        public void AUsbSerialNumberWrittenToTheEepromIsListedAtTheNextScan()
+        {
+            using (StandIn.Start())
+            {
+                var usb = new BeldeBex.UsbPort();
+                usb.Open(StandIn.Serial);
+                usb.Program_EEPROM("MR6000777", "Press");
+                usb.Close();
+                try
+                {
+                    Assert.True(CommLibrary.GenericComm.UsbPortV3.Scan());
+                    Assert.Contains("MR6000777", CommLibrary.GenericComm.UsbPortV3.Devices);
+                    Assert.DoesNotContain(StandIn.Serial, CommLibrary.GenericComm.UsbPortV3.Devices);
+                }
+                finally
+                {
+                    usb.Open("MR6000777");
+                    usb.Program_EEPROM(StandIn.Serial, "Press");
+                    usb.Close();
+                }
+            }
+        }
     }
 }
