@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Serialization;
 
 namespace PRsetup2
@@ -48,6 +49,11 @@ namespace PRsetup2
 
         public List<string> RecentFiles { get; set; } = new List<string>();
 
+        [XmlIgnore]
         public Dictionary<string, string> Devices { get; set; } = new Dictionary<string, string>();
+
+        // XmlSerializer can't write a Dictionary: Devices is saved as (key, value) pairs.
+        [XmlArray("Devices"), XmlArrayItem("Device")]
+        public string[][] DevicesXml { get { return Devices.Select(d => new[] { d.Key, d.Value }).ToArray(); } set { Devices = value.ToDictionary(d => d[0], d => d[1]); } }
     }
 }

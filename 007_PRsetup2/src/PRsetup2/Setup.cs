@@ -30,6 +30,10 @@ namespace PRsetup2
             menu.Items.AddRange(new ToolStripItem[] { menuStrumento, menuStrumenti });
             menuStrumento.DropDownItems.Add("Choose instrument...", null, ScegliStrumento);
             menuStrumento.DropDownItems.Add("USB adapter serial number...", null, ProgrammaEepromUsb);
+            menuStrumenti.DropDownItems.Add("Lubrication interval...", null, CalcolaLubrificazione);
+            menuStrumenti.DropDownItems.Add("Merge Latin and Cyrillic C fonts...", null, UnisciFontC);
+            menuStrumenti.DropDownItems.Add("Cyrillic font list...", null, CreaListaFontCirillici);
+            menuStrumenti.DropDownItems.Add("Job or curve file header...", null, MostraIntestazioneFile);
 
             lblPorta.AutoSize = true;
             lblPorta.Location = new Point(12, 40);

@@ -55,7 +55,7 @@ namespace PRsetup2
 
             // Estraggo il nome del font
             // " * Font Name:     /OTF/lato20J.ttf"
-            nomeFont = testaFont[2].Substring(10);
+            nomeFont = testaFont[2].Substring(13).Trim();
 
 
             // Start one line early so lineaC begins with the banner opening above " * Font
