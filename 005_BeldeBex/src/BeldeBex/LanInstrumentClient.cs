@@ -499,6 +499,7 @@ namespace BeldeBex
 
         private static void SendAndExpectAck(UdpClient client, IPEndPoint endpoint, string message, CancellationToken cancellationToken)
         {
+            ClearReceiveBuffer(client);
             SendAscii(client, message, endpoint);
             var response = ReceiveAsciiPacket(client, CommandReplyTimeoutMs, cancellationToken);
             // An acknowledgement must be exactly "A". Any other text, including a reply with
@@ -509,6 +510,7 @@ namespace BeldeBex
 
         private static string SendAndExpectPayload(UdpClient client, IPEndPoint endpoint, string message, CancellationToken cancellationToken)
         {
+            ClearReceiveBuffer(client);
             SendAscii(client, message, endpoint);
             var response = ReceiveAsciiPacket(client, CommandReplyTimeoutMs, cancellationToken);
 
