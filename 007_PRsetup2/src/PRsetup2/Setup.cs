@@ -34,6 +34,7 @@ namespace PRsetup2
             menuStrumenti.DropDownItems.Add("Merge Latin and Cyrillic C fonts...", null, UnisciFontC);
             menuStrumenti.DropDownItems.Add("Cyrillic font list...", null, CreaListaFontCirillici);
             menuStrumenti.DropDownItems.Add("Job or curve file header...", null, MostraIntestazioneFile);
+            menuStrumento.DropDownItems.Add("LAN adapter network setup...", null, ImpostaReteLan);
 
             lblPorta.AutoSize = true;
             lblPorta.Location = new Point(12, 40);
