@@ -20,6 +20,15 @@ namespace PRsetup2
 
         public event Action<bool> StopProgress;
 
+        public PressRightInterop()
+        {
+            OldPressRight = new PRconfig.CMain();
+            OldPressRight.StartTransfer += OldPressRight_StartTransfer;
+            OldPressRight.UpdateTransfer += OldPressRight_UpdateTransfer;
+            OldPressRight.StopTransfer += OldPressRight_StopTransfer;
+            base.StopProgress += PressRightInterop_StopProgress;
+        }
+
         private void PressRightInterop_StartProgress()
         {
             StartProgress?.Invoke();

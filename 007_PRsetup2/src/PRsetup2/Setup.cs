@@ -30,6 +30,11 @@ namespace PRsetup2
             menu.Items.AddRange(new ToolStripItem[] { menuStrumento, menuStrumenti });
             menuStrumento.DropDownItems.Add("Choose instrument...", null, ScegliStrumento);
             menuStrumento.DropDownItems.Add("USB adapter serial number...", null, ProgrammaEepromUsb);
+            menuStrumento.DropDownItems.Add("Connect", null, Connetti);
+            menuStrumento.DropDownItems.Add("Disconnect", null, Disconnetti);
+            menuStrumento.DropDownItems.Add("Instrument information...", null, InformazioniStrumento);
+            menuStrumento.DropDownItems.Add("Fieldbus command history...", null, CronologiaComandiFieldBus);
+            Controls.Add(lblStrumento = new Label { AutoSize = true, Location = new Point(12, 64), Name = "lblStrumento", Text = "Not connected" });
 
             lblPorta.AutoSize = true;
             lblPorta.Location = new Point(12, 40);
