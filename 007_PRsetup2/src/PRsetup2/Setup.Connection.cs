@@ -82,7 +82,7 @@ namespace PRsetup2
         {
             if (Strumento == null || !Strumento.PortOpened)
             {
-                MessageBox.Show(this, "Connect to an instrument first.", Text);
+                MessageBox.Show(this, "Connect to an instrument first (firmware extension 73 or later).", Text);
                 return;
             }
             using (var finestra = new FFiledBusDiagn(Strumento))
