@@ -181,6 +181,45 @@ namespace PressRight
       return ret;
     }
 
+    /// <summary>
+    /// A 16-bit value of the non-volatile memory, low byte first.
+    /// </summary>
+    public int ReadInt(int address)
+    {
+      return ReadNonVolatileMemory2byte(address);
+    }
+
+    /// <summary>
+    /// Reads size bytes of non-volatile memory from address into Tools' buffer at the same address.
+    /// </summary>
+    public Task ReadBlockByte(int address, int size)
+    {
+      return Task.Run(() => ReadNonVolatileMemory((uint)address, Tools.memory, size, address));
+    }
+
+    /// <summary>
+    /// Writes buffer[from..to) to the non-volatile memory at the same addresses.
+    /// </summary>
+    public Task WriteBlockByte(int from, int to, byte[] buffer)
+    {
+      return Task.Run(() => WriteNonVolatileMemory((uint)from, buffer, from, to - from));
+    }
+
+    static readonly PressRightFirmwareInfo mappaCaratteri = new PressRightFirmwareInfo(true);
+
+    /// <summary>
+    /// The index of the first character of text that the instrument's character map can't show
+    /// (it would be sent as '?'), or -1.
+    /// </summary>
+    public static int getSpecialChars(string text)
+    {
+      for(int i = 0; i < text.Length; i++)
+      {
+        if(text[i] != '?' && mappaCaratteri.EncodeCharacter(text[i]) == '?') return i;
+      }
+      return -1;
+    }
+
     public Task<bool> WriteResurcesAsync(ResorcesLocation destination, ushort memType,
                                          string[] iconFile, string[] text,
                                          IProgress<float> progress, CancellationToken? token)

@@ -29,8 +29,8 @@ namespace PressRight
         /// Static and shared: each resource build and each configuration send reads and writes this
         /// same 512 KiB image.
         /// </summary>
-        private static byte[] memory = new byte[524288];
-        private static uint ConfigSize = 0;
+        internal static byte[] memory = new byte[524288];
+        private static uint ConfigSize = SizeOfConfig;
 
         public enum ErrorType { NoError, InstrumentVer, GenericComm, DisplayComm, DisplayVer, BridgeResourcesNotSupported, PreviousFirmware, FirmDisplayOlder, FirmDisplayNewer, CharNonAllowed, Communication, ResourcesFileWrong, ResourcesCharWrong, Duplicate, Cancellated };
         public static ErrorType Error { get; private set; }
@@ -552,12 +552,15 @@ namespace PressRight
         }
 
         /// <summary>
-        /// Builds the resource image from the text and icon lists. It contains no await, so it runs
-        /// to completion on the caller's thread before the task is returned.
+        /// Builds the resource image from the text and icon lists and saves it to FileBin. It
+        /// contains no await, so it runs to completion on the caller's thread before the task is
+        /// returned.
         /// </summary>
-        public static async Task<ErrorType> WriteResourcesAsync(string FileText, string FileIcons, PressRightTools Instrument, EnumLang L1, EnumLang L2, EnumLang L3, EnumLang L4)
+        public static async Task<ErrorType> WriteResourcesAsync(string FileText, string FileIcons, PressRightTools Instrument, EnumLang L1, EnumLang L2, EnumLang L3, EnumLang L4, string FileBin)
         {
             int i1 = -1, i2 = -1;
+            TagCode1 = TagCode2 = TagCode3 = TagCode4 = TagCode5 = TagCode6 = TagCode7 = TagCode8 = "";
+            ddL1 = ddL2 = ddL3 = ddL4 = ddL5 = ddL6 = ddL7 = ddL8 = 0;
             List<TextData> Text = ReadTextFile(FileText);
             List<IconData> Icons = ReadIconsList(FileIcons);
             // i1 and i2 are shared across every text and language, so each search resumes from the
@@ -887,8 +890,6 @@ namespace PressRight
             Scrivi1byte(1546, (Check >> 8) & 0xFF);
             Scrivi1byte(1547, Check & 0xFF);
 
-            string FileBin;
-            FileBin = @"wD:\Lavoro\plc_ethernet\M_TCPGuard_GP4\All_data.bin";
             DateTime ora = DateTime.Now;
             string Str_Date, Str_Time;
             // ToShortDateString follows the current culture. The substrings below expect a
