@@ -72,6 +72,7 @@ namespace InstrumentStandIn
                 case 0x13:
                     Resets++;
                     return Ack;
+                case 0x2B: return Tunnel(p);
             }
             return null;
         }

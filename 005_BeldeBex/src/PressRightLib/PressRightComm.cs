@@ -1532,8 +1532,8 @@ namespace PressRightLib
         /// </summary>
         public void BridgeControllerComm(byte[] buffertx, byte lentx, byte[] bufferrx, byte lenrx)
         {
-            // Cancellazione buffer
-            DiscardInBuffer();
+            // Cancellazione buffer (over IP each exchange has a socket of its own)
+            if (ComUsb) DiscardInBuffer();
 
             byte lencmd = (byte)(lentx + 4);
             buffTX[0] = lencmd;

@@ -30,6 +30,11 @@ namespace PRsetup2
             menu.Items.AddRange(new ToolStripItem[] { menuStrumento, menuStrumenti });
             menuStrumento.DropDownItems.Add("Choose instrument...", null, ScegliStrumento);
             menuStrumento.DropDownItems.Add("USB adapter serial number...", null, ProgrammaEepromUsb);
+            menuStrumento.DropDownItems.Add("Write resource image and configuration...", null, ScriviImmagineRisorse);
+            menuStrumento.DropDownItems.Add("Write texts and icons...", null, ScriviRisorseStrumento);
+            menuStrumenti.DropDownItems.Add("Resource pack file...", null, CreaPackRisorse);
+            menuStrumenti.DropDownItems.Add("Normalise resource text file...", null, SistemaTesti);
+            menuStrumenti.DropDownItems.Add("Convert icons...", null, ConvertiIconeCartella);
 
             lblPorta.AutoSize = true;
             lblPorta.Location = new Point(12, 40);
