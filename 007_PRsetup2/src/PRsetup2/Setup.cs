@@ -35,10 +35,15 @@ namespace PRsetup2
             menuStrumento.DropDownItems.Add("Disconnect", null, Disconnetti);
             menuStrumento.DropDownItems.Add("Instrument information...", null, InformazioniStrumento);
             menuStrumento.DropDownItems.Add("Fieldbus command history...", null, CronologiaComandiFieldBus);
+            menuStrumento.DropDownItems.Add("Write resource image and configuration...", null, ScriviImmagineRisorse);
+            menuStrumento.DropDownItems.Add("Write texts and icons...", null, ScriviRisorseStrumento);
             menuStrumenti.DropDownItems.Add("Lubrication interval...", null, CalcolaLubrificazione);
             menuStrumenti.DropDownItems.Add("Merge Latin and Cyrillic C fonts...", null, UnisciFontC);
             menuStrumenti.DropDownItems.Add("Cyrillic font list...", null, CreaListaFontCirillici);
             menuStrumenti.DropDownItems.Add("Job or curve file header...", null, MostraIntestazioneFile);
+            menuStrumenti.DropDownItems.Add("Resource pack file...", null, CreaPackRisorse);
+            menuStrumenti.DropDownItems.Add("Normalise resource text file...", null, SistemaTesti);
+            menuStrumenti.DropDownItems.Add("Convert icons...", null, ConvertiIconeCartella);
             Controls.Add(lblStrumento = new Label { AutoSize = true, Location = new Point(12, 64), Name = "lblStrumento", Text = "Not connected" });
 
             lblPorta.AutoSize = true;
