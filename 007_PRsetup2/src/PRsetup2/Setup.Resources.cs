@@ -163,17 +163,5 @@ namespace PRsetup2
                 return lingue.Select(c => (EnumLang)c.SelectedIndex).ToArray();
             }
         }
-
-        private string ApriFile(string titolo, string filtro)
-        {
-            using (var dialogo = new OpenFileDialog { Title = titolo, Filter = filtro })
-                return dialogo.ShowDialog(this) == DialogResult.OK ? dialogo.FileName : null;
-        }
-
-        private string SalvaFile(string titolo, string filtro)
-        {
-            using (var dialogo = new SaveFileDialog { Title = titolo, Filter = filtro })
-                return dialogo.ShowDialog(this) == DialogResult.OK ? dialogo.FileName : null;
-        }
     }
 }
