@@ -57,7 +57,7 @@ namespace JalriNo
 
         public void Disconnect()
         {
-            client.Close();
+            client?.Close();
         }
 
         public void Connect()
@@ -113,7 +113,9 @@ namespace JalriNo
 
         public string ReadString(ushort address, int length)
         {
-            byte[] v = ReadByteArray(address, length);
+            // An odd length, such as a 15-character name, still takes whole registers; the
+            // spare byte of the last one is dropped.
+            byte[] v = ReadByteArray(address, (length + 1) & ~1);
             
             // Swaps the two characters inside each register. This is for devices that store the
             // first character in the low byte.

@@ -2,7 +2,8 @@
 // comes from a small settings file ("Name = value" lines, one per public field below); it answers
 // the protocols of shared/PROTOCOL.md from that state, so what is written can be read back:
 // the LAN adapter on UDP 65535 (Instrument.Lan.cs), the framed protocol on UDP 1001 and on the
-// loopback TCP port that the FTDI stand-in opens for the USB link (Instrument.Framed.cs).
+// loopback TCP port that the FTDI stand-in opens for the USB link (Instrument.Framed.cs), Modbus
+// TCP on port 502 (Instrument.Modbus.cs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -64,6 +65,7 @@ namespace InstrumentStandIn
         public Instrument()
         {
             FormatNvram("PR STAND-IN");
+            FormatFieldBusMap();
         }
 
         /// <summary>
@@ -116,6 +118,7 @@ namespace InstrumentStandIn
             running = true;
             StartLan();
             StartFramed();
+            StartModbus();
         }
 
         public void Dispose()

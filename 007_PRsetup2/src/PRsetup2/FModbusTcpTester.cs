@@ -58,6 +58,7 @@ namespace PRsetup2
         private void FModbusTcpTester_Load(object sender, EventArgs e)
         {
             InitStatusBitBox();
+            CambiaStatoConnessione();
             CaricaFormLocation(Properties.Settings.Default.ModbusTesterLocation);
 
             // Inizializza la griglia dei registri (col sistema vecchio).
@@ -489,19 +490,11 @@ namespace PRsetup2
 
         private void DataGridView1_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
-            // Cells holding RegisterAccess or RegisterShowMode objects are shown as their ToString
-            // text.
-            PRSetup2.RegisterAccess acc = e.Value as PRSetup2.RegisterAccess;
-            PRSetup2.RegisterShowMode viewMode = e.Value as PRSetup2.RegisterShowMode;
-
-            if (acc != null)
+            // The access cell holds a RegAccess, shown by its name; the mode cell's list shows the
+            // names of the view modes.
+            if (e.Value is FieldBusRegisterInfo.RegAccess acc)
             {
-                e.Value = acc.ToString();
-                e.FormattingApplied = true;
-            }
-            if (viewMode != null)
-            {
-                e.Value = viewMode.ToString();
+                e.Value = FieldBusRegisterInfo.AccessName(acc);
                 e.FormattingApplied = true;
             }
         }
@@ -551,7 +544,7 @@ namespace PRsetup2
                     FieldBusRegisterTester regInfo = modbusTester.registri[index];
                     var rinfo = regInfo.baseInfo.register.Info;
 
-                    if (rinfo.AccessMode == FieldBusRegisterInfo.RegAccess.READ) return;
+                    if (rinfo.AccessMode == FieldBusRegisterInfo.RegAccess.READONLY) return;
 
                     // The value cell holds the text shown by AggiornaRigha, or "" for a newly
                     // added row.
@@ -559,7 +552,7 @@ namespace PRsetup2
                     {
                         switch (rinfo.ValueType)
                         {
-                            case FieldBusRegisterInfo.ValType.STRING:
+                            case FieldBusRegisterInfo.ValType.TEXT:
                                 WriteString(regInfo.baseInfo.register.Address, rinfo, value);
                                 break;
                             default:
@@ -662,7 +655,7 @@ namespace PRsetup2
 
             // For read-only registers the button cell in the writer column is replaced by an empty
             // text cell. The button-column check in CellClick then finds nothing to press.
-            if (regInfo.AccessMode == FieldBusRegisterInfo.RegAccess.READ)
+            if (regInfo.AccessMode == FieldBusRegisterInfo.RegAccess.READONLY)
             {
                 DataGridViewTextBoxCell cell = new DataGridViewTextBoxCell();
                 cell.Value = string.Empty;
@@ -718,7 +711,7 @@ namespace PRsetup2
             }
             else
             {
-                textStatus.Text = "";
+                textStatus.Text = "Not connected";
                 btnConnetti.Text = "&Connetti...";
 
                 txName.ForeColor = System.Drawing.Color.Gray;
@@ -839,13 +832,14 @@ namespace PRsetup2
             if (sceglitore.ShowDialog() == DialogResult.OK)
             {
                 // The chosen port must start with "IP:" and be longer than 4 characters. The text
-                // after the prefix is used as the device address. Any other port is ignored.
+                // after the prefix, less a ":port" of the framed protocol, is used as the device
+                // address. Any other port is ignored.
                 if (sceglitore.Porta.Length > 4)
                 {
                     if (sceglitore.Porta.Substring(0, 3) == "IP:")
                     {
                         Properties.Settings.Default.CommPort = sceglitore.Porta;
-                        AttivaConnessione(sceglitore.Porta.Substring(3));
+                        AttivaConnessione(sceglitore.Porta.Substring(3).Split(':')[0]);
                     }
                 }
             }
@@ -866,7 +860,6 @@ namespace PRsetup2
             shouldStop = false;
             commThread = new Thread(new ThreadStart(GestioneComunicazione));
             commThread.Start();
-            modbusTester.CambiaStatoConnessione(true);
         }
 
         private void DisattivaConnessione()
@@ -897,7 +890,7 @@ namespace PRsetup2
             modbusTester.GestioneComunicazione(modbus, globalMutex);
             // Each cycle reconnects if needed, polls the table registers and the status word, then
             // lets tester send pending writes. Connect exceptions are ignored and the next cycle
-            // tries again.
+            // tries again half a second later.
             while (!shouldStop)
             {
                 if (!modbus.IsConnected)
@@ -906,13 +899,16 @@ namespace PRsetup2
                     {
                         modbus.Connect();
                     }
-                    catch (Exception) { }
+                    catch (Exception) { Thread.Sleep(500); }
                     if (modbus.IsConnected)
                     {
                         // The stopwatch restarts only after a successful (re)connection.
                         chronoLibero.Restart();
                     }
                 }
+                // The window shows the state of the link itself: connected, lost or never made.
+                if (modbus.IsConnected != modbusTester.Active)
+                    modbusTester.CambiaStatoConnessione(modbus.IsConnected);
 
                 modbusTester.LeggiInfoBase();
 
@@ -921,6 +917,7 @@ namespace PRsetup2
             }
 
             modbus.Disconnect();
+            modbusTester.CambiaStatoConnessione(false);
             // Clearing this is the only signal of the end of the connection. ConnessioneAttiva,
             // ModificaValoreRegistro and FormClosing all test commThread for null.
             commThread = null;

@@ -25,7 +25,8 @@ namespace PRsetup2
         /// </summary>
         public void SetValue(ushort value)
         {
-            if (register.Info.Size != 2 || register.Info.ValueType != FieldBusRegisterInfo.ValType.UNSIGNED)
+            // A 1-byte register, such as a tool ID, takes a whole 16-bit register.
+            if (register.Info.Size > 2 || register.Info.ValueType != FieldBusRegisterInfo.ValType.UNSIGNED)
                 throw new ArgumentException("Invalid value type for UInt16");
             valueUInt16 = value;
         }
