@@ -490,11 +490,15 @@ namespace PRsetup2
 
         private void DataGridView1_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
-            // The access cell holds a RegAccess, shown by its name; the mode cell's list shows the
-            // names of the view modes.
+            // The access cell holds a RegAccess and the mode cell an int; both are shown by name.
             if (e.Value is FieldBusRegisterInfo.RegAccess acc)
             {
                 e.Value = FieldBusRegisterInfo.AccessName(acc);
+                e.FormattingApplied = true;
+            }
+            if (e.Value is int viewMode && dataGridView1.Columns[e.ColumnIndex].Name == "mode")
+            {
+                e.Value = FieldBusRegisterTester.ShowModeName(viewMode);
                 e.FormattingApplied = true;
             }
         }

@@ -30,34 +30,48 @@ namespace PRsetup2
             dataGridView1.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             dataGridView1.Columns.Clear();
 
-            AggiungiColonna(new DataGridViewTextBoxColumn(), "address", "Address", 55);
-            AggiungiColonna(new DataGridViewTextBoxColumn(), "name", "Name", 100);
-            AggiungiColonna(new DataGridViewTextBoxColumn(), "description", "Description", 160);
-            AggiungiColonna(new DataGridViewTextBoxColumn(), "size", "Size", 40);
-            AggiungiColonna(new DataGridViewTextBoxColumn(), "access", "Access", 75);
-            AggiungiColonna(new DataGridViewTextBoxColumn(), "value", "Value", 120);
+            AggiungiColonna(new DataGridViewTextBoxColumn(), "address", "Address", 50);
+            AggiungiColonna(new DataGridViewTextBoxColumn(), "name", "Name", 90);
+            AggiungiColonna(new DataGridViewTextBoxColumn(), "description", "Description", 130);
+            AggiungiColonna(new DataGridViewTextBoxColumn(), "size", "Size", 35);
+            AggiungiColonna(new DataGridViewTextBoxColumn(), "access", "Access", 70);
+            AggiungiColonna(new DataGridViewTextBoxColumn(), "value", "Value", 100);
 
             // La cella contiene il valore intero del modo, la lista ne mostra il nome.
             DataGridViewComboBoxColumn mode = new DataGridViewComboBoxColumn();
             mode.DataSource = FieldBusRegisterTester.ListaViews();
             mode.DisplayMember = "Name";
             mode.ValueMember = "Value";
-            mode.ValueType = typeof(int);
-            AggiungiColonna(mode, "mode", "View", 95);
+            AggiungiColonna(mode, "mode", "View", 85);
             mode.ReadOnly = false;
 
             DataGridViewButtonColumn writer = new DataGridViewButtonColumn();
             writer.Text = "Write...";
             writer.UseColumnTextForButtonValue = true;
-            AggiungiColonna(writer, "writer", "", 60);
+            AggiungiColonna(writer, "writer", "", 55);
 
-            // The new mode reaches CellValueChanged as soon as it is picked in the list.
-            dataGridView1.CurrentCellDirtyStateChanged += (s, e) =>
+            dataGridView1.EditingControlShowing += (s, e) =>
             {
-                if (dataGridView1.IsCurrentCellDirty)
-                    dataGridView1.CommitEdit(DataGridViewDataErrorContexts.Commit);
+                if (e.Control is ComboBox lista)
+                {
+                    lista.SelectionChangeCommitted -= ModoScelto;
+                    lista.SelectionChangeCommitted += ModoScelto;
+                }
             };
             dataGridView1.KeyDown += DataGridView1_KeyDown;
+        }
+
+        /// <summary>
+        /// The mode picked in the list reaches CellValueChanged at once. Where the grid cannot turn
+        /// the shown name back into the value (Mono's), the value is set and the edit dropped.
+        /// </summary>
+        private void ModoScelto(object sender, EventArgs e)
+        {
+            if (((ComboBox)sender).SelectedValue is int modo && !dataGridView1.EndEdit())
+            {
+                dataGridView1.CurrentCell.Value = modo;
+                dataGridView1.CancelEdit();
+            }
         }
 
         private void AggiungiColonna(DataGridViewColumn colonna, string nome, string titolo, int larghezza)
@@ -80,7 +94,9 @@ namespace PRsetup2
             if (arrivo < 0 || arrivo >= dataGridView1.Rows.Count) return;
 
             SwapRows?.Invoke(riga, arrivo);
-            dataGridView1.CurrentCell = dataGridView1.Rows[arrivo].Cells[dataGridView1.CurrentCell.ColumnIndex];
+            // After the grid's own handling of the key, which Mono's grid does even when handled.
+            int colonna = dataGridView1.CurrentCell.ColumnIndex;
+            dataGridView1.BeginInvoke(new Action(() => dataGridView1.CurrentCell = dataGridView1.Rows[arrivo].Cells[colonna]));
         }
 
         /// <summary>
