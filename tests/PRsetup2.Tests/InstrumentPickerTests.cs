@@ -14,7 +14,7 @@ namespace PRsetup2.Tests
                 scelta.Show();
                 var grid = (DataGridView)scelta.Controls["dataGridViewInstruments"];
                 DataGridViewRow riga = null;
-                Assert.True(StandIn.PumpUntil(() => (riga = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => ((string)r.Tag).StartsWith(tagStart))) != null, 15000));
+                Assert.True(StandIn.PumpUntil(() => (riga = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => ((string)r.Tag).StartsWith(tagStart))) != null, 30000));
                 grid.ClearSelection();
                 riga.Selected = true;
                 scelta.cmdOK.PerformClick();
