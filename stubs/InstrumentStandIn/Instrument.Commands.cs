@@ -29,7 +29,7 @@ namespace InstrumentStandIn
                     return new byte[] { (byte)Release, (byte)(Release >> 8), VioRelease, DisplayRelease, (byte)DisplayProtocol, (byte)(DisplayProtocol >> 8),
                                         BridgeRelease, BridgeProtocol, ChipRelease, ChipProtocol };
                 case 0x1F:
-                    return new byte[] { 8, 0, 40, 0, (byte)JobsTableAddress, (byte)(JobsTableAddress >> 8), (byte)MaxJobs, (byte)(MaxJobs >> 8), 3, 3 };
+                    return new byte[] { 8, 0, JobHead, 0, (byte)JobsTableAddress, (byte)(JobsTableAddress >> 8), (byte)MaxJobs, (byte)(MaxJobs >> 8), 3, 3 };
                 case 0x1E:
                     {
                         int jobs = JobsTableAddress + 3 + 3 * MaxJobs;
@@ -72,6 +72,12 @@ namespace InstrumentStandIn
                 case 0x13:
                     Resets++;
                     return Ack;
+                case 0x09: return Status();
+                case 0x07: return ResetFlags(0x04);
+                case 0x08: return ResetFlags(0x01);
+                case 0x14: return Ack;
+                case 0x0B: return Ack;
+                case 0x0A: return Stream(p, ref trailer);
             }
             return null;
         }

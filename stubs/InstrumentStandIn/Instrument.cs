@@ -116,6 +116,7 @@ namespace InstrumentStandIn
             running = true;
             StartLan();
             StartFramed();
+            StartMonitor();
         }
 
         public void Dispose()

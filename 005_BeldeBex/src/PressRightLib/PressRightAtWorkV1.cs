@@ -275,7 +275,7 @@ namespace PressRightLib
                 {
                     // One queued curve is taken off per step.
                     var curva = curvePrenotate.Dequeue();                                       
-                    cont = true;
+                    cont = ScaricaCurva(curva.Fase, curva.Ripet);
                     
                     if (!cont)
                         curvePrenotate.Enqueue(curva);
@@ -308,7 +308,7 @@ namespace PressRightLib
             if ((Status == StatusID.connected) && cont)
             {
                 // The final status read of every step. Any flag seen here raises its event; the
-                // config and job flags also schedule rereads for the following steps.
+                // config, job and curve flags also schedule rereads for the following steps.
                 if (AggiornaStato (out bool nc, out bool nj, out bool sr, out bool ns, out int jb, out int phase, out int rip, out bool na, out bool np))
                 {
 
@@ -335,15 +335,17 @@ namespace PressRightLib
                     if (ns)
                         NewCode?.Invoke();
                     if (na)
+                    {
+                        leggiCurve = true;
                         NewCurve?.Invoke();
+                    }
                     if (np)
                         PieceCompleted?.Invoke();
                 }
                 else
                 {
-                    // A failed status read drops the connection without closing the port and
-                    // without raising ChangeConnectionStatus; the next step then reopens the port.
-                    Status = StatusID.disconnected;
+                    // A failed status read closes the connection; the next step then reopens the port.
+                    ChiudiComunicazione();
                 }
                 
             }
@@ -721,6 +723,7 @@ namespace PressRightLib
                         // A partial trailing point is dropped from the count, but its bytes stay
                         // in curva.
                         numPuntiLetti += Dati.Length / DimPunto;
+                        CurvaInRicezione = numPuntiLetti;
                         if (numPuntiLetti > 0)
                             NewPoints?.Invoke(curva);
                         if (contactValido || !stato)
