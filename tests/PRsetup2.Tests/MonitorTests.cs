@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using PressRightLib;
@@ -7,12 +8,24 @@ namespace PRsetup2.Tests
 {
     public class MonitorTests
     {
-        private static Thread StartWorker(PressRightAtWorkV1 monitor, string port)
+        /// <summary>
+        /// Runs the monitor's worker on its own thread, as the monitor window does, and stops it at
+        /// the end, so that a failed test leaves no worker behind.
+        /// </summary>
+        private static void RunWorker(PressRightAtWorkV1 monitor, string port, Action test)
         {
             monitor.SetupCommPort(port);
             var worker = new Thread(monitor.Worker) { IsBackground = true };
             worker.Start();
-            return worker;
+            try
+            {
+                test();
+            }
+            finally
+            {
+                monitor.Close();
+                Assert.True(worker.Join(5000));
+            }
         }
 
         [Fact]
@@ -26,37 +39,40 @@ namespace PRsetup2.Tests
                 monitor.PieceCompleted += () => pieces++;
                 monitor.NewPoints += c => points = c;
                 monitor.EndCurve += valid => { if (valid) curve = points; };
-                Thread worker = StartWorker(monitor, "IP:" + StandIn.Ip);
-
-                Assert.True(StandIn.PumpUntil(() => pieces > 0 && curve != null, 15000));
-                Assert.Equal("STAND-IN JOB 1", monitor.Job.Name);
-                Assert.Equal(100f * (curve.phase + 1), monitor.Job.Phases[curve.phase].TargetForce);
-                Assert.Equal(40 + 10 * curve.phase, curve.size);
-                Assert.Equal(10f, curve.contactPosition);
-                Assert.Equal(100f * (curve.phase + 1), curve.Y(curve.size - 1, 0));
-                Assert.Equal(curve.size, monitor.PointsRecived());
-                monitor.Close();
-                Assert.True(worker.Join(5000));
+                RunWorker(monitor, "IP:" + StandIn.Ip, () =>
+                {
+                    Assert.True(StandIn.PumpUntil(() => pieces > 0 && curve != null, 15000));
+                    Assert.Equal("STAND-IN JOB 1", monitor.Job.Name);
+                    Assert.Equal(100f * (curve.phase + 1), monitor.Job.Phases[curve.phase].TargetForce);
+                    Assert.Equal(40 + 10 * curve.phase, curve.size);
+                    Assert.Equal(10f, curve.contactPosition);
+                    Assert.Equal(100f * (curve.phase + 1), curve.Y(curve.size - 1, 0));
+                    Assert.Equal(curve.size, monitor.PointsRecived());
+                });
             }
         }
 
-        [Fact]
-        public void SaysTheLinkIsLostWhenTheInstrumentStops()
+        [Theory]
+        [InlineData("IP:" + StandIn.Ip)]
+        [InlineData("USB:" + StandIn.Serial)]
+        public void SaysTheLinkIsLostWhenTheInstrumentStopsDuringACurve(string port)
         {
-            var instrument = StandIn.Start(i => i.PhaseMs = 60000);
+            var instrument = StandIn.Start(i => i.PhaseMs = 150);
             var monitor = new PressRightAtWorkV1();
-            bool read = false;
+            var downloading = new ManualResetEventSlim();
+            var stopped = new ManualResetEventSlim();
             var states = new List<bool>();
-            monitor.ReadingJobCompleted += () => read = true;
-            monitor.ChangeConnectionStatus += () => { if (read) lock (states) states.Add(monitor.Disconnected); };
-            Thread worker = StartWorker(monitor, "USB:" + StandIn.Serial);
-            Assert.True(StandIn.PumpUntil(() => read, 10000));
-            instrument.Dispose();
+            monitor.NewPoints += c => { if (!downloading.IsSet) { downloading.Set(); stopped.Wait(); } };
+            monitor.ChangeConnectionStatus += () => { if (stopped.IsSet) lock (states) states.Add(monitor.Disconnected); };
+            RunWorker(monitor, port, () =>
+            {
+                Assert.True(downloading.Wait(10000));
+                instrument.Dispose();
+                stopped.Set();
 
-            Assert.True(StandIn.PumpUntil(() => { lock (states) return states.Count > 0; }, 5000));
-            Assert.True(states[0]);
-            monitor.Close();
-            Assert.True(worker.Join(5000));
+                Assert.True(StandIn.PumpUntil(() => { lock (states) return states.Count > 0; }, 5000));
+                Assert.True(states[0]);
+            });
         }
     }
 }

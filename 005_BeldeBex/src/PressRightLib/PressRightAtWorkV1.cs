@@ -273,11 +273,12 @@ namespace PressRightLib
             {
                 if (curvePrenotate.Count > 0)
                 {
-                    // One queued curve is taken off per step.
+                    // One queued curve is taken off per step. A failed download goes back in the
+                    // queue, and the status read below still runs, so a lost link is seen.
                     var curva = curvePrenotate.Dequeue();                                       
-                    cont = ScaricaCurva(curva.Fase, curva.Ripet);
+                    cont = true;
                     
-                    if (!cont)
+                    if (!ScaricaCurva(curva.Fase, curva.Ripet))
                         curvePrenotate.Enqueue(curva);
                 }
             }
@@ -1183,6 +1184,9 @@ namespace PressRightLib
             }
         }
 
+        // The phase (from 1) and the repetition (from 0) of the last status read, for ChangePhase.
+        public int CurrentPhase { get { return currentPhase1; } }
+        public int CurrentRepetition { get { return currentRip0; } }
         
         #endregion
 

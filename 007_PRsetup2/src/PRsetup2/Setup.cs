@@ -30,6 +30,7 @@ namespace PRsetup2
             menu.Items.AddRange(new ToolStripItem[] { menuStrumento, menuStrumenti });
             menuStrumento.DropDownItems.Add("Choose instrument...", null, ScegliStrumento);
             menuStrumento.DropDownItems.Add("USB adapter serial number...", null, ProgrammaEepromUsb);
+            menuStrumento.DropDownItems.Add("Press monitor...", null, MonitorPressa);
 
             lblPorta.AutoSize = true;
             lblPorta.Location = new Point(12, 40);
