@@ -47,8 +47,8 @@ namespace InstrumentStandIn
 
         private void StartMonitor()
         {
-            Nvram[58] = 1;      // force decimals
-            Nvram[64] = 2;      // position decimals
+            Nvram[58] = 1;      // force decimals (DecimalsY)
+            Nvram[64] = 2;      // read as the position decimals (DecimalsX)
             Put(0x53, CurveSize, 3);
             Put(182, CurveBase, 3);
             WriteJob();

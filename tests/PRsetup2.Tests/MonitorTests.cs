@@ -31,7 +31,7 @@ namespace PRsetup2.Tests
         [Fact]
         public void FollowsThePressUntilAPieceAndACurve()
         {
-            using (var instrument = StandIn.Start(i => i.PhaseMs = 150))
+            using (var instrument = StandIn.Start(i => { i.PhaseMs = 150; i.PiecesPerJob = 1000; }))
             {
                 var monitor = new PressRightAtWorkV1();
                 int pieces = 0;
