@@ -30,7 +30,7 @@ namespace InstrumentStandIn
                                         BridgeRelease, BridgeProtocol, ChipRelease, ChipProtocol };
                 case 0x1F:
                     if (Extension < 73) goto case 0x0C;   // older firmware answers 1F with the release data
-                    return new byte[] { 8, 0, 40, 0, (byte)JobsTableAddress, (byte)(JobsTableAddress >> 8), (byte)MaxJobs, (byte)(MaxJobs >> 8), 3, 3 };
+                    return new byte[] { 8, 0, JobHead, 0, (byte)JobsTableAddress, (byte)(JobsTableAddress >> 8), (byte)MaxJobs, (byte)(MaxJobs >> 8), 3, 3 };
                 case 0x1E:
                     {
                         int jobs = JobsTableAddress + 3 + 3 * MaxJobs;
@@ -74,6 +74,12 @@ namespace InstrumentStandIn
                     Resets++;
                     return Ack;
                 case 0x2B: return Tunnel(p);
+                case 0x09: return Status();
+                case 0x07: return ResetFlags(0x04);
+                case 0x08: return ResetFlags(0x01);
+                case 0x14: return Ack;
+                case 0x0B: return Ack;
+                case 0x0A: return Stream(p, ref trailer);
             }
             return null;
         }

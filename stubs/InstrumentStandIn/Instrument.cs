@@ -119,6 +119,7 @@ namespace InstrumentStandIn
             StartLan();
             StartFramed();
             StartModbus();
+            StartMonitor();
         }
 
         public void Dispose()

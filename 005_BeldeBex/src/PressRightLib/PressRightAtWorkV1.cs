@@ -273,11 +273,12 @@ namespace PressRightLib
             {
                 if (curvePrenotate.Count > 0)
                 {
-                    // One queued curve is taken off per step.
+                    // One queued curve is taken off per step. A failed download goes back in the
+                    // queue, and the status read below still runs, so a lost link is seen.
                     var curva = curvePrenotate.Dequeue();                                       
                     cont = true;
                     
-                    if (!cont)
+                    if (!ScaricaCurva(curva.Fase, curva.Ripet))
                         curvePrenotate.Enqueue(curva);
                 }
             }
@@ -308,7 +309,7 @@ namespace PressRightLib
             if ((Status == StatusID.connected) && cont)
             {
                 // The final status read of every step. Any flag seen here raises its event; the
-                // config and job flags also schedule rereads for the following steps.
+                // config, job and curve flags also schedule rereads for the following steps.
                 if (AggiornaStato (out bool nc, out bool nj, out bool sr, out bool ns, out int jb, out int phase, out int rip, out bool na, out bool np))
                 {
 
@@ -335,15 +336,17 @@ namespace PressRightLib
                     if (ns)
                         NewCode?.Invoke();
                     if (na)
+                    {
+                        leggiCurve = true;
                         NewCurve?.Invoke();
+                    }
                     if (np)
                         PieceCompleted?.Invoke();
                 }
                 else
                 {
-                    // A failed status read drops the connection without closing the port and
-                    // without raising ChangeConnectionStatus; the next step then reopens the port.
-                    Status = StatusID.disconnected;
+                    // A failed status read closes the connection; the next step then reopens the port.
+                    ChiudiComunicazione();
                 }
                 
             }
@@ -721,6 +724,7 @@ namespace PressRightLib
                         // A partial trailing point is dropped from the count, but its bytes stay
                         // in curva.
                         numPuntiLetti += Dati.Length / DimPunto;
+                        CurvaInRicezione = numPuntiLetti;
                         if (numPuntiLetti > 0)
                             NewPoints?.Invoke(curva);
                         if (contactValido || !stato)
@@ -1180,6 +1184,9 @@ namespace PressRightLib
             }
         }
 
+        // The phase (from 1) and the repetition (from 0) of the last status read, for ChangePhase.
+        public int CurrentPhase { get { return currentPhase1; } }
+        public int CurrentRepetition { get { return currentRip0; } }
         
         #endregion
 

@@ -38,6 +38,7 @@ namespace PRsetup2
             menuStrumento.DropDownItems.Add("Write resource image and configuration...", null, ScriviImmagineRisorse);
             menuStrumento.DropDownItems.Add("Write texts and icons...", null, ScriviRisorseStrumento);
             menuStrumento.DropDownItems.Add("Fieldbus tester (Modbus TCP)...", null, ApriTesterFieldBus);
+            menuStrumento.DropDownItems.Add("Press monitor...", null, MonitorPressa);
             menuStrumenti.DropDownItems.Add("Lubrication interval...", null, CalcolaLubrificazione);
             menuStrumenti.DropDownItems.Add("Merge Latin and Cyrillic C fonts...", null, UnisciFontC);
             menuStrumenti.DropDownItems.Add("Cyrillic font list...", null, CreaListaFontCirillici);
