@@ -376,7 +376,7 @@ namespace PRsetup
         {
             byte[] buff = BitConverter.GetBytes(Addr);
 
-            buffTX[0] = 0x05;
+            buffTX[0] = 0x0E;
             buffTX[1] = cmd40;
             buffTX[2] = buff[0];
             buffTX[3] = buff[1];

@@ -60,6 +60,7 @@ namespace InstrumentStandIn
                 case 0x0E:
                     Nvram[Address(p, 0)] = p[3];
                     return Ack;
+                case 0x0F: return new[] { Nvram[Address(p, 0)] };   // the old driver's 1-byte read
                 case 0x2C:
                     {
                         int address = p[1] | p[2] << 8;

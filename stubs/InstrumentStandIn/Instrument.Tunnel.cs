@@ -65,6 +65,20 @@ namespace InstrumentStandIn
                     return new byte[] { 0xA5, displayFlashStatus, 0x5A };
                 case 0x1B:
                     return new byte[] { 0xA5, displayFlashStatus, 0x5A };
+                case 0x0D:
+                    return new byte[] { 0xA5, (byte)(DisplayRelease & 0x7F | (DisplayLcdType == 2 ? 0x80 : 0)), 0x5A };
+                case 0x23:
+                    {
+                        // xmin, xmax, ymin, ymax, high byte first.
+                        var answer = new byte[10];
+                        answer[0] = 0xA5;
+                        for (int i = 0; i < 4; i++) { answer[1 + 2 * i] = (byte)(TouchCalibration[i] >> 8); answer[2 + 2 * i] = (byte)TouchCalibration[i]; }
+                        answer[9] = 0x5A;
+                        return answer;
+                    }
+                case 0x25:
+                    for (int i = 0; i < 4; i++) TouchCalibration[i] = (ushort)(d[1 + 2 * i] << 8 | d[2 + 2 * i]);
+                    return new byte[0];
                 case 0x19:
                     {
                         // Text index (high byte first) and the 16-byte block: the text table follows
@@ -108,7 +122,7 @@ namespace InstrumentStandIn
         /// </summary>
         private byte[] TunnelServo(byte[] d)
         {
-            return null;
+            return ServoDrive(d);
         }
 
         /// <summary>

@@ -67,8 +67,6 @@ namespace PressRight
             try
             {
                 ClosePort();
-                // After closing, VirtualFieldBusTable throws until the map is read again.
-                VirtualTable = null;
             }
             catch (Exception)
             {

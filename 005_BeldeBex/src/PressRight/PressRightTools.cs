@@ -869,9 +869,9 @@ namespace PressRight
 
       byte[] b1 = new byte[4];
 
-      b1[0] = snd2B[7];
-      b1[1] = snd2B[6];
-      b1[2] = snd2B[5];
+      b1[0] = snd2B[0];
+      b1[1] = 0;
+      b1[2] = 0;
       b1[3] = 0;
       Value = BitConverter.ToUInt32(b1, 0);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Windows.Forms;
@@ -50,32 +49,9 @@ namespace PRsetup2
             }
         }
 
-        /// <summary>
-        /// Il modulo più semplice: una casella per valore; con OK i valori modificati tornano in valori.
-        /// </summary>
         private bool ModificaRete(string mac, string[] valori)
         {
-            string[] nomi = { "IP address", "Subnet mask", "Gateway", "Owner", "Device code" };
-            using (var modulo = new Form { Text = "LAN adapter " + mac, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(330, 200) })
-            {
-                var caselle = new TextBox[valori.Length];
-                for (int i = 0; i < valori.Length; i++)
-                {
-                    modulo.Controls.Add(new Label { Text = nomi[i], Location = new Point(12, 15 + i * 30), AutoSize = true });
-                    caselle[i] = new TextBox { Text = valori[i], Location = new Point(120, 12 + i * 30), Width = 195 };
-                    modulo.Controls.Add(caselle[i]);
-                }
-                var scrivi = new Button { Text = "Write", DialogResult = DialogResult.OK, Location = new Point(154, 165) };
-                var annulla = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(240, 165) };
-                modulo.Controls.AddRange(new Control[] { scrivi, annulla });
-                modulo.AcceptButton = scrivi;
-                modulo.CancelButton = annulla;
-                if (modulo.ShowDialog(this) != DialogResult.OK)
-                    return false;
-                for (int i = 0; i < valori.Length; i++)
-                    valori[i] = caselle[i].Text.Trim();
-                return true;
-            }
+            return ModificaValori("LAN adapter " + mac, new[] { "IP address", "Subnet mask", "Gateway", "Owner", "Device code" }, valori);
         }
     }
 }

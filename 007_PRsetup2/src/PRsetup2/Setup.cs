@@ -35,6 +35,7 @@ namespace PRsetup2
             menuStrumento.DropDownItems.Add("Disconnect", null, Disconnetti);
             menuStrumento.DropDownItems.Add("Instrument information...", null, InformazioniStrumento);
             menuStrumento.DropDownItems.Add("Fieldbus command history...", null, CronologiaComandiFieldBus);
+            menuStrumento.DropDownItems.Add(MenuManutenzione());
             menuStrumento.DropDownItems.Add("Write resource image and configuration...", null, ScriviImmagineRisorse);
             menuStrumento.DropDownItems.Add("Write texts and icons...", null, ScriviRisorseStrumento);
             menuStrumenti.DropDownItems.Add("Lubrication interval...", null, CalcolaLubrificazione);
