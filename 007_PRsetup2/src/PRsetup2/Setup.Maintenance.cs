@@ -232,16 +232,16 @@ namespace PRsetup2
             if (string.IsNullOrWhiteSpace(indice))
                 return;
             int numero = int.Parse(indice);
-            bool prova = MessageBox.Show(this, "Test the bridge link too? The test sends the bridge's flash clear command.", Text, MessageBoxButtons.YesNo) == DialogResult.Yes;
+            bool prova = MessageBox.Show(this, "Test the bridge link too? The test sends the bridge's flash clear command (size 08 00 00), which may erase its resources.", Text, MessageBoxButtons.YesNo) == DialogResult.Yes;
             string nd = "no answer";
-            string testo, bridge = "not run";
+            string bridge = "not run";
             if (prova)
                 bridge = strumento.TestComunicazioneBridge(out uint risposta) ? "answer " + risposta : nd;
             MessageBox.Show(this, string.Join(Environment.NewLine, new[]
             {
                 "Display release: " + (strumento.ReadDisplayControllerRelease(out byte release, out int lcd) ? release + ", LCD type " + lcd : nd),
                 "Display flash: " + (strumento.ReadDisplayFlashMemorySize(out uint flash) ? flash + " bytes" : nd),
-                "Display text " + numero + ": " + (strumento.ReadTextFromDisplayFlash(numero, out testo) ? "\"" + testo + "\"" : nd),
+                "Display text " + numero + ": " + (strumento.ReadTextFromDisplayFlash(numero, out string testo) ? "\"" + testo + "\"" : nd),
                 "Bridge flash: " + (strumento.ReadBridgeFlashMemorySize(out flash) ? flash + " bytes" : nd),
                 "Bridge link test: " + bridge,
             }), "Display and bridge information");
