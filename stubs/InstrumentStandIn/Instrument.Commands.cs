@@ -72,6 +72,7 @@ namespace InstrumentStandIn
                     return Ack;
                 case 0x13:
                     Resets++;
+                    Boot8Mode |= p[0] == 0x80;   // the panic restart leaves the CPU in its bootloader
                     return Ack;
                 case 0x2B: return Tunnel(p);
             }

@@ -92,6 +92,7 @@ namespace InstrumentStandIn
             {
                 foreach (byte b in data)
                 {
+                    if (Boot8Mode) { output.AddRange(Boot8(session.Frame, b)); continue; }
                     if (session.Frame.Count > 0 && session.SinceLast.ElapsedMilliseconds > FrameTimeoutMs)
                         session.Frame.Clear();
                     session.SinceLast.Restart();

@@ -97,7 +97,7 @@ namespace PRsetup2
             // Each icon starts on a 4-byte boundary, so index 41 becomes 44.
             if ((index & 3) != 0) index += 4 - (index & 3);
             var offsetData = BitConverter.GetBytes(index);
-            var tmp = MainCS.IconToArray(iconFile[i]);
+            var tmp = new PressRight.PressRightTools().IconToArray(iconFile[i]);
             for (int j = 0; j < tmp.Length; j++) ResData[index++] = tmp[j];
 
             ResData[8 + i * 8] = 0;

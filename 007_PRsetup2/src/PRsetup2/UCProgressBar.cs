@@ -13,7 +13,9 @@ internal class UCProgressBar : System.Windows.Forms.ProgressBar
         // 绘制进度条背景
         System.Drawing.Rectangle rect = this.ClientRectangle;
         var g = e.Graphics;
-        System.Windows.Forms.ProgressBarRenderer.DrawHorizontalBar(g, rect);
+        // Without visual styles (as under Mono) the renderer throws: a plain frame and fill instead.
+        if (System.Windows.Forms.ProgressBarRenderer.IsSupported) System.Windows.Forms.ProgressBarRenderer.DrawHorizontalBar(g, rect);
+        else g.DrawRectangle(System.Drawing.SystemPens.ControlDark, rect.X, rect.Y, rect.Width - 1, rect.Height - 1);
 
         // 绘制进度条
         rect.Inflate(-1, -1);
@@ -23,7 +25,8 @@ internal class UCProgressBar : System.Windows.Forms.ProgressBar
             // The filled width scales with Value over Maximum. For example, 30 of 100 on a
             // 198-pixel inner width gives 59 pixels.
             System.Drawing.Rectangle clip = new System.Drawing.Rectangle(rect.X, rect.Y, (int)System.Math.Round(((double)this.Value / this.Maximum) * rect.Width), rect.Height);
-            System.Windows.Forms.ProgressBarRenderer.DrawHorizontalChunks(g, clip);
+            if (System.Windows.Forms.ProgressBarRenderer.IsSupported) System.Windows.Forms.ProgressBarRenderer.DrawHorizontalChunks(g, clip);
+            else g.FillRectangle(System.Drawing.SystemBrushes.Highlight, clip);
 
             // 绘制进度百分比文本
             float currentPercentage = (float)this.Value / this.Maximum * 100.0f;

@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+namespace PRsetup2.Tests
+{
+    /// <summary>
+    /// Firmware updates as the main window's items run them, with the files in Data/.
+    /// </summary>
+    public class FirmwareTests
+    {
+        static string Dati(string nome) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", nome);
+
+        /// <summary>
+        /// Runs an update item of the main window on a port of the stand-in and gives back the
+        /// progress window's status and bar once it is over.
+        /// </summary>
+        private static string Aggiorna(string porta, Func<Setup, Task<bool>> voce, out int barra)
+        {
+            Properties.Settings.Default.CommPort = porta;
+            using (var setup = new Setup())
+            {
+                setup.Show();
+                Task<bool> lavoro = voce(setup);
+                Form finestra = setup.OwnedForms.Single();
+                Assert.True(StandIn.PumpUntil(() => lavoro.IsCompleted && finestra.Controls["btnAnnulla"].Text == "Close", 60000));
+                string stato = finestra.Controls["lblStato"].Text;
+                barra = ((ProgressBar)finestra.Controls["barra"]).Value;
+                finestra.Close();
+                return stato;
+            }
+        }
+
+        [Fact]
+        public void CpuFirmwareUpdateWritesEveryBlockThroughTheBootloader()
+        {
+            using (var i = StandIn.Start())
+            {
+                int barra;
+                Assert.Equal("Update completed." + Environment.NewLine + "CpuFirmwareUpdate: 42 of 42", Aggiorna("USB:" + StandIn.Serial, s => s.AggiornaCpu(Dati("cpu.txt")), out barra));
+                Assert.Equal(100, barra);
+                // The panic restart took the CPU into its bootloader; 32 words from 2048, then 10
+                // from 2112 filled up with FF, went there as two blocks; 0C took it back out.
+                Assert.Equal(1, i.Resets);
+                Assert.Equal(new[] { 2048, 2112 }, i.Boot8Blocks.Keys.OrderBy(k => k));
+                Assert.False(i.Boot8Mode);
+            }
+        }
+
+        [Fact]
+        public void MissingCpuFirmwareFileReportsOpenFileErrorAndTouchesNoPort()
+        {
+            using (var i = StandIn.Start())
+            {
+                int barra;
+                Assert.Equal("Update failed." + Environment.NewLine + "CpuFirmwareUpdate: OpenFileError", Aggiorna("USB:" + StandIn.Serial, s => s.AggiornaCpu(Dati("missing.txt")), out barra));
+                Assert.Equal(0, barra);
+                Assert.Equal(0, i.Resets);
+            }
+        }
+    }
+}
