@@ -152,6 +152,8 @@ namespace PRsetup
 
         private bool Esegui;
 
+        private int DimFile;
+
         /// <summary>
         /// Pacchetto holds 513 bytes, so AddByte throws once dimPacchetto reaches 513 unless
         /// InviaPacchetto resets it first.
@@ -164,6 +166,22 @@ namespace PRsetup
         public CylChipInterop(CylChip ChipObj)
         {
             this.Chip = ChipObj;
+            this.Chip.Progress += this.Chip_Progress;
+        }
+        /// <summary>
+        /// Each word written to the chip moves the transfer on, in the units of StartTransfer
+        /// (hundreds of bytes of the file): Parte is the part of the words written so far.
+        /// CylChip.WriteProgram cannot be stopped, so Annulla is not read.
+        /// </summary>
+        private void Chip_Progress(float Parte)
+        {
+            bool Annulla = false;
+            this.ByteTrasferiti = checked((int)Math.Round(Parte * this.DimFile));
+            UpdateTransferEventHandler updateTransferEvent = this.UpdateTransferEvent;
+            if (updateTransferEvent != null)
+            {
+                updateTransferEvent(checked((int)Math.Round((double)this.ByteTrasferiti / 100.0)), ref Annulla);
+            }
         }
         /// <summary>
         /// Writes the firmware file to the cylinder chip over the given port and returns true only
@@ -179,6 +197,7 @@ namespace PRsetup
             {
                 // A file larger than int.MaxValue bytes makes this checked cast throw.
                 num = checked((int)FileSystem.FileLen(NomeFile));
+                this.DimFile = num;
                 if (num == 0)
                 {
                     Interaction.MsgBox("Wrong or empty file", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);

@@ -27,7 +27,7 @@ namespace InstrumentStandIn
                 case 0x01: return new[] { Extension, Protocol };
                 case 0x0C:
                     return new byte[] { (byte)Release, (byte)(Release >> 8), VioRelease, DisplayRelease, (byte)DisplayProtocol, (byte)(DisplayProtocol >> 8),
-                                        BridgeRelease, BridgeProtocol, ChipRelease, ChipProtocol };
+                                        BridgeRelease, BridgeProtocol, ChipByte(ChipRelease), ChipByte(ChipProtocol) };
                 case 0x1F:
                     if (Extension < 73) goto case 0x0C;   // older firmware answers 1F with the release data
                     return new byte[] { 8, 0, 40, 0, (byte)JobsTableAddress, (byte)(JobsTableAddress >> 8), (byte)MaxJobs, (byte)(MaxJobs >> 8), 3, 3 };

@@ -100,7 +100,7 @@ namespace InstrumentStandIn
         /// </summary>
         private byte[] TunnelChip(byte[] d)
         {
-            return null;
+            return ChipCommand(d);
         }
 
         /// <summary>

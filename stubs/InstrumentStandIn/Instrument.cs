@@ -35,7 +35,7 @@ namespace InstrumentStandIn
         public int DisplayProtocol = 5;
         public byte BridgeRelease = 4;
         public byte BridgeProtocol = 2;
-        public byte ChipRelease = 0x83;
+        public byte ChipRelease = 1;
         public byte ChipProtocol = 1;
 
         /// <summary>

@@ -163,6 +163,7 @@ namespace PRsetup2
                 }
 
                 seek++;
+                Progress?.Invoke((float)seek / lenght);
             }
 
             // A partial last block is padded with 0xFF to 32 bytes and written at the block of the

@@ -37,6 +37,8 @@ namespace PRsetup2
             menuStrumento.DropDownItems.Add("Fieldbus command history...", null, CronologiaComandiFieldBus);
             menuStrumento.DropDownItems.Add("Write resource image and configuration...", null, ScriviImmagineRisorse);
             menuStrumento.DropDownItems.Add("Write texts and icons...", null, ScriviRisorseStrumento);
+            menuStrumento.DropDownItems.Add("Cylinder chip firmware update...", null, AggiornaFirmwareChip);
+            menuStrumento.DropDownItems.Add("Cylinder chip readings...", null, LeggiChip);
             menuStrumenti.DropDownItems.Add("Lubrication interval...", null, CalcolaLubrificazione);
             menuStrumenti.DropDownItems.Add("Merge Latin and Cyrillic C fonts...", null, UnisciFontC);
             menuStrumenti.DropDownItems.Add("Cyrillic font list...", null, CreaListaFontCirillici);
