@@ -21,18 +21,21 @@ namespace PRsetup2
             using (var finestra = new Form { Text = "Cylinder chip firmware update", ClientSize = new Size(360, 70), FormBorderStyle = FormBorderStyle.FixedDialog, ControlBox = false, StartPosition = FormStartPosition.CenterParent })
             {
                 var stato = new Label { Location = new Point(12, 9), AutoSize = true, Text = file };
-                var barra = new ProgressBar { Location = new Point(12, 32), Size = new Size(336, 23), Name = "barra" };
+                var barra = new ProgressBar { Location = new Point(12, 32), Size = new Size(336, 23) };
                 finestra.Controls.AddRange(new Control[] { stato, barra });
                 interop.StartTransfer += size => { barra.Maximum = Math.Max(size, 1); barra.Value = 0; };
                 interop.UpdateTransfer += (int trasferiti, ref bool annulla) =>
                 {
-                    if (barra.Value == Math.Min(trasferiti, barra.Maximum))
-                        return;
-                    barra.Value = Math.Min(trasferiti, barra.Maximum);
-                    barra.Refresh();
+                    int valore = Math.Min(trasferiti, barra.Maximum);
+                    if (valore != barra.Value)
+                    {
+                        barra.Value = valore;
+                        barra.Refresh();
+                    }
                 };
                 interop.EndTransfer += eseguito => { stato.Text = eseguito ? "Update completed" : "Update failed"; stato.Refresh(); };
                 finestra.Show(this);
+                Refresh();
                 finestra.Refresh();
                 Cursor = Cursors.WaitCursor;
                 interop.ScriviFirmwareCPU(Properties.Settings.Default.CommPort ?? "", file);
