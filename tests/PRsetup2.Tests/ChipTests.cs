@@ -14,31 +14,34 @@ namespace PRsetup2.Tests
         [Fact]
         public void UpdateOfAChipInUpdateModeWritesTheProgram()
         {
-            // The chip already runs its bootloader (protocol bit 7): no password is asked.
-            using (var instrument = StandIn.Start(i => i.ChipUpdateMode = true))
+            StandIn.Ui(() =>
             {
-                var interop = new CylChipInterop(new CylChip());
-                int totale = 0, trasferiti = 0;
-                bool? eseguito = null;
-                interop.StartTransfer += size => totale = size;
-                interop.UpdateTransfer += (int t, ref bool annulla) => trasferiti = t;
-                interop.EndTransfer += esito => eseguito = esito;
-                using (var chiudi = new Timer { Interval = 200 })
+                // The chip already runs its bootloader (protocol bit 7): no password is asked.
+                using (var instrument = StandIn.Start(i => i.ChipUpdateMode = true))
                 {
-                    // The code ends with its own modal message box: close it.
-                    chiudi.Tick += (s, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close());
-                    chiudi.Start();
-                    Assert.True(interop.ScriviFirmwareCPU("USB:" + StandIn.Serial, Dati("CylChip.txt")));
+                    var interop = new CylChipInterop(new CylChip());
+                    int totale = 0, trasferiti = 0;
+                    bool? eseguito = null;
+                    interop.StartTransfer += size => totale = size;
+                    interop.UpdateTransfer += (int t, ref bool annulla) => trasferiti = t;
+                    interop.EndTransfer += esito => eseguito = esito;
+                    using (var chiudi = new Timer { Interval = 200 })
+                    {
+                        // The code ends with its own modal message box: close it.
+                        chiudi.Tick += (s, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close());
+                        chiudi.Start();
+                        Assert.True(interop.ScriviFirmwareCPU("USB:" + StandIn.Serial, Dati("CylChip.txt")));
+                    }
+                    Assert.True(eseguito);
+                    Assert.True(totale > 0);
+                    Assert.Equal(totale, trasferiti);
+                    // Words 512..551 hold the file's words (low k·6, high 255 − k); the rest of the
+                    // last 16-word block is FF, and the line below the bootloader's end is dropped.
+                    for (int k = 0; k < 40; k++)
+                        Assert.Equal(new[] { (byte)(k * 6), (byte)(255 - k) }, instrument.ChipFlash.Skip(1024 + 2 * k).Take(2));
+                    Assert.All(instrument.ChipFlash.Skip(1104).Take(16).Concat(instrument.ChipFlash.Take(1024)), b => Assert.Equal(0xFF, b));
                 }
-                Assert.True(eseguito);
-                Assert.True(totale > 0);
-                Assert.Equal(totale, trasferiti);
-                // Words 512..551 hold the file's words (low k·6, high 255 − k); the rest of the
-                // last 16-word block is FF, and the line below the bootloader's end is dropped.
-                for (int k = 0; k < 40; k++)
-                    Assert.Equal(new[] { (byte)(k * 6), (byte)(255 - k) }, instrument.ChipFlash.Skip(1024 + 2 * k).Take(2));
-                Assert.All(instrument.ChipFlash.Skip(1104).Take(16).Concat(instrument.ChipFlash.Take(1024)), b => Assert.Equal(0xFF, b));
-            }
+            });
         }
 
         [Fact]

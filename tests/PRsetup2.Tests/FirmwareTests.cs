@@ -37,29 +37,35 @@ namespace PRsetup2.Tests
         [Fact]
         public void CpuFirmwareUpdateWritesEveryBlockThroughTheBootloader()
         {
-            using (var i = StandIn.Start())
+            StandIn.Ui(() =>
             {
-                int barra;
-                Assert.Equal("Update completed." + Environment.NewLine + "CpuFirmwareUpdate: 42 of 42", Aggiorna("USB:" + StandIn.Serial, s => s.AggiornaCpu(Dati("cpu.txt")), out barra));
-                Assert.Equal(100, barra);
-                // The panic restart took the CPU into its bootloader; 32 words from 2048, then 10
-                // from 2112 filled up with FF, went there as two blocks; 0C took it back out.
-                Assert.Equal(1, i.Resets);
-                Assert.Equal(new[] { 2048, 2112 }, i.Boot8Blocks.Keys.OrderBy(k => k));
-                Assert.False(i.Boot8Mode);
-            }
+                using (var i = StandIn.Start())
+                {
+                    int barra;
+                    Assert.Equal("Update completed." + Environment.NewLine + "CpuFirmwareUpdate: 42 of 42", Aggiorna("USB:" + StandIn.Serial, s => s.AggiornaCpu(Dati("cpu.txt")), out barra));
+                    Assert.Equal(100, barra);
+                    // The panic restart took the CPU into its bootloader; 32 words from 2048, then 10
+                    // from 2112 filled up with FF, went there as two blocks; 0C took it back out.
+                    Assert.Equal(1, i.Resets);
+                    Assert.Equal(new[] { 2048, 2112 }, i.Boot8Blocks.Keys.OrderBy(k => k));
+                    Assert.False(i.Boot8Mode);
+                }
+            });
         }
 
         [Fact]
         public void MissingCpuFirmwareFileReportsOpenFileErrorAndTouchesNoPort()
         {
-            using (var i = StandIn.Start())
+            StandIn.Ui(() =>
             {
-                int barra;
-                Assert.Equal("Update failed." + Environment.NewLine + "CpuFirmwareUpdate: OpenFileError", Aggiorna("USB:" + StandIn.Serial, s => s.AggiornaCpu(Dati("missing.txt")), out barra));
-                Assert.Equal(0, barra);
-                Assert.Equal(0, i.Resets);
-            }
+                using (var i = StandIn.Start())
+                {
+                    int barra;
+                    Assert.Equal("Update failed." + Environment.NewLine + "CpuFirmwareUpdate: OpenFileError", Aggiorna("USB:" + StandIn.Serial, s => s.AggiornaCpu(Dati("missing.txt")), out barra));
+                    Assert.Equal(0, barra);
+                    Assert.Equal(0, i.Resets);
+                }
+            });
         }
     }
 }

@@ -56,34 +56,37 @@ namespace PRsetup2.Tests
         [Fact]
         public void FieldBusHistoryListsTheFifoAndClears()
         {
-            using (var instrument = StandIn.Start())
+            StandIn.Ui(() =>
             {
-                // Newest first: 10 start, then 1 fault reset; the counter says 2.
-                instrument.Fsr[1392] = 10;
-                instrument.Fsr[1393] = 1;
-                instrument.Fsr[1401] = 2;
-                var tools = new PressRightTools();
-                Assert.True(tools.ApriComunicazione("IP:" + StandIn.Ip));
-                using (var finestra = new FFiledBusDiagn(tools))
+                using (var instrument = StandIn.Start())
                 {
-                    finestra.Show();
-                    var lista = (ListView)finestra.Controls["listView1"];
-                    Assert.Equal(new[] { "1", "10" }, lista.Items.Cast<ListViewItem>().Select(r => r.SubItems[1].Text));
+                    // Newest first: 10 start, then 1 fault reset; the counter says 2.
+                    instrument.Fsr[1392] = 10;
+                    instrument.Fsr[1393] = 1;
+                    instrument.Fsr[1401] = 2;
+                    var tools = new PressRightTools();
+                    Assert.True(tools.ApriComunicazione("IP:" + StandIn.Ip));
+                    using (var finestra = new FFiledBusDiagn(tools))
+                    {
+                        finestra.Show();
+                        var lista = (ListView)finestra.Controls["listView1"];
+                        Assert.Equal(new[] { "1", "10" }, lista.Items.Cast<ListViewItem>().Select(r => r.SubItems[1].Text));
 
-                    // A new command pushed into the FIFO shows up at the next poll.
-                    instrument.Fsr[1394] = 1;
-                    instrument.Fsr[1393] = 10;
-                    instrument.Fsr[1392] = 19;
-                    instrument.Fsr[1401] = 3;
-                    Assert.True(StandIn.PumpUntil(() => lista.Items.Count == 3, 5000));
-                    Assert.Equal("19", lista.Items[2].SubItems[1].Text);
+                        // A new command pushed into the FIFO shows up at the next poll.
+                        instrument.Fsr[1394] = 1;
+                        instrument.Fsr[1393] = 10;
+                        instrument.Fsr[1392] = 19;
+                        instrument.Fsr[1401] = 3;
+                        Assert.True(StandIn.PumpUntil(() => lista.Items.Count == 3, 5000));
+                        Assert.Equal("19", lista.Items[2].SubItems[1].Text);
 
-                    ((Button)finestra.Controls["btnPulisci"]).PerformClick();
-                    Assert.Empty(lista.Items);
-                    finestra.Close();
+                        ((Button)finestra.Controls["btnPulisci"]).PerformClick();
+                        Assert.Empty(lista.Items);
+                        finestra.Close();
+                    }
+                    tools.ChiudiComunicazione();
                 }
-                tools.ChiudiComunicazione();
-            }
+            });
         }
     }
 }

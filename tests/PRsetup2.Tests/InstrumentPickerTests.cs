@@ -25,11 +25,14 @@ namespace PRsetup2.Tests
         [Fact]
         public void ListsTheLanAndUsbInstrumentsAndYieldsTheirPorts()
         {
-            using (StandIn.Start())
+            StandIn.Ui(() =>
             {
-                Assert.Equal("IP:" + StandIn.Ip, Choose("MAC:"));
-                Assert.Equal("USB:" + StandIn.Serial, Choose("USB:"));
-            }
+                using (StandIn.Start())
+                {
+                    Assert.Equal("IP:" + StandIn.Ip, Choose("MAC:"));
+                    Assert.Equal("USB:" + StandIn.Serial, Choose("USB:"));
+                }
+            });
         }
 
         [Fact]

@@ -8,11 +8,14 @@ namespace PRsetup2.Tests
         [Fact]
         public void ShowsTheChosenPort()
         {
-            PRsetup2.Properties.Settings.Default.CommPort = "IP:192.0.2.1";
-            using (var window = new Setup())
+            StandIn.Ui(() =>
             {
-                Assert.Contains("IP:192.0.2.1", window.Controls["lblPorta"].Text);
-            }
+                PRsetup2.Properties.Settings.Default.CommPort = "IP:192.0.2.1";
+                using (var window = new Setup())
+                {
+                    Assert.Contains("IP:192.0.2.1", window.Controls["lblPorta"].Text);
+                }
+            });
         }
     }
 }

@@ -82,21 +82,24 @@ namespace PRsetup2.Tests
         [Fact]
         public void InputValueRefusesTextThatIsNotANumber()
         {
-            var info = new FieldBusRegisterInfo("Speed", "Speed for direct moving", 2, FieldBusRegisterInfo.ValType.UNSIGNED,
-                FieldBusRegisterInfo.RegAccess.READWRITE, FieldBusRegisterInfo.FieldbusType.NORMAL);
-            using (var dialog = new FInputValue(33, "100", FieldBusRegisterTester.showMode.DECIMAL, info))
+            StandIn.Ui(() =>
             {
-                dialog.Show();
-                var text = (TextBox)dialog.Controls.Find("txValore", true).Single();
-                var ok = (Button)dialog.Controls.Find("btnOK", true).Single();
-                text.Text = "25O";
-                ok.PerformClick();
-                Assert.Equal(DialogResult.None, dialog.DialogResult);
-                text.Text = "250";
-                ok.PerformClick();
-                Assert.Equal(DialogResult.OK, dialog.DialogResult);
-                Assert.Equal(250, dialog.Value);
-            }
+                var info = new FieldBusRegisterInfo("Speed", "Speed for direct moving", 2, FieldBusRegisterInfo.ValType.UNSIGNED,
+                    FieldBusRegisterInfo.RegAccess.READWRITE, FieldBusRegisterInfo.FieldbusType.NORMAL);
+                using (var dialog = new FInputValue(33, "100", FieldBusRegisterTester.showMode.DECIMAL, info))
+                {
+                    dialog.Show();
+                    var text = (TextBox)dialog.Controls.Find("txValore", true).Single();
+                    var ok = (Button)dialog.Controls.Find("btnOK", true).Single();
+                    text.Text = "25O";
+                    ok.PerformClick();
+                    Assert.Equal(DialogResult.None, dialog.DialogResult);
+                    text.Text = "250";
+                    ok.PerformClick();
+                    Assert.Equal(DialogResult.OK, dialog.DialogResult);
+                    Assert.Equal(250, dialog.Value);
+                }
+            });
         }
     }
 }

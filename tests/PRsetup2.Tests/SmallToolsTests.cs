@@ -87,32 +87,35 @@ namespace PRsetup2.Tests
         [Fact]
         public void SettingsFileSurvivesARestart()
         {
-            // Mono puts %APPDATA% in XDG_CONFIG_HOME: a folder of the test's own, not the user's.
-            string prima = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            string cartella = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cartella);
-            try
+            StandIn.Ui(() =>
             {
-                var config = Config.Load();
-                config.RecentFiles.Add(Dati("job.bin"));
-                config.Devices["PRESS 7"] = "IP:" + StandIn.Ip;
-                config.Save();
-                using (var window = new Setup())
+                // Mono puts %APPDATA% in XDG_CONFIG_HOME: a folder of the test's own, not the user's.
+                string prima = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+                string cartella = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cartella);
+                try
                 {
-                    window.Show();
-                    window.Close();
+                    var config = Config.Load();
+                    config.RecentFiles.Add(Dati("job.bin"));
+                    config.Devices["PRESS 7"] = "IP:" + StandIn.Ip;
+                    config.Save();
+                    using (var window = new Setup())
+                    {
+                        window.Show();
+                        window.Close();
+                    }
+                    Assert.True(File.Exists(Path.Combine(cartella, "Lanvotro", "ImpostazioniComuni", "config.xml")));
+                    var letto = Config.Load();
+                    Assert.Equal(new[] { Dati("job.bin") }, letto.RecentFiles);
+                    Assert.Equal("IP:" + StandIn.Ip, letto.Devices["PRESS 7"]);
                 }
-                Assert.True(File.Exists(Path.Combine(cartella, "Lanvotro", "ImpostazioniComuni", "config.xml")));
-                var letto = Config.Load();
-                Assert.Equal(new[] { Dati("job.bin") }, letto.RecentFiles);
-                Assert.Equal("IP:" + StandIn.Ip, letto.Devices["PRESS 7"]);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", prima);
-                if (Directory.Exists(cartella))
-                    Directory.Delete(cartella, true);
-            }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", prima);
+                    if (Directory.Exists(cartella))
+                        Directory.Delete(cartella, true);
+                }
+            });
         }
     }
 }
