@@ -116,6 +116,7 @@ namespace InstrumentStandIn
             running = true;
             StartLan();
             StartFramed();
+            StartBoot32();
         }
 
         public void Dispose()

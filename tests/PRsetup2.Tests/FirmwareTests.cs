@@ -22,6 +22,7 @@ namespace PRsetup2.Tests
         {
             Properties.Settings.Default.CommPort = porta;
             using (var setup = new Setup())
+            using (StandIn.UiThread(setup))
             {
                 setup.Show();
                 Task<bool> lavoro = voce(setup);
@@ -60,6 +61,37 @@ namespace PRsetup2.Tests
                 Assert.Equal(0, barra);
                 Assert.Equal(0, i.Resets);
             }
+        }
+
+        [Fact]
+        public void BridgeFirmwareUpdateProgramsVerifiesAndStartsTheProgram()
+        {
+            using (var i = StandIn.Start())
+            {
+                int barra;
+                Assert.StartsWith("Update completed.", Aggiorna("IP:" + StandIn.Ip, s => s.AggiornaBridge(Dati("display.hex")), out barra));
+                Assert.Equal(100, barra);
+                // The bridge was reset (13 00), then the bootloader at the instrument's address got
+                // the file (its CRC checked) and started the program.
+                Assert.Equal(1, i.Resets);
+                Assert.Equal(Enumerable.Range(0x10, 16).Select(b => (byte)b).Concat(System.Text.Encoding.ASCII.GetBytes("PR2-VGA")).Concat(new byte[] { 0xFF }), i.Flash32.Take(24));
+                Assert.Equal(1, i.Boot32Jumps);
+            }
+        }
+
+        [Fact]
+        public void HexFileImageSpanAndCrcFollowTheExtendedAddressAndABadLineIsRefused()
+        {
+            var hex = new CHexManager();
+            hex.LoadFile(Dati("display.hex"));
+            uint inizio, lunghezza;
+            ushort crc;
+            hex.VerifyFlash(out inizio, out lunghezza, out crc);
+            // Base 1D00: 23 bytes from 9D000000, the span rounded up to 24 bytes; the record at
+            // 1FC02FF0 (boot sector) is left out. CRC-16 (0x1021, from 0) of the span.
+            Assert.Equal(new uint[] { 0x9D000000, 24 }, new[] { inizio, lunghezza });
+            Assert.Equal(0xF528, crc);
+            Assert.False(new CBootloader32().LoadFile(Dati("display-bad.hex")));
         }
     }
 }

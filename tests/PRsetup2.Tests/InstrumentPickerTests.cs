@@ -10,6 +10,7 @@ namespace PRsetup2.Tests
         private static string Choose(string tagStart)
         {
             using (var scelta = new SceltaStrumento { ShowUsb = true, ShowEthernet = true })
+            using (StandIn.UiThread(scelta))
             {
                 scelta.Show();
                 var grid = (DataGridView)scelta.Controls["dataGridViewInstruments"];

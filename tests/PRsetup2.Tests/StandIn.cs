@@ -33,6 +33,44 @@ namespace PRsetup2.Tests
         }
 
         /// <summary>
+        /// Until disposed, awaits and reports go to the window's thread, as on the program's UI
+        /// thread. (Mono's WindowsFormsSynchronizationContext, which each new control installs,
+        /// posts to the thread that first used it, and xunit runs tests on several threads.)
+        /// </summary>
+        public static IDisposable UiThread(Control window)
+        {
+            return new WindowContext(window);
+        }
+
+        private sealed class WindowContext : SynchronizationContext, IDisposable
+        {
+            private readonly Control window;
+            private readonly SynchronizationContext previous = Current;
+
+            public WindowContext(Control window)
+            {
+                this.window = window;
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SetSynchronizationContext(this);
+            }
+
+            /// <summary>
+            /// What comes after the window is gone is dropped.
+            /// </summary>
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { window.BeginInvoke(d, state); }
+                catch (InvalidOperationException) { }
+            }
+
+            public void Dispose()
+            {
+                SetSynchronizationContext(previous);
+                WindowsFormsSynchronizationContext.AutoInstall = true;
+            }
+        }
+
+        /// <summary>
         /// Runs the window message loop until the condition holds or the time is over.
         /// </summary>
         public static bool PumpUntil(Func<bool> condition, int timeoutMs)

@@ -240,8 +240,8 @@ namespace PRsetup2
 
             // Rounds down to a multiple of 4, e.g. 0x9d000006 -> 0x9d000004.
             hr.MinAddress = hr.MinAddress - (hr.MinAddress % 4);
-            // Adds MaxAddress % 4, e.g. 0x9d000006 -> 0x9d000008.
-            hr.MaxAddress = hr.MaxAddress + (hr.MaxAddress % 4);
+            // Rounds up to a multiple of 4, e.g. 0x9d000007 -> 0x9d000008.
+            hr.MaxAddress = hr.MaxAddress + (4 - hr.MaxAddress % 4) % 4;
 
             ProgLen = hr.MaxAddress - hr.MinAddress;
             StartAddress = hr.MinAddress;

@@ -72,6 +72,8 @@ namespace PRsetup2
         private void Mostra()
         {
             lblStato.Text = passo + Environment.NewLine + evento;
+            // Painted at once: the bar's many reports would hold back a queued repaint.
+            lblStato.Update();
         }
     }
 }

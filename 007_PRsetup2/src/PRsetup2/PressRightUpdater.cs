@@ -390,11 +390,11 @@ namespace PRsetup2
       status?.Report(Info.TryConnectBridgeBootloader);
 
       // Polls every 100 ms until the bootloader answers its boot info or the token is cancelled.
-      // Cancellation leaves res false unless the last attempt succeeded. commPort is used only for
-      // the reset, and the bootloader is reached through a fixed endpoint string.
+      // Cancellation leaves res false unless the last attempt succeeded. The bootloader is reached
+      // at the instrument's address, on its own port.
       while (!token.IsCancellationRequested)
       {
-        res = bootloader32.OpenPort("IP:192.168.1.121:6234");
+        res = bootloader32.OpenPort(commPort);
         if (res)
         {
           res = bootloader32.ReadBootInfo();
@@ -514,11 +514,11 @@ namespace PRsetup2
       {
         if (ModalitaBridge)
         {
-          NewStatus?.Invoke(this, new NewStatusEventArgs(UpdateSections.BridgeFirmwareUpdate, commPort, Info.WaitRestartOrUpdate));
+          NewStatus?.Invoke(this, new NewStatusEventArgs(UpdateSections.VgaFirmwareUpdate, commPort, Info.WaitRestartOrUpdate));
         }
         else
         {
-          NewStatus?.Invoke(this, new NewStatusEventArgs(UpdateSections.BridgeFirmwareUpdate, commPort, Info.WaitRestartInstrument));
+          NewStatus?.Invoke(this, new NewStatusEventArgs(UpdateSections.VgaFirmwareUpdate, commPort, Info.WaitRestartInstrument));
         }
       }
       LancioBootloaderBridge = false;

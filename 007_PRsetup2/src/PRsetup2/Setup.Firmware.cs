@@ -6,7 +6,8 @@ namespace PRsetup2
 {
     /// <summary>
     /// Gli aggiornamenti firmware del menu "Instrument", sulla porta scelta, ciascuno nella sua
-    /// finestra di avanzamento (FAggiornamento).
+    /// finestra di avanzamento (FAggiornamento): la CPU (bootloader a 8 bit), il bridge e il display
+    /// (bootloader a 32 bit, CBootloader32).
     /// </summary>
     public partial class Setup
     {
@@ -19,6 +20,28 @@ namespace PRsetup2
         internal Task<bool> AggiornaCpu(string file)
         {
             return AggiornaFirmware("CPU firmware update", (updater, porta, status, progress, token) => updater.UpdateCpuFirmwareAsync(porta, file, status, progress, token));
+        }
+
+        private async void AggiornaFirmwareBridge(object sender, EventArgs e)
+        {
+            string file = ApriFile("Bridge firmware", "Intel HEX (*.hex)|*.hex|All files|*.*");
+            if (file != null) await AggiornaBridge(file);
+        }
+
+        internal Task<bool> AggiornaBridge(string file)
+        {
+            return AggiornaFirmware("Bridge firmware update", (updater, porta, status, progress, token) => updater.BridgeFirmwareUpdateAsync(porta, file, new CBootloader32(), status, progress, token));
+        }
+
+        private async void AggiornaFirmwareDisplay(object sender, EventArgs e)
+        {
+            string file = ApriFile("Display firmware", "Intel HEX (*.hex)|*.hex|All files|*.*");
+            if (file != null) await AggiornaDisplay(file);
+        }
+
+        internal Task<bool> AggiornaDisplay(string file)
+        {
+            return AggiornaFirmware("Display firmware update", (updater, porta, status, progress, token) => updater.VgaFirmwareUpdateAsync(porta, file, new CBootloader32(), status, progress, token));
         }
 
         /// <summary>

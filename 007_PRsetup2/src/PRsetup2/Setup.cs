@@ -38,6 +38,8 @@ namespace PRsetup2
             menuStrumento.DropDownItems.Add("Write resource image and configuration...", null, ScriviImmagineRisorse);
             menuStrumento.DropDownItems.Add("Write texts and icons...", null, ScriviRisorseStrumento);
             menuStrumento.DropDownItems.Add("CPU firmware update...", null, AggiornaFirmwareCpu);
+            menuStrumento.DropDownItems.Add("Bridge firmware update...", null, AggiornaFirmwareBridge);
+            menuStrumento.DropDownItems.Add("Display firmware update...", null, AggiornaFirmwareDisplay);
             menuStrumenti.DropDownItems.Add("Lubrication interval...", null, CalcolaLubrificazione);
             menuStrumenti.DropDownItems.Add("Merge Latin and Cyrillic C fonts...", null, UnisciFontC);
             menuStrumenti.DropDownItems.Add("Cyrillic font list...", null, CreaListaFontCirillici);
