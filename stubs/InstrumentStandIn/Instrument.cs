@@ -120,6 +120,7 @@ namespace InstrumentStandIn
             StartFramed();
             StartModbus();
             StartMonitor();
+            StartBoot32();
         }
 
         public void Dispose()
