@@ -18,7 +18,7 @@ namespace PRsetup2.Tests
         /// Runs an update item of the main window on a port of the stand-in and gives back the
         /// progress window's status and bar once it is over.
         /// </summary>
-        private static string Aggiorna(string porta, Func<Setup, Task<bool>> voce, out int barra)
+        internal static string Aggiorna(string porta, Func<Setup, Task<bool>> voce, out int barra)
         {
             Properties.Settings.Default.CommPort = porta;
             using (var setup = new Setup())

@@ -40,6 +40,11 @@ namespace PRsetup2
 
     private CBootloader8 cbase = new CBootloader8();
 
+    /// <summary>
+    /// Why the last WriteResurces or FormatCpuMemory failed, as far as they tell.
+    /// </summary>
+    public ErrorType Error { get; private set; } = ErrorType.NoError;
+
 
     public async Task<bool> WriteResurcesAsync(UInt16 memType, string[] iconFile, string[] text, IStepReporter<Info> status, IProgress<float> progress, CancellationToken token)
     {
@@ -172,6 +177,7 @@ namespace PRsetup2
         }
       }
 
+      Error = ret;
       return res;
     }
 
@@ -345,6 +351,7 @@ namespace PRsetup2
           errorType = ErrorType.PreviousFirmware;
           res = false;
         }
+        Error = errorType;
       }
       // The port is closed even when the connection failed, and UpdateCompleted is raised whatever
       // the result.

@@ -47,6 +47,7 @@ namespace PRsetup2
             {
                 finestra.Evento(ex.Message);
             }
+            if (!ok && updater.Error != PressRight.Tools.ErrorType.NoError) finestra.Evento("Error: " + updater.Error);
             if (ok) passo.Complete();
             finestra.Fine(ok);
             return ok;

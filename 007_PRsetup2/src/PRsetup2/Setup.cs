@@ -41,6 +41,7 @@ namespace PRsetup2
             menuStrumento.DropDownItems.Add("Fieldbus tester (Modbus TCP)...", null, ApriTesterFieldBus);
             menuStrumento.DropDownItems.Add("Press monitor...", null, MonitorPressa);
             menuStrumento.DropDownItems.Add("CPU firmware update...", null, AggiornaFirmwareCpu);
+            menuStrumento.DropDownItems.Add("Format CPU memory...", null, FormattaMemoriaCpu);
             menuStrumenti.DropDownItems.Add("Lubrication interval...", null, CalcolaLubrificazione);
             menuStrumenti.DropDownItems.Add("Merge Latin and Cyrillic C fonts...", null, UnisciFontC);
             menuStrumenti.DropDownItems.Add("Cyrillic font list...", null, CreaListaFontCirillici);
