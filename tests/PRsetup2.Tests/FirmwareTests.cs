@@ -21,6 +21,7 @@ namespace PRsetup2.Tests
         internal static string Aggiorna(string porta, Func<Setup, Task<bool>> voce, out int barra)
         {
             Properties.Settings.Default.CommPort = porta;
+            StandIn.PostsToThisThread();
             using (var setup = new Setup())
             {
                 setup.Show();

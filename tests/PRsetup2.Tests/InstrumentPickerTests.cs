@@ -9,6 +9,7 @@ namespace PRsetup2.Tests
     {
         private static string Choose(string tagStart)
         {
+            StandIn.PostsToThisThread();
             using (var scelta = new SceltaStrumento { ShowUsb = true, ShowEthernet = true })
             {
                 scelta.Show();

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using InstrumentStandIn;
@@ -45,6 +46,18 @@ namespace PRsetup2.Tests
                 Thread.Sleep(20);
             }
             return true;
+        }
+
+        /// <summary>
+        /// What Windows Forms posts (awaits, progress reports) runs on this thread, in PumpUntil:
+        /// Mono's WindowsFormsSynchronizationContext posts to one control, made on whichever thread
+        /// first used Windows Forms, and xunit runs the tests on more than one thread.
+        /// </summary>
+        public static void PostsToThisThread()
+        {
+            var control = new Control();
+            control.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, control);
         }
     }
 }
