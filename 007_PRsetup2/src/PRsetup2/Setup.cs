@@ -45,6 +45,7 @@ namespace PRsetup2
             menuStrumento.DropDownItems.Add("Cylinder chip readings...", null, LeggiChip);
             menuStrumento.DropDownItems.Add("Bridge firmware update...", null, AggiornaFirmwareBridge);
             menuStrumento.DropDownItems.Add("Display firmware update...", null, AggiornaFirmwareDisplay);
+            menuStrumento.DropDownItems.Add("Format CPU memory...", null, FormattaMemoriaCpu);
             menuStrumenti.DropDownItems.Add("Lubrication interval...", null, CalcolaLubrificazione);
             menuStrumenti.DropDownItems.Add("Merge Latin and Cyrillic C fonts...", null, UnisciFontC);
             menuStrumenti.DropDownItems.Add("Cyrillic font list...", null, CreaListaFontCirillici);
