@@ -1,7 +1,8 @@
 // Stand-in for the maker's communication library CommLibrary.GenericComm, which is not to be had
-// here. Only the members the program calls, doing real I/O: a COM port through
-// System.IO.Ports.SerialPort, USB through BeldeBex.UsbPort (the FTDI stand-in) and IP through
-// SocketUDP.SocketUDPnocore (a connected UDP socket read as one byte stream).
+// here. Only the members the program calls, doing real I/O: a COM port ("COM:" + name, as the
+// instrument picker tags it, or the bare name) through System.IO.Ports.SerialPort, USB through
+// BeldeBex.UsbPort (the FTDI stand-in) and IP through SocketUDP.SocketUDPnocore (a connected UDP
+// socket read as one byte stream).
 using System;
 using System.Net;
 
@@ -36,6 +37,7 @@ namespace CommLibrary
         public void Open(string portName, int baudRate, int dataBits, StopBits stopBits, Parity parity)
         {
             Close();
+            if (portName.StartsWith("COM:", StringComparison.OrdinalIgnoreCase)) portName = portName.Substring(4);
             serial = new System.IO.Ports.SerialPort(portName, baudRate, (System.IO.Ports.Parity)(int)parity, dataBits, (System.IO.Ports.StopBits)(int)stopBits);
             serial.ReadTimeout = readTimeout;
             serial.Open();
