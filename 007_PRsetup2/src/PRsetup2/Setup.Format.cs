@@ -3,13 +3,12 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static PressRight.Tools;
 
 namespace PRsetup2
 {
     /// <summary>
     /// "Format CPU memory...": la memoria della CPU, sulla porta scelta, riscritta con la
-    /// configurazione di un profilo di pressa (cilindro, macchina, nome, lingue), nella finestra di
+    /// configurazione di un profilo di pressa (cilindro, macchina, nome), nella finestra di
     /// avanzamento degli aggiornamenti.
     /// </summary>
     public partial class Setup
@@ -35,10 +34,9 @@ namespace PRsetup2
         {
             var profilo = new PressRightProfile();
             ComboBox cilindro = Lista(profilo.TipoElettroPressa), macchina = Lista(profilo.TipoMacchina);
-            ComboBox[] lingue = { Lista(profilo.Lingua1), Lista(profilo.Lingua2), Lista(profilo.Lingua3), Lista(profilo.Lingua4) };
             var nome = new TextBox { Text = profilo.NomeStrumento };
-            Control[] caselle = new Control[] { cilindro, macchina, nome }.Concat(lingue).ToArray();
-            string[] nomi = { "Cylinder", "Machine preset", "Instrument name", "Language 1", "Language 2", "Language 3", "Language 4" };
+            Control[] caselle = { cilindro, macchina, nome };
+            string[] nomi = { "Cylinder", "Machine preset", "Instrument name" };
             using (var modulo = new Form { Text = "Format CPU memory", FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(390, 50 + caselle.Length * 30) })
             {
                 for (int i = 0; i < caselle.Length; i++)
@@ -58,10 +56,6 @@ namespace PRsetup2
             }
             profilo.CambiaProfilo((PressRightProfile.CylinderType)cilindro.SelectedItem, (PressRightProfile.PresetType)macchina.SelectedItem);
             profilo.NomeStrumento = nome.Text.Trim();
-            profilo.Lingua1 = (EnumLang)lingue[0].SelectedItem;
-            profilo.Lingua2 = (EnumLang)lingue[1].SelectedItem;
-            profilo.Lingua3 = (EnumLang)lingue[2].SelectedItem;
-            profilo.Lingua4 = (EnumLang)lingue[3].SelectedItem;
             return profilo;
         }
 
