@@ -97,7 +97,7 @@ namespace PRsetup2
 
         public byte WaitReturn()
         {
-            // Mechanical and Lannodex Obvozo presets get no return wait; every other preset gets
+            // Mechanical and Lannodex Schmidt presets get no return wait; every other preset gets
             // 20.
             if (Profilo.TipoMacchina == PressRightProfile.PresetType.Meccanica || Profilo.TipoMacchina == PressRightProfile.PresetType.LannodexSchmidt)
                 return 0;
