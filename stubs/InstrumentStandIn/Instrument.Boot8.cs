@@ -1,5 +1,5 @@
 // A plain stand-in for the instrument (a device, not rebuilt): the CPU's 8-bit bootloader of
-// shared/PROTOCOL.md §6, raw bytes with no frame and no echo, on the same links as the framed
+// PRsetup2.CBootloader8, raw bytes with no frame and no echo, on the same links as the framed
 // protocol. The panic restart (13 80) enters it and 0C leaves it. It keeps the blocks it is sent,
 // as they came, by address; erase, write and check blocks are all BootBlock bytes (the families
 // whose sizes are all 64).

@@ -1,7 +1,7 @@
 // A plain stand-in for the instrument (a device, not rebuilt): the cylinder chip behind the 0x2B
-// tunnel (sub 0x11, shared/PROTOCOL.md §4). Command 0x0C reports its release and protocol, both
-// with bit 7 set while its bootloader runs (ChipUpdateMode); then it takes erase 0x21, load 0x22
-// and program 0x23 into ChipFlash. 0x24 reads its temperature.
+// tunnel (sub 0x11, as PRsetup2.CylChip sends it). Command 0x0C reports its release and protocol,
+// both with bit 7 set while its bootloader runs (ChipUpdateMode); then it takes erase 0x21, load
+// 0x22 and program 0x23 into ChipFlash. 0x24 reads its temperature.
 using System;
 using System.Linq;
 

@@ -1,5 +1,6 @@
-// A plain stand-in for the instrument (a device, not rebuilt): the CPU's framed commands
-// (shared/PROTOCOL.md §3), answered from the state in Instrument.cs.
+// A plain stand-in for the instrument (a device, not rebuilt): the CPU's framed commands (as
+// PressRight.PressRightBasic and PressRightTools send them), answered from the state in
+// Instrument.cs.
 using System;
 
 namespace InstrumentStandIn

@@ -1,8 +1,9 @@
-// A plain stand-in for the instrument (a device, not rebuilt): the framed request/reply protocol
-// of shared/PROTOCOL.md §2, over UDP 1001 (one reply datagram per request datagram) and over the
-// loopback TCP port of the USB link. Every byte is echoed as it arrives; when a frame
-// [L][cmd][params][CK] is complete and its checksum is right, the reply frame [R][data][CK]
-// (and any trailing block, such as curve points) follows the echo.
+// A plain stand-in for the instrument (a device, not rebuilt): the framed request/reply protocol of
+// PressRight.PressRightBasic and PressRightLib.PressRightComm / PressRightCommV1, over UDP 1001
+// (one reply datagram per request datagram) and over the loopback TCP port of the USB link. Every
+// byte is echoed as it arrives; when a frame [L][cmd][params][CK] is complete and its checksum is
+// right, the reply frame [R][data][CK] (and any trailing block, such as curve points) follows the
+// echo.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

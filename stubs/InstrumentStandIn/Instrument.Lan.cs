@@ -1,4 +1,5 @@
-// A plain stand-in for the instrument (a device, not rebuilt): its LAN adapter on UDP 65535 (discovery and network setup).
+// A plain stand-in for the instrument (a device, not rebuilt): its LAN adapter on UDP 65535
+// (discovery and network setup), as BeldeBex.LanInstrumentClient speaks it.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;

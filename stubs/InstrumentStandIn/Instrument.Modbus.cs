@@ -1,8 +1,9 @@
-// A plain stand-in for the instrument (a device, not rebuilt): its Modbus TCP server
-// (shared/PROTOCOL.md §9) on TCP 502, unit 1, FC03/FC06/FC16, each reply in one write, over a
-// register image that keeps what is written. Its own 32-bit values and texts follow the word and
-// character order of option register 25. A command code written to register 24 changes the status
-// bits of register 1 and enters the fieldbus command FIFO of the FSR memory (1392..1401).
+// A plain stand-in for the instrument (a device, not rebuilt): its Modbus TCP server (as
+// PRsetup2.ModbusTester / ModbusTcpTesterCore and JalriNo speak it) on TCP 502, unit 1,
+// FC03/FC06/FC16, each reply in one write, over a register image that keeps what is written. Its
+// own 32-bit values and texts follow the word and character order of option register 25. A command
+// code written to register 24 changes the status bits of register 1 and enters the fieldbus command
+// FIFO of the FSR memory (1392..1401).
 using System;
 using System.IO;
 using System.Net;
@@ -187,7 +188,8 @@ namespace InstrumentStandIn
         }
 
         /// <summary>
-        /// Runs a command code of shared/PROTOCOL.md §9 at once; a start runs for one second.
+        /// Runs a fieldbus command code (PressRight.FieldBusCommands) at once; a start runs for one
+        /// second.
         /// </summary>
         private void Command(ushort code)
         {

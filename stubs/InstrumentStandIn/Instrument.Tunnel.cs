@@ -1,8 +1,8 @@
 // A plain stand-in for the instrument (a device, not rebuilt): the 0x2B tunnel to the
-// sub-controllers (shared/PROTOCOL.md §4). "2B sub lentx lenrx data" is acked and answered at
-// once by the method of its sub-controller; the poll "2B 00" then gives status 2 (ready) and the
-// fetch "2B 02" the answer. The display and bridge flash memories are kept here, so what is
-// written reads back.
+// sub-controllers (as PressRight.PressRightBasic sends it). "2B sub lentx lenrx data" is acked and
+// answered at once by the method of its sub-controller; the poll "2B 00" then gives status 2
+// (ready) and the fetch "2B 02" the answer. The display and bridge flash memories are kept here, so
+// what is written reads back.
 using System;
 
 namespace InstrumentStandIn

@@ -1,9 +1,10 @@
-// A plain stand-in for the instrument (a device, not rebuilt). Its state lives in memory and
-// comes from a small settings file ("Name = value" lines, one per public field below); it answers
-// the protocols of shared/PROTOCOL.md from that state, so what is written can be read back:
-// the LAN adapter on UDP 65535 (Instrument.Lan.cs), the framed protocol on UDP 1001 and on the
-// loopback TCP port that the FTDI stand-in opens for the USB link (Instrument.Framed.cs), Modbus
-// TCP on port 502 (Instrument.Modbus.cs).
+// A plain stand-in for the instrument (a device, not rebuilt). Its state lives in memory and comes
+// from a small settings file ("Name = value" lines, one per public field below); it answers the
+// protocols as the program's own driver classes speak them (each part's header names its class)
+// from that state, so what is written can be read back: the LAN adapter on UDP 65535
+// (Instrument.Lan.cs), the framed protocol on UDP 1001 and on the loopback TCP port that the FTDI
+// stand-in opens for the USB link (Instrument.Framed.cs), Modbus TCP on port 502
+// (Instrument.Modbus.cs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
