@@ -34,11 +34,12 @@ namespace PRsetup2.Tests
             using (var instrument = StandIn.Start(i => { i.PhaseMs = 150; i.PiecesPerJob = 1000; }))
             {
                 var monitor = new PressRightAtWorkV1();
-                int pieces = 0;
+                int pieces = 0, received = 0;
                 PressRightAtWorkV1.InfoCurva points = null, curve = null;
                 monitor.PieceCompleted += () => pieces++;
                 monitor.NewPoints += c => points = c;
-                monitor.EndCurve += valid => { if (valid) curve = points; };
+                // The first whole curve, with the count as it ends: the next download resets it.
+                monitor.EndCurve += valid => { if (valid && curve == null) { received = monitor.PointsRecived(); curve = points; } };
                 RunWorker(monitor, "IP:" + StandIn.Ip, () =>
                 {
                     Assert.True(StandIn.PumpUntil(() => pieces > 0 && curve != null, 15000));
@@ -47,7 +48,7 @@ namespace PRsetup2.Tests
                     Assert.Equal(40 + 10 * curve.phase, curve.size);
                     Assert.Equal(10f, curve.contactPosition);
                     Assert.Equal(100f * (curve.phase + 1), curve.Y(curve.size - 1, 0));
-                    Assert.Equal(curve.size, monitor.PointsRecived());
+                    Assert.Equal(curve.size, received);
                 });
             }
         }
