@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using JalriNo;
 using PressRight;
+using PRSetup2;
 using Xunit;
 
 namespace PRsetup2.Tests
@@ -77,6 +78,16 @@ namespace PRsetup2.Tests
             core.LeggiInfoBase();
             Assert.Null(core.infoModbus);
             modbus.Disconnect();
+        }
+
+        /// <summary>
+        /// A register's view mode, shown as an object (in a list, a format), reads its name.
+        /// </summary>
+        [Fact]
+        public void AViewModeShowsItsName()
+        {
+            object mode = new RegisterShowMode(RegisterShowMode.type.UINT32);
+            Assert.Equal("UInt32", string.Format("{0}", mode));
         }
 
         [Fact]

@@ -128,7 +128,7 @@ namespace PRSetup2
         /// Stampa la stringa del nome dell'accesso
         /// </summary>
         /// <returns>string del tipo di accesso</returns>
-        public new string ToString()
+        public override string ToString()
         {
             return RegisterAccess.Name(this.accesso);
         }

@@ -97,7 +97,7 @@ namespace PRSetup2
         /// ToString
         /// </summary>
         /// <returns>Nome del tipo di presentazione</returns>
-        public new string ToString()
+        public override string ToString()
         {
             return RegisterShowMode.Name(this.Type);
         }
