@@ -121,6 +121,9 @@ namespace CallaNo.Comm
          // create socket endpoint
          IPEndPoint ipEp = new IPEndPoint(uip.Address, 0);
 
+         // close the socket bound to the previous address
+         noCoreSocket?.Close();
+
          // open socket
          noCoreSocket = new UdpClient(ipEp);
 
