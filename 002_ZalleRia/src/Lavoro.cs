@@ -30,10 +30,11 @@ namespace ZalleRia
 
         public Lavoro Clona()
         {
-            Lavoro theNewOne = new Lavoro();
+            // The copy takes the name and the five X positions as they are, and a list of its own
+            // with a copy of each phase through Fase.Clona.
+            Lavoro theNewOne = (Lavoro)MemberwiseClone();
+            theNewOne.Operazioni = new List<Fase>();
 
-            // Only the phases are copied, each through Fase.Clona; the name and the five X
-            // positions are left at their defaults in the copy.
             foreach (Fase f in Operazioni)
             {
                 theNewOne.Operazioni.Add(f.Clona());

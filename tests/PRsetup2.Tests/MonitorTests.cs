@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using PressRightLib;
 using Xunit;
@@ -51,6 +52,19 @@ namespace PRsetup2.Tests
                     Assert.Equal(curve.size, received);
                 });
             }
+        }
+
+        /// <summary>
+        /// A job's copy keeps its name and its X positions along with its phases.
+        /// </summary>
+        [Fact]
+        public void ACopiedJobKeepsItsNameAndPositions()
+        {
+            var job = new ZalleRia.Lavoro { Nome = "JOB 1", LimiteMinX = 1, LimiteMaxX = 2, ValoreArrestoX = 3, FineRapidoX = 4, PreArrestoX = 5 };
+            job.Operazioni.Add(new ZalleRia.Fase("Pressing"));
+            var copy = job.Clona();
+            Assert.Equal(new object[] { "JOB 1", 1.0, 2.0, 3.0, 4.0, 5.0, "Pressing" },
+                new object[] { copy.Nome, copy.LimiteMinX, copy.LimiteMaxX, copy.ValoreArrestoX, copy.FineRapidoX, copy.PreArrestoX, copy.Operazioni.Single().Name });
         }
 
         [Theory]
