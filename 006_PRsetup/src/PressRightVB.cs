@@ -47,7 +47,7 @@ namespace PRsetup
             /// Banchi*16 rows of 64 bytes.
             /// </summary>
             public uint Banchi;
-            public byte[] Buffer;
+            public byte[] Buffer = new byte[0];
             public bool[] Cambiato;
 
             public FlashData()
@@ -206,7 +206,7 @@ namespace PRsetup
         /// </summary>
         public bool ReadProtocollo()
         {
-            buffTX[0] = 0x02;
+            buffTX[0] = 0x01;
             buffTX[1] = cmd01;
 
             if (Invia())
@@ -521,6 +521,9 @@ namespace PRsetup
             // One flag per 64-byte row. 1024 / 64 = 16 rows per bank.
             FlashInfo.Cambiato = new bool[(int)FlashInfo.Banchi * 16];
 
+            // The preserved bytes are read as from a closed session, as ReadFlash requires.
+            FlashInfo.Aperta = true;
+            FlashInfo.Chiusa = true;
             // Legge i bancchi dalla flash
             for (uint i = 0; i < iniziale; i++)
             {
@@ -755,7 +758,7 @@ namespace PRsetup
             uint i,ift;
             byte[] bufft = BitConverter.GetBytes(Indirizzo);
             bool Result = true;
-            for (i = 0; i <= Dimensione - 1; i++)
+            for (i = 0; i < Dimensione; i++)
             {
                 ift = Indirizzo + i;
                 bufft = BitConverter.GetBytes(ift);
@@ -766,8 +769,8 @@ namespace PRsetup
                 buffTX[4] = bufft[2];
                 buffTX[5] = 1;
                 Result = Invia();
-                Buffer[i] = buffRX[1];
-                Result = buffRX[0] == 0x01;
+                if (Result) Buffer[i] = buffRX[1];
+                if (Result) Result = buffRX[0] == 0x01;
                 if (Result == false) break;
             }
             return Result;
@@ -780,7 +783,7 @@ namespace PRsetup
             uint i,ift;
             byte[] bufft = BitConverter.GetBytes(Indirizzo);
             bool Result = true;
-            for (i = 0; i <= Dimensione - 1; i++)
+            for (i = 0; i < Dimensione; i++)
             {
                 ift = Indirizzo + i;
                 bufft = BitConverter.GetBytes(ift);
@@ -790,8 +793,8 @@ namespace PRsetup
                 buffTX[3] = bufft[0];
                 buffTX[4] = bufft[1];
                 Result = Invia();
-                Buffer[i] = buffRX[1];
-                Result = buffRX[0] == 0x01;
+                if (Result) Buffer[i] = buffRX[1];
+                if (Result) Result = buffRX[0] == 0x01;
                 if (Result == false) break;
             }
             return Result;
@@ -806,7 +809,7 @@ namespace PRsetup
             byte[] bufft = BitConverter.GetBytes(Indirizzo);
             bool Result = true;
             /* Buffer nr Bytes Indirizzo x1 valore x2 */
-            for (i = 0; i <= Dimensione - 1; i++)
+            for (i = 0; i < Dimensione; i++)
             {
                 ift = Indirizzo + i;
                 bufft = BitConverter.GetBytes(ift);

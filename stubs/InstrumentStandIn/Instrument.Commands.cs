@@ -18,6 +18,14 @@ namespace InstrumentStandIn
         private static readonly byte[] Ack = { 1 };
 
         /// <summary>
+        /// The flash the old driver (PRsetup.PressRightVB) programs: 0E a3 erases its 1024-byte
+        /// bank, 0F a3 v loads a byte of a 64-byte row, 10 a3 writes the row, 0D a3 reads a byte,
+        /// which comes out XORed with B3.
+        /// </summary>
+        public readonly byte[] Flash = new byte[64 * 1024];
+        private readonly byte[] flashRow = new byte[64];
+
+        /// <summary>
         /// The reply data to one framed command, or null to send no reply. trailer, when set, is
         /// sent after the reply frame.
         /// </summary>
@@ -59,9 +67,21 @@ namespace InstrumentStandIn
                     Array.Copy(p, 3, Nvram, Address(p, 0), p.Length - 3);
                     return Ack;
                 case 0x0E:
+                    if (p.Length == 3)   // the old driver's bank erase
+                    {
+                        for (int i = 0; i < 1024; i++) Flash[(Address(p, 0) & ~1023) + i] = 0xFF;
+                        return Ack;
+                    }
                     Nvram[Address(p, 0)] = p[3];
                     return Ack;
-                case 0x0F: return new[] { Nvram[Address(p, 0)] };   // the old driver's 1-byte read
+                case 0x0F:
+                    if (p.Length == 3) return new[] { Nvram[Address(p, 0)] };   // the old driver's 1-byte read
+                    flashRow[Address(p, 0) & 63] = p[3];
+                    return Ack;
+                case 0x10:
+                    Array.Copy(flashRow, 0, Flash, Address(p, 0) & ~63, 64);
+                    return Ack;
+                case 0x0D: return new[] { (byte)(Flash[Address(p, 0)] ^ 0xB3) };
                 case 0x2C:
                     {
                         int address = p[1] | p[2] << 8;

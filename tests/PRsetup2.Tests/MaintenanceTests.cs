@@ -174,6 +174,58 @@ namespace PRsetup2.Tests
         }
 
         [Fact]
+        public void OldDriverWritesTenNvramBytesInOneFrame()
+        {
+            using (var instrument = StandIn.Start())
+            {
+                var vb = new PressRightVB();
+                Assert.True(vb.ApriComunicazione("USB:" + StandIn.Serial));
+                byte[] ten = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 };
+                Assert.True(vb.WriteNVRam10bytes(0x300, ten));
+                Assert.Equal(ten, instrument.Nvram.Skip(0x300).Take(10));
+                Assert.True(vb.Disconnect());
+            }
+        }
+
+        [Fact]
+        public void OldDriverFlashWriteInsideABankKeepsTheRestOfTheBank()
+        {
+            using (var instrument = StandIn.Start(i => { for (int k = 0; k < 1024; k++) i.Flash[0x1000 + k] = (byte)k; }))
+            {
+                var vb = new PressRightVB();
+                Assert.True(vb.ApriComunicazione("USB:" + StandIn.Serial));
+                Assert.True(vb.OpenFlash(0x1234, 4));
+                for (int k = 0; k < 4; k++)
+                    Assert.True(vb.WriteFlash(0x1234 + k, (byte)(0xA0 + k)));
+                Assert.True(vb.CloseFlash());
+                Assert.True(vb.VerifyFlash());
+                byte[] bank = Enumerable.Range(0, 1024).Select(k => (byte)k).ToArray();
+                new byte[] { 0xA0, 0xA1, 0xA2, 0xA3 }.CopyTo(bank, 0x234);
+                Assert.Equal(bank, instrument.Flash.Skip(0x1000).Take(1024));
+                Assert.True(vb.Disconnect());
+            }
+        }
+
+        [Fact]
+        public void OldDriverMemoryReadsFailOnceTheInstrumentStopsAnswering()
+        {
+            using (var instrument = StandIn.Start(i => { i.Fsr[100] = 7; i.Fsr[101] = 8; }))
+            {
+                var vb = new PressRightVB();
+                Assert.True(vb.ApriComunicazione("USB:" + StandIn.Serial));
+                byte[] fsr = new byte[2];
+                Assert.True(vb.ReadFsrMemory(100, 2, ref fsr));
+                Assert.Equal(new byte[] { 7, 8 }, fsr);
+
+                instrument.Dispose();
+                byte[] ram = new byte[2];
+                Assert.False(vb.ReadRamMemory(0x200, 2, ref ram));
+                Assert.False(vb.ReadFsrMemory(100, 2, ref fsr));
+                vb.Disconnect();
+            }
+        }
+
+        [Fact]
         public void ServoRegisterIsWrittenAndReadBackThroughTheOldDriver()
         {
             using (StandIn.Start())
