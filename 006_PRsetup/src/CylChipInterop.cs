@@ -223,7 +223,19 @@ namespace PRsetup
                         this.ByteTrasferiti = 0;
                         if (result)
                         {
-                            result = this.WriteCode(NomeFile, false);
+                            try
+                            {
+                                result = this.WriteCode(NomeFile, false);
+                            }
+                            finally
+                            {
+                                // A line that breaks WriteCode off with an exception leaves file
+                                // handle 1 open; closing a closed handle does nothing.
+                                FileSystem.FileClose(new int[]
+                                {
+                                    1
+                                });
+                            }
                         }
                         if (!result)
                         {
@@ -427,8 +439,9 @@ namespace PRsetup
                     Interaction.MsgBox("The update file was not created for this device.\r\nThe code of the instrument is " + Conversions.ToString(((PressRightLib.PressRightCommV1)this.Chip).CylChipRelease & 127L), MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
                 }
             }
-            else if (!result)
+            else
             {
+                result = false;
                 Interaction.MsgBox("Communication error", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
             }
             if (result)
@@ -458,10 +471,10 @@ namespace PRsetup
                         Linea = Decodifica(ref Linea);
                         // After decoding, a line is parsed as "address:low:high". Each field is
                         // read with Val, so a missing or non-numeric field becomes 0 rather than
-                        // an error.
-                        num2 = (short)Strings.InStr(1, Linea, ":", CompareMethod.Binary);
+                        // an error: the colons are sought as if two more ended the line.
+                        num2 = (short)Strings.InStr(1, Linea + "::", ":", CompareMethod.Binary);
                         num3 = (uint)Math.Round(Conversion.Val(Strings.Mid(Linea, 1, (int)((short)-1 + num2))));
-                        num = (short)Strings.InStr(1 + num2, Linea, ":", CompareMethod.Binary);
+                        num = (short)Strings.InStr(1 + num2, Linea + "::", ":", CompareMethod.Binary);
                         ValoreL = (short)Math.Round(Conversion.Val(Strings.Mid(Linea, 1 + num2, (int)((short)(0 - num2 + num)))));
                         ValoreH = (short)Math.Round(Conversion.Val(Strings.Mid(Linea, 1 + num)));
                         // Byte addresses below num4 * 2 (1024) are dropped. Address 1030 is stored

@@ -11,9 +11,14 @@ namespace PRsetup2.Tests
     {
         static string Dati(string nome) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", nome);
 
-        [Fact]
-        public void UpdateOfAChipInUpdateModeWritesTheProgram()
+        [Theory]
+        [InlineData("")]
+        // An empty last line holds no field: it reaches no word.
+        [InlineData("\r\n")]
+        public void UpdateOfAChipInUpdateModeWritesTheProgram(string fine)
         {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, File.ReadAllText(Dati("CylChip.txt")) + fine);
             StandIn.Ui(() =>
             {
                 // The chip already runs its bootloader (protocol bit 7): no password is asked.
@@ -30,7 +35,7 @@ namespace PRsetup2.Tests
                         // The code ends with its own modal message box: close it.
                         chiudi.Tick += (s, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close());
                         chiudi.Start();
-                        Assert.True(interop.ScriviFirmwareCPU("USB:" + StandIn.Serial, Dati("CylChip.txt")));
+                        Assert.True(interop.ScriviFirmwareCPU("USB:" + StandIn.Serial, file));
                     }
                     Assert.True(eseguito);
                     Assert.True(totale > 0);
@@ -42,6 +47,7 @@ namespace PRsetup2.Tests
                     Assert.All(instrument.ChipFlash.Skip(1104).Take(16).Concat(instrument.ChipFlash.Take(1024)), b => Assert.Equal(0xFF, b));
                 }
             });
+            File.Delete(file);
         }
 
         [Fact]
