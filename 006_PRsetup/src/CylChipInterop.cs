@@ -307,7 +307,7 @@ namespace PRsetup
                             DateTime dateTime;
                             PressRightVB pressRightVB = new PressRightVB();
                             // The connect, reset, reopen and read cycle is tried up to 10 times.
-                            // It stops early once bit 7 of Release shows update mode.
+                            // It stops early once bit 7 of the chip release shows update mode.
                             int num = 1;
                             do
                             {
@@ -347,10 +347,10 @@ namespace PRsetup
                                         flag = Chip.ReadRelease();
                                         if (flag)
                                         {
-                                            flag = Chip.Release > 0L;
+                                            flag = ((PressRightLib.PressRightCommV1)Chip).CylChipRelease > 0L;
                                         }
                                     }
-                                    if ((Chip.Release & 128L) != 0L)
+                                    if ((((PressRightLib.PressRightCommV1)Chip).CylChipRelease & 128L) != 0L)
                                     {
                                         break;
                                     }
@@ -358,14 +358,13 @@ namespace PRsetup
                                 num = checked(num + 1);
                             }
                             while (num <= 10);
-                            // After ten attempts without bit 7, the last Release value is still
+                            // After ten attempts without bit 7, the last chip release is still
                             // returned if the final read succeeded. The caller then tests bit 7
-                            // itself.
+                            // itself. (CylChip's own Release is never set: the chip's release is
+                            // CylChipRelease, one byte of the reply.)
                             if (flag)
                             {
-                                // The checked cast throws OverflowException if Release is above
-                                // 255.
-                                return checked((byte)Chip.Release);
+                                return checked((byte)((PressRightLib.PressRightCommV1)Chip).CylChipRelease);
                             }
                             Interaction.MsgBox("Communication error", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
                             return 0;
