@@ -430,7 +430,7 @@ namespace PressRight
                 // blank group separators and lines with no text.
                 if (PosIniText < 6) continue;
                 int PosEndText = item.IndexOf('\"', PosIniText + 1);
-                if (PosIniText == PosEndText) PosEndText = item.Length; // in caso lunfa stringa è privo di "
+                if (PosEndText < 0) PosEndText = item.Length; // in caso lunfa stringa è privo di "
                 // A ';' before the opening quote comments out the whole line. A ';' after the
                 // closing quote cuts a trailing comment. A ';' inside the quotes stays part of the
                 // text.
@@ -449,7 +449,6 @@ namespace PressRight
                         CommentedItem = item.Substring(0, PosComment);
                     }
                 }
-                // A missing closing quote gives -1 here, so the line is skipped.
                 if (PosEndText < PosIniText) continue; //in questo caso non va bene c'è qualche anomalia, ignora la stringa
                 string msg = CommentedItem.Substring(PosIniText + 1, PosEndText - PosIniText - 1);
                 // Stops one character before the quote, dropping the comma that precedes the text.

@@ -422,7 +422,7 @@ namespace PressRight
 				// The text ends at the first quote after the opening one, so a text containing a
 				// quote is cut there on reading.
 				int p2 = item.IndexOf('\"', p1 + 1);
-				if (p1 == p2) p2 = item.Length;     // terminatore non trovato
+				if (p2 < 0) p2 = item.Length;       // terminatore non trovato
 													// Attenzione! Il simbolo ; viene anche mandato a LIN perchè serve per descrivere le righe!!
 
 				int p3 = item.IndexOf(';');
@@ -446,7 +446,6 @@ namespace PressRight
 					}
 				}
 
-				// A line with no closing quote reaches here with p2 = -1 and is skipped.
 				if (p2 < p1) continue;
 
 				string Descr = linea.Substring(p1 + 1, p2 - p1 - 1);
