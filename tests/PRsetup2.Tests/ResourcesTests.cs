@@ -95,9 +95,10 @@ namespace PRsetup2.Tests
         [Fact]
         public async System.Threading.Tasks.Task FourLanguageImageBuildsTwiceAndGoesToTheInstrument()
         {
-            // The image's date fields are read from an Italian short date.
+            // A culture whose short date is not the Italian one: year first.
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("it-IT");
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("ja-JP");
+            DateTime ora = DateTime.Now;
             string image = Path.Combine(NewFolder(), "All_data.bin");
             using (var i = StandIn.Start())
             {
@@ -107,6 +108,8 @@ namespace PRsetup2.Tests
                 Assert.Equal(ErrorType.NoError, await WriteResourcesAsync(Texts, Icons, instrument, EnumLang.IT, EnumLang.EN, EnumLang.UNKNOW, EnumLang.UNKNOW, image));
 
                 byte[] b = File.ReadAllBytes(image);
+                // The date: day, month, low byte of the year.
+                Assert.Equal(new[] { (byte)ora.Day, (byte)ora.Month, (byte)ora.Year }, b.Skip(11).Take(3).ToArray());
                 // L1 (IT, 4 texts) at 1536: records of 104 bytes from 1539, text, medium pointer,
                 // index; its medium texts from 3568 in slots of 21. L2 (EN, 4 texts) at 4096.
                 Assert.Equal(new byte[] { 29, 0, 4 }, b.Skip(1536).Take(3).ToArray());

@@ -891,10 +891,9 @@ namespace PressRight
 
             DateTime ora = DateTime.Now;
             string Str_Date, Str_Time;
-            // ToShortDateString follows the current culture. The substrings below expect a
-            // two-digit day at 0, a two-digit month at 3 and the year from 6. Another pattern
-            // shifts the fields or makes int.Parse throw.
-            Str_Date = ora.ToShortDateString().Replace('/', '.');
+            // Written as dd.MM.yyyy whatever the current culture, so the substrings below find a
+            // two-digit day at 0, a two-digit month at 3 and the year from 6.
+            Str_Date = ora.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
             Str_Time = ora.ToString("HH:mm:ss");
 
             // "HH:mm:ss" puts seconds at 6, minutes at 3 and hours at 0. They are stored seconds
