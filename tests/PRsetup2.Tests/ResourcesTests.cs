@@ -108,23 +108,31 @@ namespace PRsetup2.Tests
                 Assert.Equal(ErrorType.NoError, await WriteResourcesAsync(Texts, Icons, instrument, EnumLang.IT, EnumLang.EN, EnumLang.UNKNOW, EnumLang.UNKNOW, image));
 
                 byte[] b = File.ReadAllBytes(image);
-                // The date: day, month, low byte of the year.
+                // The date (day, month, low byte of the year), the units table (34 slots of 3 from
+                // 1537), and the checksum of 10..1535 at 8, high byte first.
                 Assert.Equal(new[] { (byte)ora.Day, (byte)ora.Month, (byte)ora.Year }, b.Skip(11).Take(3).ToArray());
-                // L1 (IT, 4 texts) at 1536: records of 104 bytes from 1539, text, medium pointer,
-                // index; its medium texts from 3568 in slots of 21. L2 (EN, 4 texts) at 4096.
-                Assert.Equal(new byte[] { 29, 0, 4 }, b.Skip(1536).Take(3).ToArray());
-                Assert.Equal("Pressa pronta", CString(b, 1539 + 104));
-                Assert.Equal(new byte[] { 0x05, 0x0E, 1, 0 }, b.Skip(1539 + 104 + 100).Take(4).ToArray());
-                Assert.Equal("Lingua [*L1*]", CString(b, 3568));
-                Assert.Equal(new byte[] { 29, 0, 4 }, b.Skip(4096).Take(3).ToArray());
-                Assert.Equal("Old text", CString(b, 4099 + 3 * 104));
+                Assert.Equal(34, b[1536]);
+                Assert.Equal("kN ", Encoding.ASCII.GetString(b, 1546, 3));
+                Assert.Equal(b.Skip(10).Take(1526).Sum(x => (int)x) & 0xFFFF, b[8] << 8 | b[9]);
+                // L1 (IT, 4 texts) after the configuration, at 1792: records of 104 bytes from 1795,
+                // text, medium pointer, index; its medium texts from 3824 in slots of 21. L2 (EN,
+                // 4 texts) at 4352.
+                Assert.Equal(new byte[] { 29, 0, 4 }, b.Skip(1792).Take(3).ToArray());
+                Assert.Equal("Lingua [*L1*]", CString(b, 1795));
+                Assert.Equal("Pressa pronta", CString(b, 1795 + 104));
+                Assert.Equal(new byte[] { 0x05, 0x0F, 1, 0 }, b.Skip(1795 + 104 + 100).Take(4).ToArray());
+                Assert.Equal("Lingua [*L1*]", CString(b, 3824));
+                Assert.Equal(new byte[] { 29, 0, 4 }, b.Skip(4352).Take(3).ToArray());
+                Assert.Equal("Old text", CString(b, 4355 + 3 * 104));
                 // Total size (1024 + the configuration), then the configuration copy's length.
                 Assert.Equal(new byte[] { 0x0B, 0x00 }, b.Skip(0xA1).Take(2).ToArray());
-                Assert.Equal(new byte[] { 0x07, 0x00 }, b.Skip(11776).Take(2).ToArray());
+                Assert.Equal(new byte[] { 0x07, 0x00 }, b.Skip(12032).Take(2).ToArray());
 
+                // L1 goes to the instrument after the configuration.
                 Assert.Equal(ErrorType.NoError, await WriteConfigurazione(instrument));
                 Assert.Equal("PR STAND-IN", i.DeviceName);
-                Assert.Equal("Pressione massima", CString(i.Nvram, 1539 + 3 * 104));
+                Assert.Equal("Lingua [*L1*]", CString(i.Nvram, 1795));
+                Assert.Equal("Pressione massima", CString(i.Nvram, 1795 + 3 * 104));
                 instrument.ChiudiComunicazione();
             }
             Thread.CurrentThread.CurrentCulture = culture;

@@ -3,26 +3,30 @@ namespace PRsetup2
     /// <summary>
     /// Layout of the resource image that PressRight.Tools builds in its 512 KiB buffer and of the
     /// configuration block it sends (Tools.cs reads these through using static).
-    /// Every language area has the shape Tools.cs writes for L1 at 1536: a byte 29, the text
-    /// count (2 bytes, high first), records of 104 bytes from 3 bytes on, and its medium texts
-    /// 3 + 2029 bytes after the start.
+    /// Every language area has the shape Tools.cs writes for L1, right after the configuration
+    /// block: a byte 29, the text count (2 bytes, high first), records of 104 bytes from 3 bytes
+    /// on, and its medium texts 3 + 2029 bytes after the start.
     /// </summary>
     public partial class Setup
     {
-        // The checksum runs from Primary + 10 to Primary + 1535, the bytes before the L1 area that
-        // Tools.cs puts at 1536; the header fields sit at fixed addresses 11..28.
+        // The checksum runs from Primary + 10 to Primary + 1535, the bytes before the units table
+        // at 1536, and is stored just before them at Primary + 8; the header fields sit at fixed
+        // addresses 11..28.
         public const uint Primary = 0;
-        // In L1 the records follow the marker and the count (1536, 1537, 1539): for L2..L4 the
-        // records at ptr_Primary + PtrLowerLangN + 3 follow theirs at Primary + PtrLowerLangN.
+        // In each language the records follow the marker and the count: the records at
+        // ptr_Primary + PtrLowerLangN + 3 follow theirs at Primary + PtrLowerLangN.
         public const uint ptr_Primary = Primary;
-        // L1's medium pointers point to its medium area, which Tools.cs puts at 1539 + 2029.
-        public const uint MediumPtrStr = 1539 + 2029;
+        // L1 follows the configuration block (and its units table at 1536..1638), which the image
+        // holds first and WriteConfigurazione reads back from the instrument over it.
+        public const uint PtrLowerLang1 = SizeOfConfig;
+        // L1's medium pointers point to its medium area, 3 + 2029 bytes after its start.
+        public const uint MediumPtrStr = PtrLowerLang1 + 3 + 2029;
         // A medium text is cut to this many characters plus the end byte, as the instrument's name
         // field at NV 106 (length 20 + 1, Tools2.cs).
         public const int CharSize1 = 20;
-        // Each language takes the 2032 bytes of L1's records and its medium area up to the next
-        // 512-byte boundary: 2560 bytes, so L2 starts at 1536 + 2560.
-        public const uint PtrLowerLang2 = 1536 + 2560;
+        // Each language takes 2560 bytes (five times 512): the 2032 bytes of its marker, count and
+        // records, then its medium area; so L2 starts 2560 bytes after L1.
+        public const uint PtrLowerLang2 = PtrLowerLang1 + 2560;
         // The medium area of L2, 3 + 2029 bytes after its start, as L1's.
         public const uint PtrMediumLang2 = PtrLowerLang2 + 2032;
         // L3 follows L2 as L2 follows L1.

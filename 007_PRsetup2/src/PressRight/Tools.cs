@@ -676,15 +676,16 @@ namespace PressRight
             long ptr_Long;
             List<TextData> txt2;
             
-            // L1 layout: a byte 29 at 1536, the big-endian text count at 1537..1538, and 104-byte
-            // records from 1539. Each record holds 100 bytes of text, a 2-byte pointer into the
-            // medium area and a 2-byte index. The medium area starts at 1539 + 2029 = 3568.
-            ptr_Text = 1536;
+            // L1 layout, after the configuration block and its units table: a byte 29 at
+            // PtrLowerLang1, the big-endian text count in the next two bytes, and 104-byte records
+            // from PtrLowerLang1 + 3. Each record holds 100 bytes of text, a 2-byte pointer into the
+            // medium area and a 2-byte index. The medium area starts 2029 bytes after the records.
+            ptr_Text = ptr_Primary + PtrLowerLang1;
 
             txt2 = Text.Where(word => word.Lang == L1).ToList();
-            Scrivi1byte(1536, 29);
+            Scrivi1byte(Primary + PtrLowerLang1, 29);
             ptr_Long = ptr_Text + 1;
-            ptr_Text = 1539;
+            ptr_Text = ptr_Primary + PtrLowerLang1 + 3;
             ptr_Medium = ptr_Text + 2029;
             long ptr_CountText = 0;
             for (int i4 = 0; i4 < txt2.Count; i4++)
@@ -706,8 +707,8 @@ namespace PressRight
                 }
                 ptr_Long += 2;
                 ptr_Text += 100;
-                // Scrivi2byte writes low byte first on little-endian Windows, while the counts at
-                // 1537..1538 are written high byte first.
+                // Scrivi2byte writes low byte first on little-endian Windows, while the counts after
+                // the marker are written high byte first.
                 Scrivi2byte(ptr_Text, ptr_Primary + MediumPtrStr + ptr_CountText);
                 Scrivi2byte(ptr_Text + 2, txt2[i4].Index);
                 ptr_Text += 4;
@@ -737,8 +738,8 @@ namespace PressRight
 
             // The count is stored big-endian in two bytes, so more than 65535 texts would lose the
             // upper bits.
-            Scrivi1byte(1537, txt2.Count >> 8);
-            Scrivi1byte(1538, txt2.Count & 0xFF); //numberofstrings L1
+            Scrivi1byte(Primary + PtrLowerLang1 + 1, txt2.Count >> 8);
+            Scrivi1byte(Primary + PtrLowerLang1 + 2, txt2.Count & 0xFF); //numberofstrings L1
 
             // L2, L3 and L4 repeat the L1 layout from their own base offsets.
             txt2 = Text.Where(word => word.Lang == L2).ToList();
@@ -882,13 +883,6 @@ namespace PressRight
             }
             Scrivi1byte(Primary + PtrLowerLang4 + 1, txt2.Count >> 8);
             Scrivi1byte(Primary + PtrLowerLang4 + 2, txt2.Count & 0xFF);//numberofstrings L4
-            // Sums the bytes from Primary + 10 up to Primary + 1535 and stores only the low 16
-            // bits, high byte first at 1546. A sum of 70000 (0x11170) is stored as 0x1170.
-            int Check = 0;
-            for (int ii = (int)Primary + 10; ii < Primary + 1536; ii++) Check += memory[ii];
-            Scrivi1byte(1546, (Check >> 8) & 0xFF);
-            Scrivi1byte(1547, Check & 0xFF);
-
             DateTime ora = DateTime.Now;
             string Str_Date, Str_Time;
             // Written as dd.MM.yyyy whatever the current culture, so the substrings below find a
@@ -937,6 +931,13 @@ namespace PressRight
             if (memory[Primary+PtrLowerLang4+2] != 0) totalSize += 1024;   //+1024 se c'è la lingua 4
             memory[Primary + 0xA1] = (byte)(totalSize >> 8); //Total size
             memory[Primary + 0xA2] = (byte)(totalSize & 0xFF);
+            // Sums the bytes from Primary + 10 up to Primary + 1535, once the header fields and the
+            // total size in them are written, and stores only the low 16 bits, high byte first at
+            // Primary + 8, just before them. A sum of 70000 (0x11170) is stored as 0x1170.
+            int Check = 0;
+            for (int ii = (int)Primary + 10; ii < Primary + 1536; ii++) Check += memory[ii];
+            Scrivi1byte(Primary + 8, (Check >> 8) & 0xFF);
+            Scrivi1byte(Primary + 9, Check & 0xFF);
             // Writes the whole 512 KiB buffer, not just totalSize bytes.
             File.WriteAllBytes(FileBin, memory);
             
