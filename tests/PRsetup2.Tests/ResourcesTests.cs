@@ -128,9 +128,12 @@ namespace PRsetup2.Tests
                 Assert.Equal(new byte[] { 0x0B, 0x00 }, b.Skip(0xA1).Take(2).ToArray());
                 Assert.Equal(new byte[] { 0x07, 0x00 }, b.Skip(12032).Take(2).ToArray());
 
-                // L1 goes to the instrument after the configuration.
+                // The configuration goes back with the first client address and the slot set, and
+                // L1 after it.
                 Assert.Equal(ErrorType.NoError, await WriteConfigurazione(instrument));
                 Assert.Equal("PR STAND-IN", i.DeviceName);
+                Assert.Equal(new byte[] { 254, 1, 5, 10 }, i.Nvram.Skip(0x246 - 16).Take(4).ToArray());
+                Assert.Equal(2, i.Nvram[0x246]);
                 Assert.Equal("Lingua [*L1*]", CString(i.Nvram, 1795));
                 Assert.Equal("Pressione massima", CString(i.Nvram, 1795 + 3 * 104));
                 instrument.ChiudiComunicazione();

@@ -46,7 +46,7 @@ namespace PRsetup2
         // InitData = ConfigSize there).
         public const uint PtrSizeStruct = 44;
         // The four client addresses, 4 bytes each, end where Tools.WriteConfigurazione writes the
-        // slot byte (ConfigPtr + 0x246), in NV 512..767 that Tools2's configuration leaves free.
+        // slot byte (Primary + 0x246), in NV 512..767 that Tools2's configuration leaves free.
         public const uint PtrIpC1 = 0x246 - 16;
         // The second client address, after the first.
         public const uint PtrIpC2 = 0x246 - 12;

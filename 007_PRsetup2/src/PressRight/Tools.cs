@@ -1074,30 +1074,30 @@ namespace PressRight
 
             await Task.Delay(10);
             
-            memory[ConfigPtr + SizeOfConfig - 1] = 0;
-            memory[ConfigPtr + SizeOfConfig - 8] = 0;
+            memory[Primary + SizeOfConfig - 1] = 0;
+            memory[Primary + SizeOfConfig - 8] = 0;
 
-            memory[ConfigPtr + PtrIpC1] = 254;
-            memory[ConfigPtr + PtrIpC1 + 1] = 1;
-            memory[ConfigPtr + PtrIpC1 + 2] = 5;
-            memory[ConfigPtr + PtrIpC1 + 3] = 10;
+            memory[Primary + PtrIpC1] = 254;
+            memory[Primary + PtrIpC1 + 1] = 1;
+            memory[Primary + PtrIpC1 + 2] = 5;
+            memory[Primary + PtrIpC1 + 3] = 10;
 
-            memory[ConfigPtr + PtrIpC2] = 254;
-            memory[ConfigPtr + PtrIpC2 + 1] = 1;
-            memory[ConfigPtr + PtrIpC2 + 2] = 5;
-            memory[ConfigPtr + PtrIpC2 + 3] = 91;
+            memory[Primary + PtrIpC2] = 254;
+            memory[Primary + PtrIpC2 + 1] = 1;
+            memory[Primary + PtrIpC2 + 2] = 5;
+            memory[Primary + PtrIpC2 + 3] = 91;
 
-            memory[ConfigPtr + PtrIpC3] = 254;
-            memory[ConfigPtr + PtrIpC3 + 1] = 1;
-            memory[ConfigPtr + PtrIpC3 + 2] = 5;
-            memory[ConfigPtr + PtrIpC3 + 3] = 92;
+            memory[Primary + PtrIpC3] = 254;
+            memory[Primary + PtrIpC3 + 1] = 1;
+            memory[Primary + PtrIpC3 + 2] = 5;
+            memory[Primary + PtrIpC3 + 3] = 92;
 
-            memory[ConfigPtr + PtrIpC4] = 254;
-            memory[ConfigPtr + PtrIpC4 + 1] = 1;
-            memory[ConfigPtr + PtrIpC4 + 2] = 5;
-            memory[ConfigPtr + PtrIpC4 + 3] = 93;
+            memory[Primary + PtrIpC4] = 254;
+            memory[Primary + PtrIpC4 + 1] = 1;
+            memory[Primary + PtrIpC4 + 2] = 5;
+            memory[Primary + PtrIpC4 + 3] = 93;
 
-            memory[ConfigPtr + 0x246 + 0] = 0x02;//Slot 1
+            memory[Primary + 0x246 + 0] = 0x02;//Slot 1
             
             for (int i2 = 0; i2 < SizeOfConfig; i2++)
             {
