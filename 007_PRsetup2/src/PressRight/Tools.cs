@@ -430,7 +430,7 @@ namespace PressRight
                 // blank group separators and lines with no text.
                 if (PosIniText < 6) continue;
                 int PosEndText = item.IndexOf('\"', PosIniText + 1);
-                if (PosIniText == PosEndText) PosEndText = item.Length; // in caso lunfa stringa è privo di "
+                if (PosEndText < 0) PosEndText = item.Length; // in caso lunfa stringa è privo di "
                 // A ';' before the opening quote comments out the whole line. A ';' after the
                 // closing quote cuts a trailing comment. A ';' inside the quotes stays part of the
                 // text.
@@ -449,7 +449,6 @@ namespace PressRight
                         CommentedItem = item.Substring(0, PosComment);
                     }
                 }
-                // A missing closing quote gives -1 here, so the line is skipped.
                 if (PosEndText < PosIniText) continue; //in questo caso non va bene c'è qualche anomalia, ignora la stringa
                 string msg = CommentedItem.Substring(PosIniText + 1, PosEndText - PosIniText - 1);
                 // Stops one character before the quote, dropping the comma that precedes the text.
@@ -677,15 +676,16 @@ namespace PressRight
             long ptr_Long;
             List<TextData> txt2;
             
-            // L1 layout: a byte 29 at 1536, the big-endian text count at 1537..1538, and 104-byte
-            // records from 1539. Each record holds 100 bytes of text, a 2-byte pointer into the
-            // medium area and a 2-byte index. The medium area starts at 1539 + 2029 = 3568.
-            ptr_Text = 1536;
+            // L1 layout, after the configuration block and its units table: a byte 29 at
+            // PtrLowerLang1, the big-endian text count in the next two bytes, and 104-byte records
+            // from PtrLowerLang1 + 3. Each record holds 100 bytes of text, a 2-byte pointer into the
+            // medium area and a 2-byte index. The medium area starts 2029 bytes after the records.
+            ptr_Text = ptr_Primary + PtrLowerLang1;
 
             txt2 = Text.Where(word => word.Lang == L1).ToList();
-            Scrivi1byte(1536, 29);
+            Scrivi1byte(Primary + PtrLowerLang1, 29);
             ptr_Long = ptr_Text + 1;
-            ptr_Text = 1539;
+            ptr_Text = ptr_Primary + PtrLowerLang1 + 3;
             ptr_Medium = ptr_Text + 2029;
             long ptr_CountText = 0;
             for (int i4 = 0; i4 < txt2.Count; i4++)
@@ -707,8 +707,8 @@ namespace PressRight
                 }
                 ptr_Long += 2;
                 ptr_Text += 100;
-                // Scrivi2byte writes low byte first on little-endian Windows, while the counts at
-                // 1537..1538 are written high byte first.
+                // Scrivi2byte writes low byte first on little-endian Windows, while the counts after
+                // the marker are written high byte first.
                 Scrivi2byte(ptr_Text, ptr_Primary + MediumPtrStr + ptr_CountText);
                 Scrivi2byte(ptr_Text + 2, txt2[i4].Index);
                 ptr_Text += 4;
@@ -738,8 +738,8 @@ namespace PressRight
 
             // The count is stored big-endian in two bytes, so more than 65535 texts would lose the
             // upper bits.
-            Scrivi1byte(1537, txt2.Count >> 8);
-            Scrivi1byte(1538, txt2.Count & 0xFF); //numberofstrings L1
+            Scrivi1byte(Primary + PtrLowerLang1 + 1, txt2.Count >> 8);
+            Scrivi1byte(Primary + PtrLowerLang1 + 2, txt2.Count & 0xFF); //numberofstrings L1
 
             // L2, L3 and L4 repeat the L1 layout from their own base offsets.
             txt2 = Text.Where(word => word.Lang == L2).ToList();
@@ -883,19 +883,11 @@ namespace PressRight
             }
             Scrivi1byte(Primary + PtrLowerLang4 + 1, txt2.Count >> 8);
             Scrivi1byte(Primary + PtrLowerLang4 + 2, txt2.Count & 0xFF);//numberofstrings L4
-            // Sums the bytes from Primary + 10 up to Primary + 1535 and stores only the low 16
-            // bits, high byte first at 1546. A sum of 70000 (0x11170) is stored as 0x1170.
-            int Check = 0;
-            for (int ii = (int)Primary + 10; ii < Primary + 1536; ii++) Check += memory[ii];
-            Scrivi1byte(1546, (Check >> 8) & 0xFF);
-            Scrivi1byte(1547, Check & 0xFF);
-
             DateTime ora = DateTime.Now;
             string Str_Date, Str_Time;
-            // ToShortDateString follows the current culture. The substrings below expect a
-            // two-digit day at 0, a two-digit month at 3 and the year from 6. Another pattern
-            // shifts the fields or makes int.Parse throw.
-            Str_Date = ora.ToShortDateString().Replace('/', '.');
+            // Written as dd.MM.yyyy whatever the current culture, so the substrings below find a
+            // two-digit day at 0, a two-digit month at 3 and the year from 6.
+            Str_Date = ora.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
             Str_Time = ora.ToString("HH:mm:ss");
 
             // "HH:mm:ss" puts seconds at 6, minutes at 3 and hours at 0. They are stored seconds
@@ -939,6 +931,13 @@ namespace PressRight
             if (memory[Primary+PtrLowerLang4+2] != 0) totalSize += 1024;   //+1024 se c'è la lingua 4
             memory[Primary + 0xA1] = (byte)(totalSize >> 8); //Total size
             memory[Primary + 0xA2] = (byte)(totalSize & 0xFF);
+            // Sums the bytes from Primary + 10 up to Primary + 1535, once the header fields and the
+            // total size in them are written, and stores only the low 16 bits, high byte first at
+            // Primary + 8, just before them. A sum of 70000 (0x11170) is stored as 0x1170.
+            int Check = 0;
+            for (int ii = (int)Primary + 10; ii < Primary + 1536; ii++) Check += memory[ii];
+            Scrivi1byte(Primary + 8, (Check >> 8) & 0xFF);
+            Scrivi1byte(Primary + 9, Check & 0xFF);
             // Writes the whole 512 KiB buffer, not just totalSize bytes.
             File.WriteAllBytes(FileBin, memory);
             
@@ -1075,30 +1074,30 @@ namespace PressRight
 
             await Task.Delay(10);
             
-            memory[ConfigPtr + SizeOfConfig - 1] = 0;
-            memory[ConfigPtr + SizeOfConfig - 8] = 0;
+            memory[Primary + SizeOfConfig - 1] = 0;
+            memory[Primary + SizeOfConfig - 8] = 0;
 
-            memory[ConfigPtr + PtrIpC1] = 254;
-            memory[ConfigPtr + PtrIpC1 + 1] = 1;
-            memory[ConfigPtr + PtrIpC1 + 2] = 5;
-            memory[ConfigPtr + PtrIpC1 + 3] = 10;
+            memory[Primary + PtrIpC1] = 254;
+            memory[Primary + PtrIpC1 + 1] = 1;
+            memory[Primary + PtrIpC1 + 2] = 5;
+            memory[Primary + PtrIpC1 + 3] = 10;
 
-            memory[ConfigPtr + PtrIpC2] = 254;
-            memory[ConfigPtr + PtrIpC2 + 1] = 1;
-            memory[ConfigPtr + PtrIpC2 + 2] = 5;
-            memory[ConfigPtr + PtrIpC2 + 3] = 91;
+            memory[Primary + PtrIpC2] = 254;
+            memory[Primary + PtrIpC2 + 1] = 1;
+            memory[Primary + PtrIpC2 + 2] = 5;
+            memory[Primary + PtrIpC2 + 3] = 91;
 
-            memory[ConfigPtr + PtrIpC3] = 254;
-            memory[ConfigPtr + PtrIpC3 + 1] = 1;
-            memory[ConfigPtr + PtrIpC3 + 2] = 5;
-            memory[ConfigPtr + PtrIpC3 + 3] = 92;
+            memory[Primary + PtrIpC3] = 254;
+            memory[Primary + PtrIpC3 + 1] = 1;
+            memory[Primary + PtrIpC3 + 2] = 5;
+            memory[Primary + PtrIpC3 + 3] = 92;
 
-            memory[ConfigPtr + PtrIpC4] = 254;
-            memory[ConfigPtr + PtrIpC4 + 1] = 1;
-            memory[ConfigPtr + PtrIpC4 + 2] = 5;
-            memory[ConfigPtr + PtrIpC4 + 3] = 93;
+            memory[Primary + PtrIpC4] = 254;
+            memory[Primary + PtrIpC4 + 1] = 1;
+            memory[Primary + PtrIpC4 + 2] = 5;
+            memory[Primary + PtrIpC4 + 3] = 93;
 
-            memory[ConfigPtr + 0x246 + 0] = 0x02;//Slot 1
+            memory[Primary + 0x246 + 0] = 0x02;//Slot 1
             
             for (int i2 = 0; i2 < SizeOfConfig; i2++)
             {
