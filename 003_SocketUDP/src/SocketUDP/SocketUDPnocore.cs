@@ -91,7 +91,9 @@ namespace SocketUDP
                 {
                     throw new System.TimeoutException("ReadByte in SocketUDP Exception");
                 }
-                if (_socket.Available > 0)
+                // A new datagram is taken only once the queued bytes are used up, so bytes keep
+                // their order.
+                if (BufferTemp.Count == 0 && _socket.Available > 0)
                 {
                     var rx = _socket.Receive(ref EP);
                     foreach (var r in rx)
