@@ -1,5 +1,8 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using PressRight;
 using SocketUDP;
@@ -45,6 +48,30 @@ namespace PRsetup2.Tests
                 byte[] replies = new[] { first }.Concat(rest).ToArray();
                 Assert.Equal(new byte[] { 2, 1, 3, 3 }, replies.Take(4));
                 Assert.Equal(replies.Take(7), replies.Skip(7));
+            }
+        }
+
+        /// <summary>
+        /// SocketUdp towards the namespace's broadcast address (v0 is 192.0.2.1/24): a read that
+        /// times out leaves no socket open behind it, and a broadcast still goes out after it.
+        /// </summary>
+        [Fact]
+        public void SocketUdpAfterATimeoutLeavesNoSocketOpenAndStillBroadcasts()
+        {
+            using (var peer = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
+            {
+                peer.Client.ReceiveTimeout = 2000;
+                var udp = new SocketUdp { ReadTimeout = 300 };
+                udp.Connect(IPAddress.Parse("192.0.2.255"), ((IPEndPoint)peer.Client.LocalEndPoint).Port);
+                IPEndPoint host = null;
+                udp.Send(new byte[] { 1 }, 1);
+                Assert.Equal(1, peer.Receive(ref host)[0]);
+                int open = Directory.GetFiles("/proc/self/fd").Length;
+                Assert.Throws<TimeoutException>(() => udp.ReadByte());
+                Assert.True(Directory.GetFiles("/proc/self/fd").Length <= open);
+                udp.Send(new byte[] { 2 }, 1);
+                Assert.Equal(2, peer.Receive(ref host)[0]);
+                udp.Close();
             }
         }
     }

@@ -27,7 +27,7 @@ namespace SocketUDP
             set => _ReadTimeout = value;
         }
 
-        byte[] ReciveBuffer = new byte[128];
+        byte[] ReciveBuffer = new byte[65536];
 
         Queue<byte> BufferTemp = new Queue<byte>();
 
@@ -49,10 +49,11 @@ namespace SocketUDP
             e.RemoteEndPoint = EndPoint;
             e.Completed += (s, args) => { WaitEvent.Set(); };
             e.SetBuffer(buffer, 0, count);
-            socket.SendToAsync(e);
+            // A send completed at once raises no Completed, so it signals the wait itself.
+            if (!socket.SendToAsync(e)) WaitEvent.Set();
             // Waits at most 10 ms for the send to complete. The send may still be pending when
-            // this returns.
-            WaitEvent.WaitOne(10);
+            // this returns, and then keeps its args and event.
+            if (WaitEvent.WaitOne(10)) { e.Dispose(); WaitEvent.Dispose(); }
         }
 
         public void Send(byte[] buffer, int count, IPEndPoint EndPoint)
@@ -73,8 +74,10 @@ namespace SocketUDP
 
                     if (sw.ElapsedMilliseconds > _ReadTimeout)
                     {
-                        // The socket is replaced with a new one before the exception is thrown.
-                        socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                        // The socket is closed, which ends its pending receive, and replaced with a
+                        // new one before the exception is thrown.
+                        socket.Dispose();
+                        socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { EnableBroadcast = true };
                         throw new System.TimeoutException("ReadByte timeout in SocketUDP Exception");
                     }
                 }
@@ -95,7 +98,8 @@ namespace SocketUDP
                     if (BufferTemp.Count > 0) Buffer[i++] = BufferTemp.Dequeue();
                     if (sw.ElapsedMilliseconds > _ReadTimeout)
                     {
-                        socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                        socket.Dispose();
+                        socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { EnableBroadcast = true };
                         throw new System.TimeoutException("ReadByte in SocketUDP Exception");
                     }
                 }
@@ -131,6 +135,7 @@ namespace SocketUDP
                 socket.Dispose();
 
             }
+            noCoreSocket?.Close();
             noCoreSocket = null;
             
         }
@@ -145,18 +150,21 @@ namespace SocketUDP
             ManualResetEvent WaitEvent = new ManualResetEvent(false);
             SocketAsyncEventArgs AsyncArgs = new SocketAsyncEventArgs();
             AsyncArgs.RemoteEndPoint = EndPoint;
-            // A datagram can hold at most 128 bytes here.
+            // The buffer takes the largest UDP datagram whole.
             AsyncArgs.SetBuffer(ReciveBuffer, 0, ReciveBuffer.Length);
             AsyncArgs.Completed += (s, e) => { WaitEvent.Set(); };
-            socket.ReceiveFromAsync(AsyncArgs);
+            // A receive completed at once (a datagram was already queued) raises no Completed.
+            if (!socket.ReceiveFromAsync(AsyncArgs)) WaitEvent.Set();
 
             // After a timeout, BytesTransferred is read whether or not the receive has completed.
-            WaitEvent.WaitOne(_ReadTimeout);
+            bool completed = WaitEvent.WaitOne(_ReadTimeout);
 
             for (int i = 0; i < AsyncArgs.BytesTransferred; i++)
             {
                 BufferTemp.Enqueue(AsyncArgs.Buffer.ElementAt(AsyncArgs.Offset + i));
             }
+            // A receive still pending keeps its args and event until its socket is closed.
+            if (completed) { AsyncArgs.Dispose(); WaitEvent.Dispose(); }
         }
     }
 }
