@@ -64,6 +64,7 @@ namespace JalriNo
         {
             if (!IsConnected)
             {
+                client?.Close();
                 client = new TcpClient();
                 client.Connect(ip, 502);
             }
@@ -356,7 +357,16 @@ namespace JalriNo
                 NetworkStream stream = client.GetStream();
                 stream.Write(toSend, 0, toSend.Length);
                 stream.ReadTimeout = 10000;
-                int rlen = stream.Read(reciveBuffer, 0, reciveBuffer.Length);
+                // A reply may come in several TCP segments: reading goes on until the 6-byte
+                // header and the count of bytes after it, in header bytes 4-5, are all in.
+                int rlen = 0;
+                do
+                {
+                    int letti = stream.Read(reciveBuffer, rlen, reciveBuffer.Length - rlen);
+                    if (letti == 0) throw new Exception("Modbus connection closed");
+                    rlen += letti;
+                }
+                while (rlen < 6 || rlen < 6 + (reciveBuffer[4] << 8 | reciveBuffer[5]));
             }
 
             catch
@@ -549,7 +559,6 @@ namespace JalriNo
             if (analog > 1333)
             {
                 System.Diagnostics.Debug.WriteLine("ERRORE " + analog.ToString());
-                analog++;
             }
             // Value in thousandths, so 1234 gives 1.234.
             return analog / 1000f;
