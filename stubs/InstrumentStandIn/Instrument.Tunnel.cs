@@ -15,6 +15,11 @@ namespace InstrumentStandIn
         public readonly byte[] DisplayFlash = new byte[512 * 1024];
         public readonly byte[] BridgeFlash = new byte[512 * 1024];
 
+        /// <summary>
+        /// A worn-out cell of these flashes (-1: none): a 12-byte write over it fails every time.
+        /// </summary>
+        public int WornFlashCell = -1;
+
         private byte tunnelStatus;
         private byte[] tunnelAnswer = new byte[0];
         // The display flash status (sub-command 1B): bit 0 error, bit 1 done.
@@ -138,12 +143,12 @@ namespace InstrumentStandIn
 
         /// <summary>
         /// Writes 12 bytes at the address in d[1..3] (high byte first); each 4-byte group comes
-        /// reversed and is stored in the host's order.
+        /// reversed and is stored in the host's order. A write over the worn cell fails.
         /// </summary>
-        private static bool WriteFlash(byte[] flash, byte[] d)
+        private bool WriteFlash(byte[] flash, byte[] d)
         {
             int address = d[1] << 16 | d[2] << 8 | d[3];
-            if (d.Length < 16 || address + 12 > flash.Length) return false;
+            if (d.Length < 16 || address + 12 > flash.Length || WornFlashCell >= address && WornFlashCell < address + 12) return false;
             for (int i = 0; i < 12; i++) flash[address + i] = d[4 + (i & ~3) + 3 - (i & 3)];
             return true;
         }

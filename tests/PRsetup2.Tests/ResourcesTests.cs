@@ -151,5 +151,20 @@ namespace PRsetup2.Tests
                 instrument.ChiudiComunicazione();
             }
         }
+
+        [Theory]
+        [InlineData(PressRightTools.ResorcesLocation.Display)]
+        [InlineData(PressRightTools.ResorcesLocation.Bridge)]
+        public void AChunkThatCannotBeWrittenFailsTheWrite(PressRightTools.ResorcesLocation destination)
+        {
+            // A worn cell in the third of five 12-byte chunks: the later chunks are written.
+            using (StandIn.Start(i => i.WornFlashCell = 30))
+            {
+                var instrument = new PressRightTools();
+                Assert.True(instrument.ApriComunicazione("IP:" + StandIn.Ip));
+                Assert.False(instrument.WriteResources(destination, 0, new string[0], new[] { "Forza massima", "Pressione massima", "Maximum force" }, null, null));
+                instrument.ChiudiComunicazione();
+            }
+        }
     }
 }

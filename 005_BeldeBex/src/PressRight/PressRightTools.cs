@@ -509,8 +509,9 @@ namespace PressRight
     }
     /// <summary>
     /// Sends 12-byte chunks to consecutive addresses and pads the last one with 0xff; Size 30 gives
-    /// chunks at 0, 12 and 24, the last holding 6 data bytes. Each chunk is tried up to five times.
-    /// With ResourceInDisplay false nothing is sent and true is returned.
+    /// chunks at 0, 12 and 24, the last holding 6 data bytes. Each chunk is tried up to five times;
+    /// a chunk that fails all five ends the write with false. With ResourceInDisplay false nothing
+    /// is sent and true is returned.
     /// </summary>
     public bool WriteResourceFlash(byte[] buffer, uint Size, IProgress<float> progress, CancellationToken? token)
     {
@@ -522,7 +523,7 @@ namespace PressRight
       {
         byte[] scrivi12byte = new byte[12];
 
-        while(ind < Size)
+        while(ind < Size && ret)
         {
           ProgressTransfer?.Invoke(ind, Size);
           progress?.Report((ind * 100.0f) / Size);
@@ -599,6 +600,7 @@ namespace PressRight
           LedIcon[posizione++] = b30[1];
         }
       }
+      myIcon.Dispose();
 
       return LedIcon;
     }
@@ -704,6 +706,7 @@ namespace PressRight
           if(error == true) ret = false;
           ret = done;
         }
+        else ret = false;
       }
 
       return ret;
@@ -757,7 +760,7 @@ namespace PressRight
       {
         byte[] scrivi12byte = new byte[12];
 
-        while(ind < Size)
+        while(ind < Size && ret)
         {
           ProgressTransfer?.Invoke(ind, Size);
           progress?.Report((ind * 100.0f) / Size);
