@@ -19,5 +19,26 @@ namespace PRsetup2.Tests
                 Assert.True(tools.ChiudiComunicazione());
             }
         }
+
+        [Theory]
+        [InlineData("IP:" + StandIn.Ip)]
+        [InlineData("USB:" + StandIn.Serial)]
+        public void TheDriversSayThePortIsOpenUntilItIsClosed(string port)
+        {
+            using (StandIn.Start())
+            {
+                var v1 = new PressRightLib.PressRightCommV1();
+                v1.OpenPort(port);
+                Assert.True(v1.PortOpened);
+                v1.ClosePort();
+                Assert.False(v1.PortOpened);
+
+                var v2 = new PressRightLib.PressRightCommV2();
+                v2.OpenPort2(port);
+                Assert.True(v2.PortOpened);
+                v2.ClosePort();
+                Assert.False(v2.PortOpened);
+            }
+        }
     }
 }

@@ -185,6 +185,7 @@ namespace PressRightLib
 			if(Port.Substring(0,4)=="USB:")
 			{
 			   Comm1.OpenUSB(Port.Substring(4), 115200, 8, GenericComm.StopBits.One, GenericComm.Parity.None);
+			   ComUsb = true;
 			}
 			else if(Port.Substring(0,3)=="IP:")
 			{
@@ -193,6 +194,7 @@ namespace PressRightLib
 				if(pp.Length>=2) porta = int.Parse(pp[1]);
 				Comm1.ReadTimeout = 500;			// enable ethernet comm timeout
 				Comm1.Connect(IPAddress.Parse(pp[0]), porta);
+				ComEth = true;
 			}
 			else
 			{
@@ -216,6 +218,7 @@ namespace PressRightLib
 		public void ClosePort()
 		{
 			Comm1.Close();
+			ComUsb = ComEth = false;
 		}
 		
 		public bool PortOpened

@@ -137,6 +137,7 @@ namespace PressRightLib
 			if(Port.Substring(0,4) == "USB:")
 			{
 				Comm1.OpenUSB(Port.Substring(4), 115200, 8, GenericComm.StopBits.One, GenericComm.Parity.None);   //9600 oppure 115200
+				ComUsb = true;
 			}
 			else if(Port.Substring(0,3) == "IP:")
 			{
@@ -148,11 +149,13 @@ namespace PressRightLib
 				// default.
 				Comm1.ReadTimeout=500;
 				Comm1.Connect(System.Net.IPAddress.Parse(parametri[0]), port);
+				ComEth = true;
 			}
 			else if(Port.Substring(0,3) == "COM")
 			{
 				Comm1.ReadTimeout=500;
 				Comm1.Open(Port, 115200, 8, GenericComm.StopBits.One, GenericComm.Parity.None);   //9600 oppure 115200
+				ComUsb = true;		// linea seriale, come la USB
 			}
 			else
 			{
@@ -163,6 +166,7 @@ namespace PressRightLib
 		public void ClosePort()
 		{
 			Comm1.Close();
+			ComUsb = ComEth = false;
 		}
 
 		public byte ReadByte()
