@@ -82,6 +82,13 @@ namespace PRsetup2.Tests
             Assert.Equal("SN0042", curva.Serialnumber);
             Assert.Equal(3, curva.FaseSingola);
             Assert.Equal(0x1F, curva.maskFasiAbilitate);
+
+            // A phase header after the curve header: phase 2, 3 repetitions, head 16, 1 channel,
+            // 1000 Hz, 250 ms; 9 bytes.
+            byte[] file = File.ReadAllBytes(Dati("curve.bin"));
+            new byte[] { 2, 3, 16, 0, 1, 0xE8, 3, 250, 0 }.CopyTo(file, curva.Size);
+            InfoSingolaCurva fase = curva.WriteInfoFaseCurveToFile(file, curva.Size);
+            Assert.Equal(new[] { 2, 3, 16, 1, 1000, 250, 9 }, new[] { fase.phaseNumber, fase.repetitionsCount, fase.DimCurveHead, fase.numMaxCanaliOn, fase.freqAcquire, fase.timeAcquire, fase.size });
         }
 
         [Fact]

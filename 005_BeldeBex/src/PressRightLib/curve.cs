@@ -280,7 +280,8 @@ namespace PressRightLib
         /// </summary>
         /// <param name="buffer">buffer di lettura</param>
         /// <param name="start">indice di partenza</param>
-        public void WriteInfoFaseCurveToFile(byte[] buffer, int start)
+        /// <returns>l'intestazione letta</returns>
+        public InfoSingolaCurva WriteInfoFaseCurveToFile(byte[] buffer, int start)
         {
 
             InfoSingolaCurva info = new InfoSingolaCurva();
@@ -295,6 +296,8 @@ namespace PressRightLib
             info.timeAcquire = BitConverter.ToUInt16(buffer, start + 7);
 
             info.size = 9;
+
+            return info;
         }
     }
 
