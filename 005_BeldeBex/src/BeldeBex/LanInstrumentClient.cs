@@ -233,6 +233,9 @@ namespace BeldeBex
         {
             using (var client = CreateClient(adapter.LocalAddress))
             {
+                if (client == null)
+                    return null;
+
                 if (!TryFindDeviceOnAdapter(client, adapter, macAddress, cancellationToken))
                 {
                     Debug.WriteLine("[LanInstrumentClient] MAC non trovato in discovery: " + BitConverter.ToString(macAddress.GetAddressBytes()) + " su " + adapter.LocalAddress?.ToString());
@@ -264,9 +267,12 @@ namespace BeldeBex
                         TrySendClose(client, adapter, cancellationToken);
                         return new InstrumentNetworkConfiguration(macAddress, oip, oma, ogw);
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         TrySendClose(client, adapter, cancellationToken);
+                        // Cancellation reaches the caller, after the close.
+                        if (ex is OperationCanceledException)
+                            throw;
                     }
                 }
 
@@ -278,6 +284,9 @@ namespace BeldeBex
         {
             using (var client = CreateClient(adapter.LocalAddress))
             {
+                if (client == null)
+                    return false;
+
                 if (!TryFindDeviceOnAdapter(client, adapter, request.MacAddress, cancellationToken))
                 {
                     Debug.WriteLine("[LanInstrumentClient] MAC non trovato in discovery setup: " + BitConverter.ToString(request.MacAddress.GetAddressBytes()) + " su " + adapter.LocalAddress?.ToString());
@@ -315,6 +324,11 @@ namespace BeldeBex
                         // close.
                         closeSent = true;
                         return true;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        // Cancellation reaches the caller, after the close in finally.
+                        throw;
                     }
                     catch
                     {

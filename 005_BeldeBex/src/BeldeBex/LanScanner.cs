@@ -280,9 +280,10 @@ namespace BeldeBex
 
                 // MAC
                 string[] macOctets = parts[0].Split('.');
-                // A non-numeric or out-of-range octet throws FormatException or OverflowException
-                // here; that aborts scanning of the current interface.
-                byte[] macBytes = Array.ConvertAll(macOctets, byte.Parse);
+                // A non-numeric or out-of-range octet drops this reply; the scan goes on.
+                byte[] macBytes = new byte[macOctets.Length];
+                for (int i = 0; i < macOctets.Length; i++)
+                    if (!byte.TryParse(macOctets[i], out macBytes[i])) return false;
                 PhysicalAddress mac = new PhysicalAddress(macBytes);
 
                 string ip = remote.Address.ToString();
@@ -291,10 +292,11 @@ namespace BeldeBex
                 string owner = parts[4];
                 string devName = parts[5];
                 // Firmware comes from field 2 only for 'B' replies; build and hardware are
-                // optional fields 6 and 7 and default to 0.
-                int firmware = recv[0] == 'B' ? Convert.ToInt16(parts[2]) : 0;
-                int build = parts.Length > 6 ? Convert.ToInt16(parts[6]) : 0;
-                int hardware = parts.Length > 7 ? Convert.ToInt16(parts[7]) : 0;
+                // optional fields 6 and 7. A field that is absent or not a number gives 0.
+                int firmware = 0, build = 0, hardware = 0;
+                if (recv[0] == 'B') int.TryParse(parts[2], out firmware);
+                if (parts.Length > 6) int.TryParse(parts[6], out build);
+                if (parts.Length > 7) int.TryParse(parts[7], out hardware);
 
                 LanDeviceInfo dev = new LanDeviceInfo(mac, ip, isTibbo, owner, devName, firmware, build, hardware);
 
