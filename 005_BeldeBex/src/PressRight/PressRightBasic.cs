@@ -663,12 +663,12 @@ namespace PressRight
                     buffTX[1] = cmd43;
                     buffTX[2] = 0x02;
                     Invia();
-                    if (buffRX[0] < lenrx)
+                    if (buffRX[0] < lenrx + 2)
                     {
                         throw new Exception("Press Right reading Display Controller fail");
                     }
 
-                    // The answer data starts at payload byte 3.
+                    // The answer data starts at payload byte 3, so lenrx + 2 bytes must be there.
                     for (i = 0; i < lenrx; i++)
                         bufferrx[i] = buffRX[i + 3];
 

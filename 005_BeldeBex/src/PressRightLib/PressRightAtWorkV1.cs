@@ -127,7 +127,7 @@ namespace PressRightLib
             }
             set
             {
-                Sospendi = true;
+                Sospendi = value;
             }
         }
 
@@ -261,7 +261,8 @@ namespace PressRightLib
                     {
                         foreach (var c in curveDisponibili)
                         {
-                            DownloadCurve(c.phase, c.repetition);
+                            if (c.exist)
+                                DownloadCurve(c.phase, c.repetition);
                         }                        
                     }
 

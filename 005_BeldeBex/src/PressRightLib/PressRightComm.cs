@@ -966,9 +966,9 @@ namespace PressRightLib
             buffTX[1] = cmd05;
             // Invio
             Invia();
-            // When the length byte is larger than the answer length, there is no part code and
-            // PartNumber keeps its previous value.
-            if (buffRX[1] > buffRX[0])
+            // When the length byte is not smaller than the answer length (which counts it too),
+            // there is no part code and PartNumber keeps its previous value.
+            if (buffRX[1] >= buffRX[0])
             {   // Nessun codice pezzo
             }
             else
@@ -1956,6 +1956,9 @@ namespace PressRightLib
                         buffRX[0] = respSent[toSend[0] + 1];
                         respSent = new byte[buffRX[0]];
                         USB.ReadBytes(respSent, respSent.Length);
+                        // As over UDP, an answer of 0 bytes or of 32 or more (beyond buffRX) is
+                        // sent again.
+                        if (buffRX[0] == 0 || buffRX[0] >= buffRX.Length) continue;
 
                         // Unlike PrepareTxMessage, this checksum starts from the length byte that
                         // was just read and sums the data that follows it. It is then compared

@@ -713,15 +713,15 @@ namespace PressRightLib
 		}
 
 		/// <summary>
-		/// Reply byte 1 is the string length. PartNumber keeps its previous value when that length
-		/// exceeds the data received.
+		/// Reply byte 1 is the string length. PartNumber keeps its previous value when the data
+		/// received (that byte and the string) can't hold that length.
 		/// </summary>
 		public void ReadPartNumber()
 		{
             buffTX[0] = 1; 	//LenTX
 			buffTX[1] = cmd05;
 			Invia();
-			if(buffRX[1]<=buffRX[0])
+			if(buffRX[1]<buffRX[0])
 			{
 				PartNumber = DecodeStringFromBuffer(buffRX, 1, LenMaxCodicePezzo);
 			}
@@ -1086,7 +1086,7 @@ namespace PressRightLib
 					buffTX[1] = cmd43;
 					buffTX[2] = 0x02;
 					Invia();
-					if(buffRX[0] >= lenrx)		
+					if(buffRX[0] >= lenrx + 2)		
 					{
 						for(int k=0; k<lenrx; k++)
 						{

@@ -751,7 +751,7 @@ namespace PressRightLib
 
 			Invia();
 			
-			if(buffRX[0x01]<=buffRX[0x00])    
+			if(buffRX[0x01]<buffRX[0x00])    
 			{
 				PartNumber = DecodeStringFromBuffer(buffRX, 0x01, LenMaxCodicePezzo);
 			}			
@@ -1140,7 +1140,7 @@ namespace PressRightLib
 
 					Invia();
 
-					if ((buffRX[0] >= lenrx))
+					if ((buffRX[0] >= lenrx + 2))
 					{
 
 						for(int i=0; i < lenrx; i++)
