@@ -185,6 +185,7 @@ namespace PressRightLib
 			if(Port.Substring(0,4)=="USB:")
 			{
 			   Comm1.OpenUSB(Port.Substring(4), 115200, 8, GenericComm.StopBits.One, GenericComm.Parity.None);
+			   ComUsb = true;
 			}
 			else if(Port.Substring(0,3)=="IP:")
 			{
@@ -193,6 +194,7 @@ namespace PressRightLib
 				if(pp.Length>=2) porta = int.Parse(pp[1]);
 				Comm1.ReadTimeout = 500;			// enable ethernet comm timeout
 				Comm1.Connect(IPAddress.Parse(pp[0]), porta);
+				ComEth = true;
 			}
 			else
 			{
@@ -216,6 +218,7 @@ namespace PressRightLib
 		public void ClosePort()
 		{
 			Comm1.Close();
+			ComUsb = ComEth = false;
 		}
 		
 		public bool PortOpened
@@ -710,15 +713,15 @@ namespace PressRightLib
 		}
 
 		/// <summary>
-		/// Reply byte 1 is the string length. PartNumber keeps its previous value when that length
-		/// exceeds the data received.
+		/// Reply byte 1 is the string length. PartNumber keeps its previous value when the data
+		/// received (that byte and the string) can't hold that length.
 		/// </summary>
 		public void ReadPartNumber()
 		{
             buffTX[0] = 1; 	//LenTX
 			buffTX[1] = cmd05;
 			Invia();
-			if(buffRX[1]<=buffRX[0])
+			if(buffRX[1]<buffRX[0])
 			{
 				PartNumber = DecodeStringFromBuffer(buffRX, 1, LenMaxCodicePezzo);
 			}
@@ -1083,7 +1086,7 @@ namespace PressRightLib
 					buffTX[1] = cmd43;
 					buffTX[2] = 0x02;
 					Invia();
-					if(buffRX[0] >= lenrx)		
+					if(buffRX[0] >= lenrx + 2)		
 					{
 						for(int k=0; k<lenrx; k++)
 						{
