@@ -305,12 +305,12 @@ namespace PRsetup2
                         break;
                     case EXT_SEG_ADRS_RECORD:
                         byte[] bwseg = new byte[4] { 0x00, hr.Data[1], hr.Data[0], 0x00 };
-                        hr.ExtSegAddress = BitConverter.ToUInt16(bwseg, 0);
+                        hr.ExtSegAddress = BitConverter.ToUInt32(bwseg, 0);
                         hr.ExtLinAddress = 0;
                         break;
                     case EXT_LIN_ADRS_RECORD:
                         byte[] bwlin = new byte[4] { 0x00, 0x00, hr.Data[1], hr.Data[0] };
-                        hr.ExtLinAddress = BitConverter.ToUInt16(bwlin, 0);
+                        hr.ExtLinAddress = BitConverter.ToUInt32(bwlin, 0);
                         hr.ExtSegAddress = 0;
                         break;
                     default:
@@ -321,7 +321,7 @@ namespace PRsetup2
             }
 
             hr.MinAddress = hr.MinAddress - (hr.MinAddress % 4);
-            hr.MaxAddress = hr.MaxAddress + (hr.MaxAddress % 4);
+            hr.MaxAddress = hr.MaxAddress + (4 - hr.MaxAddress % 4) % 4;
 
             ProgLen = hr.MaxAddress - hr.MinAddress;
             StartAdress = hr.MinAddress;
