@@ -45,6 +45,23 @@ namespace PRsetup2.Tests
         }
 
         [Fact]
+        public void ProgramStartingInsideABlockLandsOnItsOwnWords()
+        {
+            using (var instrument = StandIn.Start(i => i.ChipUpdateMode = true))
+            {
+                var chip = new CylChip();
+                Assert.True(chip.ApriComunicazione("IP:" + StandIn.Ip));
+                Assert.True(chip.ReadRelease());
+                byte[] programma = Enumerable.Range(1, 40).Select(b => (byte)b).ToArray();
+                Assert.True(chip.WriteProgram(programma, 515, 20));
+                chip.ChiudiComunicazione();
+                // Words 515..534 hold the 20 words; the rest of the blocks at 512 and 528 is FF.
+                Assert.Equal(programma, instrument.ChipFlash.Skip(1030).Take(40));
+                Assert.All(instrument.ChipFlash.Skip(1024).Take(6).Concat(instrument.ChipFlash.Skip(1070).Take(18)), b => Assert.Equal(0xFF, b));
+            }
+        }
+
+        [Fact]
         public void ReadsReleaseAndTemperature()
         {
             using (StandIn.Start(i => i.ChipTemperature = 31.5))

@@ -119,19 +119,21 @@ namespace PRsetup2
             byte[] FlashData = new byte[FlashBlockSize *2];
             int fD = 0;
 
-            int CurPos = 0;
-            int CurPosDati = 0;
+            // A start inside a block counts as that many words already staged in it.
+            int CurPos = (int)(start & (EraseFlashBlockSize - 1));
+            int CurPosDati = CurPos;
 
             while (seek < lenght)
             {
                 Address = seek + start;
 
                 // Each block is erased before its first word is staged. The address is masked down
-                // to a 16-word boundary, e.g. 0x213 -> 0x210.
-                if (CurPos == 0)
+                // to a 16-word boundary, e.g. 0x213 -> 0x210, and the words of the first block
+                // before start are staged as 0xFF.
+                if (CurPos == 0 || seek == 0)
                 {
                     ret = EraseFlashBank(Address & ~(EraseFlashBlockSize - 1));
-                    fD = 0;
+                    for (fD = 0; fD < CurPos * 2; fD++) FlashData[fD] = 0xFF;
                 }
 
                 if (!ret)
