@@ -99,6 +99,10 @@ namespace PRsetup2.Tests
             // 1FC02FF0 (boot sector) is left out. CRC-16 (0x1021, from 0) of the span.
             Assert.Equal(new uint[] { 0x9D000000, 24 }, new[] { inizio, lunghezza });
             Assert.Equal(0xF528, crc);
+            // VerifyFlash1 reads the same file to the same image, span and CRC.
+            hex.VerifyFlash1(out inizio, out lunghezza, out crc);
+            Assert.Equal(new uint[] { 0x9D000000, 24 }, new[] { inizio, lunghezza });
+            Assert.Equal(0xF528, crc);
             Assert.False(new CBootloader32().LoadFile(Dati("display-bad.hex")));
         }
     }
