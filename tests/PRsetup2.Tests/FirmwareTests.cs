@@ -50,6 +50,14 @@ namespace PRsetup2.Tests
                     Assert.Equal(new[] { 2048, 2112 }, i.Boot8Blocks.Keys.OrderBy(k => k));
                     Assert.False(i.Boot8Mode);
                 }
+                using (var i = StandIn.Start())
+                {
+                    // 7 words from 2048, then the 10 from 2112: the last pass writes the block at
+                    // 2048, whose lines come before lines it does not take, and fills it up with FF.
+                    int barra;
+                    Assert.Equal("Update completed." + Environment.NewLine + "CpuFirmwareUpdate: 17 of 17", Aggiorna("USB:" + StandIn.Serial, s => s.AggiornaCpu(Dati("cpu-partial.txt")), out barra));
+                    Assert.Equal(new[] { 2048, 2112 }, i.Boot8Blocks.Keys.OrderBy(k => k));
+                }
             });
         }
 

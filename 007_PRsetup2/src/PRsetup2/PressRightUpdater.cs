@@ -670,6 +670,7 @@ namespace PRsetup2
       Int16 pos2;
 
       int Address = 0;
+      int UltimoIndirizzo = 0;
       int index = 0;
       int indbase = 0;
 
@@ -716,15 +717,17 @@ namespace PRsetup2
           while (true)
           {
             // Once all lines are used, a partly filled erase block is completed with 0xFF words at
-            // consecutive addresses, so its packets and checksum close. The loop ends only when
-            // indbase is back to 0.
+            // the addresses after the last word written, even when the last lines were outside
+            // this pass, so its packets and checksum close. The loop ends only when indbase is
+            // back to 0.
             if (index == istruzioni.Length)
             {
               if (indbase == 0)
               {
                 break;
               }
-              Address += 2;
+              Address = UltimoIndirizzo + 2;
+              Trovato = true;
               pos1 = -1;
             }
             else
@@ -846,6 +849,7 @@ namespace PRsetup2
               CheckSum = CheckSum + (val1 & 0xff);
               CheckSum = CheckSum + (val2 & 0xff);
               indbase++;
+              UltimoIndirizzo = Address;
 
 
               // The packet is closed after VolumeCheckSum / 2 words, and the bootloader must reply
