@@ -817,9 +817,9 @@ namespace PRsetup2
 
 
               // At the start of every VolumeCheckSum / 2 words a new packet is opened with command
-              // 16 and the current address. On Cancel, res stays false and the loop ends after
-              // this word.
-              if ((indbase & (VolumeCheckSum / 2 - 1)) == 0)
+              // 16 and the current address, unless the erase was cancelled. On Cancel, res stays
+              // false and the loop ends after this word.
+              if (((indbase & (VolumeCheckSum / 2 - 1)) == 0) && res)
               {
                 while (true)
                 {
