@@ -1162,12 +1162,13 @@ namespace PRsetup2
             tmp[i] = 0xff;
           }
         }
-        // Each chunk is tried up to 5 times.
+        // Each chunk is tried up to 5 times, and one that fails them all ends the write.
         for (var ii = 0; ii < 5; ii++)
         {
           res = Write12byteToFlash(address, tmp);
           if (res) break;
         }
+        if (!res) break;
         address = address + 12;
       }
       return res;
