@@ -241,7 +241,16 @@ namespace PRsetup2
             NewStatus?.Invoke(this, new NewStatusEventArgs(UpdateSections.CpuFirmwareUpdate, commPort, Info.UpdatingCpu));
             status.Report(Info.UpdatingCpu);
 
-            if (res) res = WriteCode(NomeFile, progress);
+            try
+            {
+              if (res) res = WriteCode(NomeFile, progress);
+            }
+            catch (Exception)
+            {
+              // A line that does not parse throws out of WriteCode: the port is closed all the same.
+              ChiudiComunicazione();
+              throw;
+            }
 
             status.Report(Info.UpdateCompleted);
 
@@ -1231,7 +1240,7 @@ namespace PRsetup2
         return true;
       }
       else
-        return true;
+        return false;
     }
 
     public bool Write12byteToFlash(UInt32 address, byte[] buffer)
@@ -1277,7 +1286,7 @@ namespace PRsetup2
           }
           if (!done)
           {
-            return false;
+            continue;
           }
           return done;
         }
