@@ -50,6 +50,14 @@ namespace PRsetup2.Tests
                     Assert.Equal(new[] { 2048, 2112 }, i.Boot8Blocks.Keys.OrderBy(k => k));
                     Assert.False(i.Boot8Mode);
                 }
+                using (var i = StandIn.Start())
+                {
+                    // 7 words from 2048, then the 10 from 2112: the last pass writes the block at
+                    // 2048, whose lines come before lines it does not take, and fills it up with FF.
+                    int barra;
+                    Assert.Equal("Update completed." + Environment.NewLine + "CpuFirmwareUpdate: 17 of 17", Aggiorna("USB:" + StandIn.Serial, s => s.AggiornaCpu(Dati("cpu-partial.txt")), out barra));
+                    Assert.Equal(new[] { 2048, 2112 }, i.Boot8Blocks.Keys.OrderBy(k => k));
+                }
             });
         }
 
@@ -97,6 +105,10 @@ namespace PRsetup2.Tests
             hex.VerifyFlash(out inizio, out lunghezza, out crc);
             // Base 1D00: 23 bytes from 9D000000, the span rounded up to 24 bytes; the record at
             // 1FC02FF0 (boot sector) is left out. CRC-16 (0x1021, from 0) of the span.
+            Assert.Equal(new uint[] { 0x9D000000, 24 }, new[] { inizio, lunghezza });
+            Assert.Equal(0xF528, crc);
+            // VerifyFlash1 reads the same file to the same image, span and CRC.
+            hex.VerifyFlash1(out inizio, out lunghezza, out crc);
             Assert.Equal(new uint[] { 0x9D000000, 24 }, new[] { inizio, lunghezza });
             Assert.Equal(0xF528, crc);
             Assert.False(new CBootloader32().LoadFile(Dati("display-bad.hex")));

@@ -241,7 +241,16 @@ namespace PRsetup2
             NewStatus?.Invoke(this, new NewStatusEventArgs(UpdateSections.CpuFirmwareUpdate, commPort, Info.UpdatingCpu));
             status.Report(Info.UpdatingCpu);
 
-            if (res) res = WriteCode(NomeFile, progress);
+            try
+            {
+              if (res) res = WriteCode(NomeFile, progress);
+            }
+            catch (Exception)
+            {
+              // A line that does not parse throws out of WriteCode: the port is closed all the same.
+              ChiudiComunicazione();
+              throw;
+            }
 
             status.Report(Info.UpdateCompleted);
 
@@ -670,6 +679,7 @@ namespace PRsetup2
       Int16 pos2;
 
       int Address = 0;
+      int UltimoIndirizzo = 0;
       int index = 0;
       int indbase = 0;
 
@@ -716,15 +726,17 @@ namespace PRsetup2
           while (true)
           {
             // Once all lines are used, a partly filled erase block is completed with 0xFF words at
-            // consecutive addresses, so its packets and checksum close. The loop ends only when
-            // indbase is back to 0.
+            // the addresses after the last word written, even when the last lines were outside
+            // this pass, so its packets and checksum close. The loop ends only when indbase is
+            // back to 0.
             if (index == istruzioni.Length)
             {
               if (indbase == 0)
               {
                 break;
               }
-              Address += 2;
+              Address = UltimoIndirizzo + 2;
+              Trovato = true;
               pos1 = -1;
             }
             else
@@ -814,9 +826,9 @@ namespace PRsetup2
 
 
               // At the start of every VolumeCheckSum / 2 words a new packet is opened with command
-              // 16 and the current address. On Cancel, res stays false and the loop ends after
-              // this word.
-              if ((indbase & (VolumeCheckSum / 2 - 1)) == 0)
+              // 16 and the current address, unless the erase was cancelled. On Cancel, res stays
+              // false and the loop ends after this word.
+              if (((indbase & (VolumeCheckSum / 2 - 1)) == 0) && res)
               {
                 while (true)
                 {
@@ -846,6 +858,7 @@ namespace PRsetup2
               CheckSum = CheckSum + (val1 & 0xff);
               CheckSum = CheckSum + (val2 & 0xff);
               indbase++;
+              UltimoIndirizzo = Address;
 
 
               // The packet is closed after VolumeCheckSum / 2 words, and the bootloader must reply
@@ -1158,12 +1171,13 @@ namespace PRsetup2
             tmp[i] = 0xff;
           }
         }
-        // Each chunk is tried up to 5 times.
+        // Each chunk is tried up to 5 times, and one that fails them all ends the write.
         for (var ii = 0; ii < 5; ii++)
         {
           res = Write12byteToFlash(address, tmp);
           if (res) break;
         }
+        if (!res) break;
         address = address + 12;
       }
       return res;
@@ -1226,7 +1240,7 @@ namespace PRsetup2
         return true;
       }
       else
-        return true;
+        return false;
     }
 
     public bool Write12byteToFlash(UInt32 address, byte[] buffer)
@@ -1272,7 +1286,7 @@ namespace PRsetup2
           }
           if (!done)
           {
-            return false;
+            continue;
           }
           return done;
         }
