@@ -49,6 +49,32 @@ namespace PRsetup2.Tests
             });
         }
 
+        /// <summary>
+        /// What the profile gives the firmware for a chosen cylinder and machine, whatever profile
+        /// came before it.
+        /// </summary>
+        [Fact]
+        public void TheProfileGivesThePressItsOwnOutputsEncoderAndStartForce()
+        {
+            // The movable-door electric press drives the safety reset, and the driver reset once.
+            var porta = new PressRightProfile();
+            porta.CambiaProfilo(PressRightProfile.CylinderType.PressaSA50_250, PressRightProfile.PresetType.Con_Porta_Mobile);
+            Assert.Contains(PressRightProfile.OutputType.OUTTYP_RESETSAFETY, porta.outputType);
+            Assert.Single(porta.outputType, t => t == PressRightProfile.OutputType.OUTTYP_DRIVER_RESET);
+
+            // An SA180 after an SA300 takes the encoder coefficient an SA180 takes on a new profile.
+            var nuovo = new PressRightProfile();
+            nuovo.CambiaProfilo(PressRightProfile.CylinderType.PressaSA180_420, PressRightProfile.PresetType.SoloCatena);
+            var cambiato = new PressRightProfile();
+            cambiato.CambiaProfilo(PressRightProfile.CylinderType.PressaSA300_420, PressRightProfile.PresetType.SoloCatena);
+            cambiato.CambiaProfilo(PressRightProfile.CylinderType.PressaSA180_420, PressRightProfile.PresetType.SoloCatena);
+            Assert.Equal(nuovo.CoefConvEncoder, cambiato.CoefConvEncoder);
+
+            // A start force of 3000 N, in newtons with no decimals, is 300 in the firmware's units.
+            porta.ForzaDiInizioN = 3000;
+            Assert.Equal(300, new PressRightProfileConverter(42, 80, porta).ForzaDiInizio());
+        }
+
         [Fact]
         public void ReleaseBelow215IsRefusedAndNothingIsWritten()
         {

@@ -218,7 +218,7 @@ namespace PRsetup2
                     outputType[0] = OutputType.OUTTYP_GOOD_LIGHT;
                     outputType[1] = OutputType.OUTTYP_RED_LIGHT_1;
                     outputType[2] = OutputType.OUTTYP_BUZZER;
-                    outputType[3] = OutputType.OUTTYP_DRIVER_RESET;
+                    outputType[3] = OutputType.OUTTYP_RESETSAFETY;
                     outputType[4] = OutputType.OUTTYP_RETURN_RDYLIGHT;
                     outputType[5] = OutputType.OUTTYP_DRIVER_ENABLE;
                     outputType[6] = OutputType.OUTTYP_DRIVER_RESET;
@@ -260,7 +260,7 @@ namespace PRsetup2
         {
             /// <summary>
             /// Each member name carries the same number that CambiaProfilo writes into MoltEncoder,
-            /// except EncoderDiv256su256, which pairs with 0.
+            /// except EncoderDiv256su256, which pairs with 0 and with the SA180's 160.
             /// </summary>
             EncoderDiv256su256 = 0, EncoderDiv32su256 = 1, EncoderDiv91su256 = 2, EncoderDiv163su256 = 3, EncoderDiv189su256 = 4
         };
@@ -568,10 +568,14 @@ namespace PRsetup2
                     QuotaIngrassaggio = 0;
                     break;
                 case CylinderType.PressaSA180_420:
+                    // 160 has no CoefConversioneEncoder member, and the converter sends it with no
+                    // encoder bits, as it sends 0: the SA180 cases take EncoderDiv256su256, the
+                    // value a new profile holds.
                     SensoreTemperatura = true;
                     SpeedMaxMMSEC = 85;
                     GEARdenom5 = 45;
                     MoltEncoder = 160;
+                    CoefConvEncoder = CoefConversioneEncoder.EncoderDiv256su256;
                     ForzaInChilonewton = true;
                     ForzaMassimaN = 180000;
                     decimaliForza = 1;
@@ -588,6 +592,7 @@ namespace PRsetup2
                     SpeedMaxMMSEC = 85;
                     GEARdenom5 = 45;
                     MoltEncoder = 160;
+                    CoefConvEncoder = CoefConversioneEncoder.EncoderDiv256su256;
                     ForzaInChilonewton = true;
                     ForzaMassimaN = 180000;
                     decimaliForza = 1;
@@ -604,6 +609,7 @@ namespace PRsetup2
                     SpeedMaxMMSEC = 85;
                     GEARdenom5 = 45;
                     MoltEncoder = 160;
+                    CoefConvEncoder = CoefConversioneEncoder.EncoderDiv256su256;
                     ForzaInChilonewton = true;
                     ForzaMassimaN = 180000;
                     decimaliForza = 1;

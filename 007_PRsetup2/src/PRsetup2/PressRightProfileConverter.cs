@@ -61,7 +61,7 @@ namespace PRsetup2
             if (Profilo.decimaliForza == 2)
                 f = f * 100;
 
-            return (byte)(f);
+            return (ushort)(f);
         }
 
         public byte Accelerazione()
