@@ -61,6 +61,30 @@ namespace PRsetup2.Tests
             }
         }
 
+        /// <summary>
+        /// A register shown as unsigned 32-bit, described by ModbusTester's own size and type, is
+        /// read at its full width: the stand-in sets its high word first.
+        /// </summary>
+        [Fact]
+        public void AThirtyTwoBitRegisterIsReadWhole()
+        {
+            using (StandIn.Start())
+            {
+                var modbus = new PRModbusPrimitive(StandIn.Ip, null);
+                var core = new ModbusTcpTesterCore();
+                modbus.Connect();
+                core.GestioneComunicazione(modbus, new Mutex());
+                core.LeggiInfoBase();
+                var mode = new PRSetup2.RegisterShowMode(PRSetup2.RegisterShowMode.type.UINT32);
+                var info = new FieldBusRegisterInfo("Force", "Actual force", ModbusTester.Size(mode), ModbusTester.ValType(mode),
+                    FieldBusRegisterInfo.RegAccess.READONLY, FieldBusRegisterInfo.FieldbusType.NORMAL);
+                var register = new RegisterData(new FieldBusRegister(2, info));
+                Assert.True(core.LeggiRegistro(register));
+                Assert.Equal("1234", register.ValueDecimal());
+                modbus.Disconnect();
+            }
+        }
+
         private static void Queue(ModbusTester tester, ushort address, ushort value)
         {
             typeof(ModbusTester).GetMethod("WriteUInt16", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tester, new object[] { address, value });

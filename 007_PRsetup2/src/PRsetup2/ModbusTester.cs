@@ -63,10 +63,10 @@ namespace PRsetup2
                     return 2;
 
                 case RegisterShowMode.type.UINT32:
-                    return 2;
+                    return 4;
 
                 case RegisterShowMode.type.INT32:
-                    return 2;
+                    return 4;
 
 
                 case RegisterShowMode.type.STRING15L:
