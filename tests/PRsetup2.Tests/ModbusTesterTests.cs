@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using JalriNo;
 using PressRight;
@@ -82,6 +84,36 @@ namespace PRsetup2.Tests
                 Assert.True(core.LeggiRegistro(register));
                 Assert.Equal("1234", register.ValueDecimal());
                 modbus.Disconnect();
+            }
+        }
+
+        /// <summary>
+        /// The core's own polling (Connect): a pass reads the list as it was when the pass began,
+        /// though the user removes a register meanwhile, and the polling ends once cancelled.
+        /// </summary>
+        [Fact]
+        public void PollingReadsEachPassWholeAndEndsWhenCancelled()
+        {
+            using (StandIn.Start())
+            {
+                var core = new ModbusTcpTesterCore();
+                var map = new FieldBusRegisterList();
+                map.CreaLista(false, 0, 0);
+                foreach (ushort address in new ushort[] { 2, 42, 33 })
+                    core.AddRegisterToList(new FieldBusRegisterTester(new FieldBusRegister(address, map.FullList[address]), FieldBusRegisterTester.showMode.DECIMAL));
+                var letti = new List<int>();
+                var stop = new CancellationTokenSource();
+                core.UpdateValue += i =>
+                {
+                    letti.Add(i);
+                    if (letti.Count == 1)
+                        Task.Run(() => core.RemoveRegisterAt(0)).Wait();
+                    if (letti.Count == 3)
+                        stop.Cancel();
+                };
+                Task polling = core.Connect(StandIn.Ip, null, stop.Token);
+                Assert.True(polling.Wait(10000));
+                Assert.Equal(new[] { 0, 1, 2 }, letti);
             }
         }
 

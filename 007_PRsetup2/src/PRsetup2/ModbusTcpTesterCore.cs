@@ -69,8 +69,8 @@ namespace PRsetup2
 
         /// <summary>
         /// Replaces the connection object, tries one connect off the calling thread, then polls the
-        /// register list; the loop ends only when IsConnected turns false, and Disconnect runs
-        /// after it.
+        /// register list; the loop ends when IsConnected turns false or cancellation is requested,
+        /// and Disconnect runs after it.
         /// </summary>
         public async Task Connect(string IPmaster, Mutex modbusMutex, CancellationToken cancellationToken)
         {
@@ -91,17 +91,22 @@ namespace PRsetup2
                     }
                 }
             });
-            while (modbus.IsConnected)
+            while (modbus.IsConnected && !cancellationToken.IsCancellationRequested)
             {
                 await ReadAllRegisterAsync(cancellationToken);
+                // A pass with no readable register returns at once: the pause keeps the loop from
+                // spinning.
+                if (!GetRegisters().Any(r => r.register.Readable))
+                    await Task.Delay(100);
             }
             modbus.Disconnect();
 
         }
 
         /// <summary>
-        /// One polling pass: it stops at the first read that throws, on cancellation or on link
-        /// loss, and UpdateValue receives the list index of each register read.
+        /// One polling pass over a copy of the list taken at its start: it stops at the first read
+        /// that fails, on cancellation or on link loss, and UpdateValue receives the index in that
+        /// copy of each register read.
         /// </summary>
         private async Task ReadAllRegisterAsync(CancellationToken cancellationToken)
         {
@@ -112,18 +117,19 @@ namespace PRsetup2
                 registersTemp = new List<RegisterData>(registers);
             }
 
-            for (int i = 0; i < registers.Count; i++)
+            for (int i = 0; i < registersTemp.Count; i++)
             {
                 if (!modbus.IsConnected || cancellationToken.IsCancellationRequested)
                 {
                     break;
                 }
-                if (registers[i].register.Readable)
+                if (registersTemp[i].register.Readable)
                 {
                     try
                     {
                         
-                        await Task.Run(()=>ReadRegister(registers[i]));
+                        if (!await Task.Run(()=>ReadRegister(registersTemp[i])))
+                            break;
                         UpdateValue?.Invoke(i);
                     }
                     catch (Exception)
@@ -444,24 +450,26 @@ namespace PRsetup2
 
 
         /// <summary>
-        /// Synchronous pass over the list; returns false as soon as the link is down, and
-        /// UpdateValue fires with the index after each readable register.
+        /// Synchronous pass over a copy of the list; returns false as soon as the link is down or a
+        /// read fails, and UpdateValue fires with the index after each register read.
         /// </summary>
         public bool LeggiElenco(ModbusTcpPrimitive modbus)
         {
             this.modbus = modbus;
+            List<RegisterData> registersTemp = GetRegisters();
 
-            for (int i = 0; i < registers.Count; i++)
+            for (int i = 0; i < registersTemp.Count; i++)
             {
                 if (!modbus.IsConnected)
                 {
                     return false;
                 }
-                if (registers[i].register.Readable)
+                if (registersTemp[i].register.Readable)
                 {
                     try
                     {
-                        LeggiRegistro(registers[i]);
+                        if (!LeggiRegistro(registersTemp[i]))
+                            return false;
                         UpdateValue?.Invoke(i);
                     }
                     catch (Exception)
