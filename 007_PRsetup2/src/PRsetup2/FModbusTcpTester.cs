@@ -938,15 +938,19 @@ namespace PRsetup2
                 return false;
             }
 
-            // Effettua la lettura di tutti i valori assegnati agli indirizzi in tabella.
-            for (int i = 0; i < modbusTester.registri.Count; i++)
+            // Effettua la lettura di tutti i valori assegnati agli indirizzi in tabella. L'elenco
+            // cambia solo sul thread della UI (pulsanti, spostamenti): se ne legge una copia presa là.
+            FieldBusRegisterTester[] elenco = (FieldBusRegisterTester[])this.Invoke(new Func<FieldBusRegisterTester[]>(modbusTester.registri.ToArray));
+            for (int i = 0; i < elenco.Length; i++)
             {
-                var infoRegistro = modbusTester.registri[i].baseInfo;
+                var infoRegistro = elenco[i].baseInfo;
                 if (modbusTester.LeggiRegistro(infoRegistro))
                 {
                     // This runs on the polling thread. Invoke runs the row update on the UI thread
                     // and blocks until it is done. Index i is also the grid row, because the grid
-                    // follows the register list through the Elemento events.
+                    // follows the register list through the Elemento events; if the user changed
+                    // the list meanwhile, AggiornaRigha shows the register now at row i, or skips a
+                    // row that is gone.
                     this.Invoke(new Action<int>(AggiornaRigha), new object[] { i });
                 }
             }
