@@ -29,6 +29,20 @@ namespace PRsetup2.Tests
             }
         }
 
+        /// <summary>
+        /// The program's own scanner (LanScannerV1) waits for the replies to its probes.
+        /// </summary>
+        [Fact]
+        public void TheScannerFindsTheInstrument()
+        {
+            using (StandIn.Start())
+            {
+                var scanner = new LanScannerV1();
+                scanner.SearchDevices();
+                Assert.Contains(scanner.Devices, d => d.MAC.Equals(Mac) && d.IP == StandIn.Ip);
+            }
+        }
+
         [Fact]
         public async Task RefusesAMalformedMaskBeforeSendingTheAddress()
         {

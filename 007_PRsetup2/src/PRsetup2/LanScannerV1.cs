@@ -172,6 +172,7 @@ namespace PRsetup2
         {
             var localEndPoint = new System.Net.IPEndPoint(uip.Address, 0);
 
+            noCoreSocket?.Close();
             noCoreSocket = new System.Net.Sockets.UdpClient(localEndPoint);
             noCoreSocket.Client.SetSocketOption(
                                 SocketOptionLevel.Socket,
@@ -237,12 +238,13 @@ namespace PRsetup2
         }
 
         /// <summary>
-        /// Checks Available first so the scan loop never blocks on Receive. An empty buffer means
-        /// nothing was pending.
+        /// Waits up to 100 ms for a datagram, so the replies to a probe can come before the next
+        /// probe or the end of the scan, and never blocks on Receive. An empty buffer means nothing
+        /// came.
         /// </summary>
         private void ReadBytes(ref byte[] buffer, int Count, ref System.Net.IPEndPoint endPoint )
         {
-            if (noCoreSocket.Available > 0) buffer = noCoreSocket.Receive(ref endPoint);
+            if (noCoreSocket.Client.Poll(100000, SelectMode.SelectRead)) buffer = noCoreSocket.Receive(ref endPoint);
             else buffer = new byte[0];
         }
 
@@ -305,12 +307,13 @@ namespace PRsetup2
             }
 
             running = false;
+            noCoreSocket?.Close();
         }
 
         /// <summary>
         /// Runs one step of the scan and returns true once all probes for this interface are sent
-        /// and nothing is waiting to be read. A reply that arrives after that point is not read for
-        /// this interface.
+        /// and no reply came within the wait of the read. A reply that arrives after that point is
+        /// not read for this interface.
         /// </summary>
         private bool GestioneScansione(INewsReport news)
         {
@@ -546,6 +549,7 @@ namespace PRsetup2
 
                             SendCmdO();
 
+                            noCoreSocket.Close();
                             return true;
                         }
                         catch
@@ -555,6 +559,7 @@ namespace PRsetup2
                 }
             }
 
+            noCoreSocket?.Close();
             return false;
         }
 
@@ -821,6 +826,7 @@ namespace PRsetup2
                             SendCmdO(); //Sgloccare le modifiche IP
 
                             success = true;
+                            noCoreSocket.Close();
                             return true;
                         }
                         catch
@@ -846,6 +852,7 @@ namespace PRsetup2
                 }
             }
 
+            noCoreSocket?.Close();
             return false;
         }
 
