@@ -60,7 +60,7 @@ public class SceltaStrumento : System.Windows.Forms.Form, ISelectDevice
     public string PortaIp {
         get
         {
-            if (Porta.Substring(0, 3) == "IP:")
+            if (Porta != null && Porta.StartsWith("IP:"))
             {
                 string[] strArray = Porta.Substring(3).Split(':');
                 return strArray[0];

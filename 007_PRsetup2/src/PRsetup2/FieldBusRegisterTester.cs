@@ -77,8 +77,9 @@ namespace PRsetup2
 			{
 				string registerName = splitted[ 1 ];
 				string description = splitted[ 2 ];
-				int size = 1;
-				Int32.TryParse( splitted[ 3 ], out size );
+				int size;
+				if ( !Int32.TryParse( splitted[ 3 ], out size ) )
+					size = 1;
 				FieldBusRegisterInfo.RegAccess regAccess = FieldBusRegisterInfo.GetAccessMode( splitted[ 4 ] );
 				FieldBusRegisterInfo.ValType valType = FieldBusRegisterInfo.GetValueType( splitted[ 5 ] );
 				// The seventh field is optional. If it is missing or unrecognised, the view is
@@ -100,7 +101,7 @@ namespace PRsetup2
 		{
 			try
 			{
-				return (showMode)type;
+				return Enum.IsDefined( typeof( showMode ), type ) ? (showMode)type : showMode.DECIMAL;
 			}
 			catch ( Exception )
 			{
@@ -161,12 +162,13 @@ namespace PRsetup2
 
 		/// <summary>
 		/// Reads enum member names such as "HEXADECIMAL", the form GetSettingString writes, not
-		/// display names. Enum.TryParse also accepts numeric strings. A failed parse gives DECIMAL.
+		/// display names. Enum.TryParse also accepts numeric strings. A failed parse, or a number
+		/// that names no mode, gives DECIMAL.
 		/// </summary>
 		public static showMode GetShowMode( string name )
 		{
 			showMode type;
-			if ( Enum.TryParse( name, out type ) )
+			if ( Enum.TryParse( name, out type ) && Enum.IsDefined( typeof( showMode ), type ) )
 			{
 				return type;
 			} else
