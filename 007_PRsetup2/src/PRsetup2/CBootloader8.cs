@@ -965,7 +965,8 @@ namespace PRsetup2
                     buffTX[1] = 43;    // Acces to the modbus
                     buffTX[2] = 2;
                     Invia();
-                    if (buffRX[0] >= lenrx)
+                    // The answer data starts at payload byte 3, so lenrx + 2 bytes must be there.
+                    if (buffRX[0] >= lenrx + 2)
                     {
                         for (int j = 0; j < lenrx; j++)
                         {
