@@ -17,12 +17,12 @@ namespace ZalleRia
         {
             // The copy gets its own list, so adding or removing its checks leaves this phase
             // untouched.
-            Fase a = new Fase(Name);
+            Fase copia = new Fase(Name);
             foreach (Controllo c in Controlli)
             {
-                a.Controlli.Add(c.Clona());
+                copia.Controlli.Add(c.Clona());
             }
-            return a;
+            return copia;
         }
     }
 }
