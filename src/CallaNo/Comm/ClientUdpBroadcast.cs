@@ -419,9 +419,7 @@ namespace CallaNo.Comm
 
 
          if (!gia_esiste) {
-            var nuovoDevice = new DeviceInfo(MAC, IP, Tibbo, Owner, Device, verFirm, verBuild, Hardware);
-
-            Devices.Add(nuovoDevice);
+            Devices.Add(new DeviceInfo(MAC, IP, Tibbo, Owner, Device, verFirm, verBuild, Hardware));
          }
 
       }
