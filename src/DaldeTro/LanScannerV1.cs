@@ -254,11 +254,7 @@ namespace DaldeTro
                     if (Temp.Length > 6 && !short.TryParse(Temp[6], out Build)) return false;
                     if (Temp.Length > 7 && !short.TryParse(Temp[7], out Hardware)) return false;
 
-                    int FirmwareVersion = Firmware;
-                    int BuildNumber = Build;
-                    int HardwareVersion = Hardware;
-
-                    DeviceInfo Info = new DeviceInfo(MAcAddress, Ip, Tibbo, Owner, Device, FirmwareVersion, BuildNumber, HardwareVersion);
+                    DeviceInfo Info = new DeviceInfo(MAcAddress, Ip, Tibbo, Owner, Device, Firmware, Build, Hardware);
 
                     lock (lockObj)
                     {
