@@ -226,11 +226,11 @@ namespace DaldeTro
                 if ((Received[0] == Convert.ToByte('A')) || (Received[0] == Convert.ToByte('B')))
                 {
                     string MacIpOwner = Encoding.ASCII.GetString(Received, 1, Received.Length - 1);
-                    string[] Temp = MacIpOwner.Split('/');
+                    string[] Fields = MacIpOwner.Split('/');
 
-                    if (Temp.Length < 6) return false;
+                    if (Fields.Length < 6) return false;
 
-                    string[] MacParts = Temp[0].Split('.');
+                    string[] MacParts = Fields[0].Split('.');
                     byte[] Mac = new byte[MacParts.Length];
                     for (int k = 0; k < MacParts.Length; k++)
                     {
@@ -245,14 +245,14 @@ namespace DaldeTro
 
                     bool Tibbo = (Received[0] == Convert.ToByte('A'));
 
-                    string Owner = Temp[4];
-                    string Device = Temp[5];
+                    string Owner = Fields[4];
+                    string Device = Fields[5];
 
                     short Firmware = 0, Build = 0, Hardware = 0;
                     // Firmware is parsed only for 'B' replies. For 'A' it stays 0.
-                    if ((Received[0] == Convert.ToByte('B')) && !short.TryParse(Temp[2], out Firmware)) return false;
-                    if (Temp.Length > 6 && !short.TryParse(Temp[6], out Build)) return false;
-                    if (Temp.Length > 7 && !short.TryParse(Temp[7], out Hardware)) return false;
+                    if ((Received[0] == Convert.ToByte('B')) && !short.TryParse(Fields[2], out Firmware)) return false;
+                    if (Fields.Length > 6 && !short.TryParse(Fields[6], out Build)) return false;
+                    if (Fields.Length > 7 && !short.TryParse(Fields[7], out Hardware)) return false;
 
                     DeviceInfo Info = new DeviceInfo(MAcAddress, Ip, Tibbo, Owner, Device, Firmware, Build, Hardware);
 
