@@ -72,9 +72,7 @@ namespace JalriNo
 
         public ushort ReadUInt16(ushort address)
         {
-            ushort[] p = ReadRegistersArray(address, 1);
-
-            return p[0];
+            return ReadRegistersArray(address, 1)[0];
         }
 
         public short ReadInt16(ushort address)
@@ -578,9 +576,8 @@ namespace JalriNo
 
         public float ReadContactPosition()
         {
-            int c = ReadUInt16(2015);
             // Hundredths, so 1234 gives 12.34. Read as unsigned.
-            return c/100f;
+            return ReadUInt16(2015)/100f;
         }
 
         public float ReadReturnSpeed()
@@ -591,8 +588,7 @@ namespace JalriNo
         public float ReadPosition()
         {
             // A signed 32-bit value in hundredths, using the word order set in Connect.
-            int v = ReadInt32(2);
-            return v / 100f;
+            return ReadInt32(2) / 100f;
         }
 
         public void MoveAbsolute (float absolutePosition, float speed)
