@@ -691,17 +691,17 @@ namespace BeldeBex
             if (!TryParseProtocolMac(fields[0], out macAddress))
                 return false;
 
-            var delayMicroseconds = 0;
-            var responseDelay = 0;
-            var cacheTimeout = 0;
+            var firmwareVersion = 0;
+            var buildNumber = 0;
+            var hardwareVersion = 0;
 
             // Only 'B' replies carry numeric fields 2, 6 and 7. A field that is absent or not
             // numeric leaves its value at 0.
             if (commandCode == 'B')
             {
-                TryParseInt(fields, 2, out delayMicroseconds);
-                TryParseInt(fields, 6, out responseDelay);
-                TryParseInt(fields, 7, out cacheTimeout);
+                TryParseInt(fields, 2, out firmwareVersion);
+                TryParseInt(fields, 6, out buildNumber);
+                TryParseInt(fields, 7, out hardwareVersion);
             }
 
             device = new DiscoveredInstrument(
@@ -710,9 +710,9 @@ namespace BeldeBex
                 commandCode == 'A',
                 fields[4],
                 fields[5],
-                delayMicroseconds,
-                responseDelay,
-                cacheTimeout,
+                firmwareVersion,
+                buildNumber,
+                hardwareVersion,
                 adapter.Name,
                 adapter.Description,
                 adapter.LocalAddress.ToString());
