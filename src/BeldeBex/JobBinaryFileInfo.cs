@@ -26,11 +26,11 @@ namespace BeldeBex {
 			var a = buffer[b++];
 			// The low 6 bits hold the version, bit 6 marks single phase and bit 7 an electric
 			// press.
-			int len = a & 0b111111;
+			int versione = a & 0b111111;
 			// Version 20 is decoded the same way as version 8.
-			if (len == 20)
-				len = 8;
-			if (len != 7 && len != 8 && len != 9) return; // le versioni 7, 8, 9 sono analoghe dal punto di vista di questa decodifica
+			if (versione == 20)
+				versione = 8;
+			if (versione != 7 && versione != 8 && versione != 9) return; // le versioni 7, 8, 9 sono analoghe dal punto di vista di questa decodifica
 			bool forSinglePhase = (a & 0b01000000) != 0;
 			basicInfo = new PressRightFirmwareInfo(forSinglePhase);
 			basicInfo.ForElectricPress = (a & 0b10000000) != 0;
@@ -42,7 +42,7 @@ namespace BeldeBex {
 				basicInfo.MaxLenPhaseName = 15;
 			// Only versions 8 and 9 carry a date, so for version 7 FileDate keeps its default
 			// value.
-			if (len >= 8) {
+			if (versione >= 8) {
 				int Anno = u(buffer[b++]);
 				int Mese = u(buffer[b++]);
 				int Giorno = u(buffer[b++]);
