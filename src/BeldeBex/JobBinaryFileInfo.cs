@@ -43,12 +43,12 @@ namespace BeldeBex {
 			// Only versions 8 and 9 carry a date, so for version 7 FileDate keeps its default
 			// value.
 			if (versione >= 8) {
-				int Anno = u(buffer[b++]);
-				int Mese = u(buffer[b++]);
-				int Giorno = u(buffer[b++]);
-				int Ore = u(buffer[b++]);
-				int Minuti = u(buffer[b++]);
-				int Secondi = u(buffer[b++]);
+				int Anno = FromBcd(buffer[b++]);
+				int Mese = FromBcd(buffer[b++]);
+				int Giorno = FromBcd(buffer[b++]);
+				int Ore = FromBcd(buffer[b++]);
+				int Minuti = FromBcd(buffer[b++]);
+				int Secondi = FromBcd(buffer[b++]);
 				// A two-digit year is taken as 20xx, so 0x24 gives 2024.
 				if (Anno < 100) Anno += 2000;
 				try {
@@ -114,6 +114,6 @@ namespace BeldeBex {
 		/// <summary>
 		/// Decodes one packed BCD byte, so 0x59 gives 5 * 10 + 9 = 59.
 		/// </summary>
-		internal static int u(byte b) => (b & 0b1111) + ((b & 0b11110000) >> 4) * 10;
+		internal static int FromBcd(byte b) => (b & 0b1111) + ((b & 0b11110000) >> 4) * 10;
 	}
 }
