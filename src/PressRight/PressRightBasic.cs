@@ -192,7 +192,7 @@ namespace PressRight
             int Cks = 0x00;
 
             buffTX[0] = 0x02;
-            buffTX[1] = 0x13;
+            buffTX[1] = cmd19;
             buffTX[2] = 0x01;
 
             // Same length and checksum rule as Invia: for the bytes {2, 0x13, 1}, the length
@@ -219,7 +219,7 @@ namespace PressRight
         public void ResetCPU(bool AlsoBridge)
         {
             buffTX[0] = 0x02;
-            buffTX[1] = 0x13;
+            buffTX[1] = cmd19;
             if (AlsoBridge)
                 buffTX[2] = 0;
             else
