@@ -1038,11 +1038,9 @@ namespace PressRight
         /// </summary>
         public byte ReadCpuBootloaderVersion()
         {
-            byte Buff = 0x00;
             Comm1.WriteByte(0x0A);
             Thread.Sleep(10);
-            Buff = Comm1.ReadByte();
-            return Buff;
+            return Comm1.ReadByte();
         }
 
         public bool ResetCpuBootloader()
@@ -1092,8 +1090,7 @@ namespace PressRight
         {
             try
             {
-                byte Valore = Comm1.ReadByte();
-                return Valore == 1;
+                return Comm1.ReadByte() == 1;
             }
             catch (Exception)
             {
