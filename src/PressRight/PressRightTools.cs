@@ -1213,7 +1213,7 @@ namespace PressRight
     {
       byte[] rcvBuf = new byte[2];
 
-      byte[] bu = BitConverter.GetBytes((Int16)zero);
+      byte[] bu = BitConverter.GetBytes(zero);
 
       rcvBuf[0] = bu[0];
       rcvBuf[1] = bu[1];
