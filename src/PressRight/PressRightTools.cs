@@ -380,7 +380,7 @@ namespace PressRight
           {
             byte[] Ptr = BitConverter.GetBytes(Loc);
 
-            byte[] TTT = new byte[0];
+            byte[] encodedText = new byte[0];
 
             ProgressTransfer?.Invoke(c1, text.Length);
             // Text encoding covers 0–10; with 4 texts it reports 2.5, 5, 7.5 and 10.
@@ -388,16 +388,16 @@ namespace PressRight
 
             try
             {
-              TTT = EncodeStringAsNullTerminated(text[c1]);
+              encodedText = EncodeStringAsNullTerminated(text[c1]);
             }
             catch(Exception)
             {
               ret = false;
               Error = ErrorType.CharNonAllowed;
             }
-            for(int c2 = 0; c2 < TTT.Length; c2++)
+            for(int c2 = 0; c2 < encodedText.Length; c2++)
             {
-              bufferled[Loc++] = TTT[c2];
+              bufferled[Loc++] = encodedText[c2];
             }
             // A 0 follows whatever EncodeStringAsNullTerminated returned, then 0xff pads to a
             // multiple of 4. Five encoded bytes from 40 put the zero at 45, 0xff at 46 and 47, and
