@@ -1099,7 +1099,7 @@ namespace PressRight
     /// <summary>
     /// Same mapping as FormatoNVRAM except for Extension 84 or more, which gives 36/37 here.
     /// </summary>
-    public byte ssssFormatoNVRAM
+    public byte FormatoNVRAMPrecedente
     {
       get
       {
