@@ -564,8 +564,8 @@ namespace PressRight
     {
       Bitmap myIcon = new Bitmap(iconFileName);
       long IcoSize = myIcon.Width * myIcon.Height * 2 + 6;
-      byte[] b10 = BitConverter.GetBytes(myIcon.Width);
-      byte[] b20 = BitConverter.GetBytes(myIcon.Height);
+      byte[] widthBytes = BitConverter.GetBytes(myIcon.Width);
+      byte[] heightBytes = BitConverter.GetBytes(myIcon.Height);
 
 
       byte[] LedIcon = new byte[IcoSize];
@@ -574,11 +574,11 @@ namespace PressRight
       LedIcon[0] = 0x00;
       LedIcon[1] = 0x10;
 
-      LedIcon[2] = b20[0];
-      LedIcon[3] = b20[1];
+      LedIcon[2] = heightBytes[0];
+      LedIcon[3] = heightBytes[1];
 
-      LedIcon[4] = b10[0];
-      LedIcon[5] = b10[1];
+      LedIcon[4] = widthBytes[0];
+      LedIcon[5] = widthBytes[1];
 
       int posizione = 6;
 
@@ -594,10 +594,10 @@ namespace PressRight
           // is 0xFC00.
           UInt16 pixel = (UInt16)((cr << 11) | (cg << 5) | cb);
 
-          byte[] b30 = BitConverter.GetBytes(pixel);
+          byte[] pixelBytes = BitConverter.GetBytes(pixel);
 
-          LedIcon[posizione++] = b30[0];
-          LedIcon[posizione++] = b30[1];
+          LedIcon[posizione++] = pixelBytes[0];
+          LedIcon[posizione++] = pixelBytes[1];
         }
       }
       myIcon.Dispose();
