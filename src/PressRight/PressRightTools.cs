@@ -801,7 +801,7 @@ namespace PressRight
     {
       byte[] invio12byte = new byte[16];
 
-      byte[] b10 = BitConverter.GetBytes(address);
+      byte[] addressBytes = BitConverter.GetBytes(address);
 
       if(buffer == null || buffer.Length < 12)
       {
@@ -811,9 +811,9 @@ namespace PressRight
 
       invio12byte[0] = 29;
 
-      invio12byte[1] = b10[2];
-      invio12byte[2] = b10[1];
-      invio12byte[3] = b10[0];
+      invio12byte[1] = addressBytes[2];
+      invio12byte[2] = addressBytes[1];
+      invio12byte[3] = addressBytes[0];
 
       invio12byte[4] = buffer[3];
       invio12byte[5] = buffer[2];
@@ -889,15 +889,15 @@ namespace PressRight
     {
       byte[] invio12byte = new byte[16];
 
-      byte[] b10 = BitConverter.GetBytes(address);
+      byte[] addressBytes = BitConverter.GetBytes(address);
 
       byte[] rcvBuff = new byte[0];
 
       invio12byte[0] = 21;
 
-      invio12byte[1] = b10[2];
-      invio12byte[2] = b10[1];
-      invio12byte[3] = b10[0];
+      invio12byte[1] = addressBytes[2];
+      invio12byte[2] = addressBytes[1];
+      invio12byte[3] = addressBytes[0];
 
       invio12byte[4] = buffer[3];
       invio12byte[5] = buffer[2];
