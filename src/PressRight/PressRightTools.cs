@@ -471,8 +471,8 @@ namespace PressRight
     /// </summary>
     public bool ReadTextFromDisplayFlash(int index, out String text)
     {
-      byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[16];
+      byte[] sndBuf = new byte[10];
+      byte[] rcvBuf = new byte[16];
       byte[] text32 = new byte[256];
 
       byte[] idbyt = BitConverter.GetBytes(index);
@@ -481,14 +481,14 @@ namespace PressRight
 
       for(byte offset = 0; offset < 16; offset++)
       {
-        rcvBuf[0] = 25;
-        rcvBuf[1] = idbyt[1];
-        rcvBuf[2] = idbyt[0];
-        rcvBuf[3] = offset;
+        sndBuf[0] = 25;
+        sndBuf[1] = idbyt[1];
+        sndBuf[2] = idbyt[0];
+        sndBuf[3] = offset;
 
         try
         {
-          DisplayControllerComm(rcvBuf, 4, snd2B, 16, false);
+          DisplayControllerComm(sndBuf, 4, rcvBuf, 16, false);
         }
         catch(Exception)
         {
@@ -497,7 +497,7 @@ namespace PressRight
 
         for(int c = 0; c < 16; c++)
         {
-          text32[c + offset * 16] = snd2B[c];
+          text32[c + offset * 16] = rcvBuf[c];
           if(text32[c + offset * 16] == 0)
           {
             text = Encoding.ASCII.GetString(text32, 0, c + offset * 16);
@@ -611,27 +611,27 @@ namespace PressRight
     /// </summary>
     public bool ReadDisplayControllerRelease(out byte release, out int LCDtype)
     {
+      byte[] sndBuf = new byte[10];
       byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[10];
 
       release = 0;
       LCDtype = 0;
 
-      rcvBuf[0] = 13;
+      sndBuf[0] = 13;
 
       try
       {
-        DisplayControllerComm(rcvBuf, 1, snd2B, 3, false);
+        DisplayControllerComm(sndBuf, 1, rcvBuf, 3, false);
       }
       catch(Exception)
       {
         Error = ErrorType.Communication;
         return false;
       }
-      if(snd2B[0] == 0xa5 && snd2B[2] == 0x5a)
+      if(rcvBuf[0] == 0xa5 && rcvBuf[2] == 0x5a)
       {
-        if((snd2B[1] & 0x80) != 0) LCDtype = 2; else LCDtype = 1;
-        release = (byte)(snd2B[1] & 0x7f);
+        if((rcvBuf[1] & 0x80) != 0) LCDtype = 2; else LCDtype = 1;
+        release = (byte)(rcvBuf[1] & 0x7f);
         return true;
       }
       else return false;
@@ -643,16 +643,16 @@ namespace PressRight
     /// </summary>
     public bool ReadBridgeFlashMemorySize(out uint Value)
     {
+      byte[] sndBuf = new byte[10];
       byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[10];
 
       Value = 0;
 
-      rcvBuf[0] = 27;
+      sndBuf[0] = 27;
 
       try
       {
-        BridgeControllerComm(rcvBuf, 1, snd2B, 3);
+        BridgeControllerComm(sndBuf, 1, rcvBuf, 3);
       }
       catch(Exception)
       {
@@ -661,9 +661,9 @@ namespace PressRight
 
       byte[] b1 = new byte[4];
 
-      b1[0] = snd2B[2];
-      b1[1] = snd2B[1];
-      b1[2] = snd2B[0];
+      b1[0] = rcvBuf[2];
+      b1[1] = rcvBuf[1];
+      b1[2] = rcvBuf[0];
       b1[3] = 0;
       Value = BitConverter.ToUInt32(b1, 0);
 
@@ -674,20 +674,20 @@ namespace PressRight
     {
       bool ret = true;
 
+      byte[] sndBuf = new byte[10];
       byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[10];
 
       byte[] b1 = BitConverter.GetBytes(Size);
 
       // Command 28 carries the size as 24 bits, high byte first; higher bits are dropped.
-      rcvBuf[0] = 28;
-      rcvBuf[1] = b1[2];
-      rcvBuf[2] = b1[1];
-      rcvBuf[3] = b1[0];
+      sndBuf[0] = 28;
+      sndBuf[1] = b1[2];
+      sndBuf[2] = b1[1];
+      sndBuf[3] = b1[0];
 
       try
       {
-        BridgeControllerComm(rcvBuf, 4, snd2B, 0);
+        BridgeControllerComm(sndBuf, 4, rcvBuf, 0);
       }
       catch(Exception)
       {
@@ -718,22 +718,22 @@ namespace PressRight
     /// </summary>
     bool StatusBridgeFlashMemory(out bool error, out bool done)
     {
+      byte[] sndBuf = new byte[10];
       byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[10];
 
       error = true; done = false;
 
-      rcvBuf[0] = 30;
+      sndBuf[0] = 30;
 
       try
       {
-        BridgeControllerComm(rcvBuf, 1, snd2B, 1);
+        BridgeControllerComm(sndBuf, 1, rcvBuf, 1);
       }
       catch(Exception)
       {
         return false;
       }
-      switch(snd2B[0])
+      switch(rcvBuf[0])
       {
         case 0:
           error = false; done = false;
@@ -828,18 +828,18 @@ namespace PressRight
       invio12byte[14] = buffer[9];
       invio12byte[15] = buffer[8];
 
-      byte[] snd2B = new byte[10];
+      byte[] rcvBuf = new byte[10];
 
       try
       {
-        BridgeControllerComm(invio12byte, 16, snd2B, 1);
+        BridgeControllerComm(invio12byte, 16, rcvBuf, 1);
       }
       catch(Exception)
       {
         Error = ErrorType.Communication;
         return false;
       }
-      if(snd2B[0] != 0)
+      if(rcvBuf[0] != 0)
       {
         Error = ErrorType.Communication;
         return false;
@@ -850,20 +850,20 @@ namespace PressRight
 
     public bool TestComunicazioneBridge(out uint Value)
     {
+      byte[] sndBuf = new byte[10];
       byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[10];
 
       Value = 0;
 
       // Uses the same command code as ClearBridgeFlashMemory, with a size of 8.
-      rcvBuf[0] = 28;
-      rcvBuf[1] = 8;
-      rcvBuf[2] = 0;
-      rcvBuf[3] = 0;
+      sndBuf[0] = 28;
+      sndBuf[1] = 8;
+      sndBuf[2] = 0;
+      sndBuf[3] = 0;
 
       try
       {
-        BridgeControllerComm(rcvBuf, 4, snd2B, 1);
+        BridgeControllerComm(sndBuf, 4, rcvBuf, 1);
       }
       catch(Exception)
       {
@@ -872,7 +872,7 @@ namespace PressRight
 
       byte[] b1 = new byte[4];
 
-      b1[0] = snd2B[0];
+      b1[0] = rcvBuf[0];
       b1[1] = 0;
       b1[2] = 0;
       b1[3] = 0;
@@ -953,30 +953,30 @@ namespace PressRight
     /// </summary>
     public bool ReadDisplayFlashMemorySize(out uint Value)
     {
+      byte[] sndBuf = new byte[10];
       byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[10];
 
       Value = 0;
 
       if(ResourceInDisplay == true)
       {
-        rcvBuf[0] = 31;
+        sndBuf[0] = 31;
 
         try
         {
-          DisplayControllerComm(rcvBuf, 1, snd2B, 9, false);
+          DisplayControllerComm(sndBuf, 1, rcvBuf, 9, false);
         }
         catch(Exception)
         {
           return false;
         }
 
-        if(snd2B[0] == 0xa5 && snd2B[8] == 0x5a)
+        if(rcvBuf[0] == 0xa5 && rcvBuf[8] == 0x5a)
         {
           byte[] b1 = new byte[4];
-          b1[0] = snd2B[7];
-          b1[1] = snd2B[6];
-          b1[2] = snd2B[5];
+          b1[0] = rcvBuf[7];
+          b1[1] = rcvBuf[6];
+          b1[2] = rcvBuf[5];
           b1[3] = 0;
           Value = BitConverter.ToUInt32(b1, 0);
           return true;
@@ -987,19 +987,19 @@ namespace PressRight
 
     public bool ClearResourceFlash(uint Size)
     {
+      byte[] sndBuf = new byte[10];
       byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[10];
 
       byte[] b1 = BitConverter.GetBytes(Size);
 
-      rcvBuf[0] = 20;
-      rcvBuf[1] = b1[2];
-      rcvBuf[2] = b1[1];
-      rcvBuf[3] = b1[0];
+      sndBuf[0] = 20;
+      sndBuf[1] = b1[2];
+      sndBuf[2] = b1[1];
+      sndBuf[3] = b1[0];
 
       try
       {
-        DisplayControllerComm(rcvBuf, 4, snd2B, 0, true);
+        DisplayControllerComm(sndBuf, 4, rcvBuf, 0, true);
       }
       catch(Exception)
       {
@@ -1022,26 +1022,26 @@ namespace PressRight
     /// </summary>
     bool ReadFlashMemoryStatus(out bool error, out bool done)
     {
+      byte[] sndBuf = new byte[10];
       byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[10];
 
       error = true; done = false;
 
-      rcvBuf[0] = 27;
+      sndBuf[0] = 27;
 
       try
       {
-        DisplayControllerComm(rcvBuf, 1, snd2B, 3, false);
+        DisplayControllerComm(sndBuf, 1, rcvBuf, 3, false);
       }
       catch(Exception)
       {
         return false;
       }
 
-      if(snd2B[0] == 0xa5 && snd2B[2] == 0x5a)
+      if(rcvBuf[0] == 0xa5 && rcvBuf[2] == 0x5a)
       {
-        error = (snd2B[1] & 0x01) != 0;
-        done = (snd2B[1] & 0x02) != 0;
+        error = (rcvBuf[1] & 0x01) != 0;
+        done = (rcvBuf[1] & 0x02) != 0;
         return true;
       }
       else return true;
@@ -1147,39 +1147,39 @@ namespace PressRight
     /// </summary>
     public bool ReadTouchCalibrationValue(out UInt16 xmin, out UInt16 xmax, out UInt16 ymin, out UInt16 ymax)
     {
+      byte[] sndBuf = new byte[10];
       byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[10];
 
       xmin = 0;
       xmax = 0;
       ymin = 0;
       ymax = 0;
 
-      rcvBuf[0] = 35;
+      sndBuf[0] = 35;
 
       try
       {
-        DisplayControllerComm(rcvBuf, 1, snd2B, 10, false);
+        DisplayControllerComm(sndBuf, 1, rcvBuf, 10, false);
       }
       catch(Exception)
       {
         Error = ErrorType.Communication;
         return false;
       }
-      if(snd2B[0] == 0xa5 && snd2B[9] == 0x5a)
+      if(rcvBuf[0] == 0xa5 && rcvBuf[9] == 0x5a)
       {
         byte[] b1 = new byte[2];
-        b1[0] = snd2B[2];
-        b1[1] = snd2B[1];
+        b1[0] = rcvBuf[2];
+        b1[1] = rcvBuf[1];
         xmin = BitConverter.ToUInt16(b1, 0);
-        b1[0] = snd2B[4];
-        b1[1] = snd2B[3];
+        b1[0] = rcvBuf[4];
+        b1[1] = rcvBuf[3];
         xmax = BitConverter.ToUInt16(b1, 0);
-        b1[0] = snd2B[6];
-        b1[1] = snd2B[5];
+        b1[0] = rcvBuf[6];
+        b1[1] = rcvBuf[5];
         ymin = BitConverter.ToUInt16(b1, 0);
-        b1[0] = snd2B[8];
-        b1[1] = snd2B[7];
+        b1[0] = rcvBuf[8];
+        b1[1] = rcvBuf[7];
         ymax = BitConverter.ToUInt16(b1, 0);
         return true;
       }
@@ -1316,30 +1316,30 @@ namespace PressRight
     /// </summary>
     public bool TestTouchCalibrationValues(UInt16 xmin, UInt16 xmax, UInt16 ymin, UInt16 ymax)
     {
+      byte[] sndBuf = new byte[10];
       byte[] rcvBuf = new byte[10];
-      byte[] snd2B = new byte[10];
 
-      rcvBuf[0] = 37;
+      sndBuf[0] = 37;
 
       byte[] bu = BitConverter.GetBytes(xmin);
-      rcvBuf[1] = bu[1];
-      rcvBuf[2] = bu[0];
+      sndBuf[1] = bu[1];
+      sndBuf[2] = bu[0];
 
       bu = BitConverter.GetBytes(xmax);
-      rcvBuf[3] = bu[1];
-      rcvBuf[4] = bu[0];
+      sndBuf[3] = bu[1];
+      sndBuf[4] = bu[0];
 
       bu = BitConverter.GetBytes(ymin);
-      rcvBuf[5] = bu[1];
-      rcvBuf[6] = bu[0];
+      sndBuf[5] = bu[1];
+      sndBuf[6] = bu[0];
 
       bu = BitConverter.GetBytes(ymax);
-      rcvBuf[7] = bu[1];
-      rcvBuf[8] = bu[0];
+      sndBuf[7] = bu[1];
+      sndBuf[8] = bu[0];
 
       try
       {
-        DisplayControllerComm(rcvBuf, 9, snd2B, 0, false);
+        DisplayControllerComm(sndBuf, 9, rcvBuf, 0, false);
       }
       catch(Exception)
       {
