@@ -192,7 +192,7 @@ namespace PressRight
             int Cks = 0x00;
 
             buffTX[0] = 0x02;
-            buffTX[1] = 0x13;
+            buffTX[1] = cmd19;
             buffTX[2] = 0x01;
 
             // Same length and checksum rule as Invia: for the bytes {2, 0x13, 1}, the length
@@ -219,7 +219,7 @@ namespace PressRight
         public void ResetCPU(bool AlsoBridge)
         {
             buffTX[0] = 0x02;
-            buffTX[1] = 0x13;
+            buffTX[1] = cmd19;
             if (AlsoBridge)
                 buffTX[2] = 0;
             else
@@ -1038,11 +1038,9 @@ namespace PressRight
         /// </summary>
         public byte ReadCpuBootloaderVersion()
         {
-            byte Buff = 0x00;
             Comm1.WriteByte(0x0A);
             Thread.Sleep(10);
-            Buff = Comm1.ReadByte();
-            return Buff;
+            return Comm1.ReadByte();
         }
 
         public bool ResetCpuBootloader()
@@ -1092,8 +1090,7 @@ namespace PressRight
         {
             try
             {
-                byte Valore = Comm1.ReadByte();
-                return Valore == 1;
+                return Comm1.ReadByte() == 1;
             }
             catch (Exception)
             {
