@@ -646,10 +646,10 @@ namespace PressRightLib
             FirmwareInfo.MaxNumCheckPoint = buffRX[4]; // Massimo numero punti check
             FirmwareInfo.MeasuredDataSize = buffRX[5];
             FirmwareInfo.ForElectricPress = (buffRX[6] & 0x08) != 0; // PRESSA ELETTRICA
-            bool DimColoreNV = (buffRX[6] & 0x10) != 0; // PRESSA con scheda SD
+            bool LavoriSuSD = (buffRX[6] & 0x10) != 0; // PRESSA con scheda SD
             FirmwareInfo.NoKeyboard = (buffRX[6] & 0x20) != 0; // PRESSA senza tastiera
             // A controller that stores jobs on SD is refused, after the flags have been recorded.
-            if (DimColoreNV)
+            if (LavoriSuSD)
             {
                 throw new Exception("Saving jobs on SD is not supported.");
             }
