@@ -373,8 +373,8 @@ namespace PressRightLib
         }
 
         /// <summary>
-        /// Decodes the status reply into flags. Bit masks on var81: bit 2 is new configuration, bit
-        /// 0 new job, bit 4 new code, bit 6 new acquisition, bit 7 sync request; bit 6 of var82 is
+        /// Decodes the status reply into flags. Bit masks on flag1: bit 2 is new configuration, bit
+        /// 0 new job, bit 4 new code, bit 6 new acquisition, bit 7 sync request; bit 6 of flag2 is
         /// a completed piece. Every output is zeroed first, so on failure the caller sees no flags;
         /// it returns false when the read throws.
         /// </summary>
@@ -393,14 +393,14 @@ namespace PressRightLib
 
             try
             {
-                ReadStatusRipZ (out byte var81, out byte var82, out int jobNumb, out byte phaseNumb, out byte repetition);
+                ReadStatusRipZ (out byte flag1, out byte flag2, out int jobNumb, out byte phaseNumb, out byte repetition);
 
-                newCofig = (var81 & 0b100) != 0;
-                newJob = (var81 & 0b1) != 0;
-                newAcquisition = (var81 & 0b1000000) != 0;
-                newCode = (var81 & 0b10000) != 0;
-                syncReq = (var81 & 0b10000000) != 0;
-                newPiece = (var82 & 0b1000000) != 0;
+                newCofig = (flag1 & 0b100) != 0;
+                newJob = (flag1 & 0b1) != 0;
+                newAcquisition = (flag1 & 0b1000000) != 0;
+                newCode = (flag1 & 0b10000) != 0;
+                syncReq = (flag1 & 0b10000000) != 0;
+                newPiece = (flag2 & 0b1000000) != 0;
                 job = jobNumb;
                 phase = phaseNumb;
                 rip = repetition;
