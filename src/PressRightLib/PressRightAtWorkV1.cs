@@ -198,15 +198,15 @@ namespace PressRightLib
                     cont = LeggiConfigurazione();
                     if (cont)
                     {
-                        bool c, l;
-                        int j, p, m;
-                        bool A, s;
+                        bool nc, nj;
+                        int jb, phase, rip;
+                        bool na, np;
 
-                        cont = AggiornaStato(out c, out l, out _, out _, out j, out p, out m, out A, out s);
+                        cont = AggiornaStato(out nc, out nj, out _, out _, out jb, out phase, out rip, out na, out np);
                         if (cont)
                         {
-                            leggiConfig = c;
-                            if (c)
+                            leggiConfig = nc;
+                            if (nc)
                                 leggiLavoro = true;
                             // ReadingConfigurationCompleted fires only once a reread is no longer
                             // requested.
@@ -231,16 +231,16 @@ namespace PressRightLib
                     cont = LeggiLavoroAttuale();
                     if (cont)
                     {
-                        bool N, G;
-                        cont = AggiornaStato(out N, out G, out _, out _, out _, out _, out _, out _, out _);
+                        bool nc, nj;
+                        cont = AggiornaStato(out nc, out nj, out _, out _, out _, out _, out _, out _, out _);
                         if (cont)
                         {
                             // A new-configuration flag seen here forces a configuration reread,
                             // and that in turn keeps the job pending, so the job is never marked
                             // complete against a stale configuration.
-                            if (N)
+                            if (nc)
                                 leggiConfig = true;
-                            leggiLavoro = G || leggiConfig;
+                            leggiLavoro = nj || leggiConfig;
                             if (!leggiLavoro)
                             {
                                 ReadingJobCompleted?.Invoke();
