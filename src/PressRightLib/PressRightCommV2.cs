@@ -1699,7 +1699,7 @@ namespace PressRightLib
 		// 5 : elaborazione in asta e in esterno . NVRam code 31
 		// 6 : con ethernet/usb, eteso .......... NVRam code 32
 		// 7 : con ethernet/usb, eteso presse elet NVRam code 33
-		public byte xxxFormatoNVRAM
+		public byte FormatoNVRAM
 		{
             // Needs Protocol and Extension from ReadProtocol and PressaElettrica from
             // ReadInfoHardware.
