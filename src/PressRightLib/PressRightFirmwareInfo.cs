@@ -183,7 +183,7 @@ namespace PressRightLib
         /// </summary>
         /// <param name="str"></param>
         /// <returns></returns>
-        public byte[] xxxEncodeString(string str)
+        public byte[] EncodeString(string str)
         {
             var buffer = new byte[str.Length];
             for(int i=0; i<str.Length; i++)
