@@ -42,7 +42,7 @@ namespace PressRightLib
         /// <param name="buffer">buffer di lettura</param>
         /// <param name="start">indice di partenza a partire dal quale leggere</param>
         /// <returns>ritorna una nuova instanza della classe</returns>
-        private InfoSingolaCurva WriteInfoFaseCurveToFile(byte[] buffer, int start)
+        private InfoSingolaCurva ReadInfoFaseCurveFromFile(byte[] buffer, int start)
         {
             // Reads a 9-byte phase header: byte 0 is the phase, byte 1 the repetitions, bytes 2-3
             // the header size, byte 4 the channel count, bytes 5-6 the frequency and bytes 7-8 the
@@ -281,7 +281,7 @@ namespace PressRightLib
         /// <param name="buffer">buffer di lettura</param>
         /// <param name="start">indice di partenza</param>
         /// <returns>l'intestazione letta</returns>
-        public InfoSingolaCurva WriteInfoFaseCurveToFile(byte[] buffer, int start)
+        public InfoSingolaCurva ReadInfoFaseCurveFromFile(byte[] buffer, int start)
         {
 
             InfoSingolaCurva info = new InfoSingolaCurva();

@@ -87,7 +87,7 @@ namespace PRsetup2.Tests
             // 1000 Hz, 250 ms; 9 bytes.
             byte[] file = File.ReadAllBytes(Dati("curve.bin"));
             new byte[] { 2, 3, 16, 0, 1, 0xE8, 3, 250, 0 }.CopyTo(file, curva.Size);
-            InfoSingolaCurva fase = curva.WriteInfoFaseCurveToFile(file, curva.Size);
+            InfoSingolaCurva fase = curva.ReadInfoFaseCurveFromFile(file, curva.Size);
             Assert.Equal(new[] { 2, 3, 16, 1, 1000, 250, 9 }, new[] { fase.phaseNumber, fase.repetitionsCount, fase.DimCurveHead, fase.numMaxCanaliOn, fase.freqAcquire, fase.timeAcquire, fase.size });
         }
 
