@@ -1341,11 +1341,11 @@ namespace PressRightLib
 			{
 				throw new Exception("Press-Right communication response too long");
 			}
-			byte[] ttt = new byte[buffRX[0]];
-			Comm1.ReadBytes(ttt, buffRX[0]);
+			byte[] buffer = new byte[buffRX[0]];
+			Comm1.ReadBytes(buffer, buffRX[0]);
 			for(int t=0; t<buffRX[0]-1; t++)
 			{
-				buffRX[t+1] = ttt[t];
+				buffRX[t+1] = buffer[t];
 			}
 			cs=0;
 			// The reply checksum covers the length byte and the data bytes, not the checksum byte
@@ -1356,7 +1356,7 @@ namespace PressRightLib
 			}
 			if (cs==0)cs=1;
 			buffRX[0]--;
-			if(ttt[buffRX[0]] != (byte)(cs & 0xFF))
+			if(buffer[buffRX[0]] != (byte)(cs & 0xFF))
 			{
 				Comm1.DiscardInBuffer();
 				throw new Exception("Press-Right communication response check sum error");
