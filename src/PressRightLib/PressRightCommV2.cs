@@ -857,8 +857,8 @@ namespace PressRightLib
             transmittedCheckSum = Comm1.ReadByte();
 
             byte myCheckSum = 0;
-            foreach (byte ASi in points)
-                myCheckSum += ASi;
+            foreach (byte b in points)
+                myCheckSum += b;
 
             if (myCheckSum == 0)
                 myCheckSum = 0x01;
