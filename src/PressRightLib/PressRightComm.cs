@@ -1177,7 +1177,7 @@ namespace PressRightLib
                 buffTX[2] = num[0];
                 buffTX[3] = num[1];
                 // Subcommand 3 equals cmd42_selectJobByNum, sent after the job number bytes.
-                buffTX[4] = 3;
+                buffTX[4] = cmd42_selectJobByNum;
                 Invia();
                 if (buffRX[0] != 1)
                 {   // Risposta errata

@@ -1132,7 +1132,7 @@ namespace PressRightLib
 				buffTX[1] = cmd42;
 				buffTX[2]=val[0];
 				buffTX[3]=val[1];
-				buffTX[4]=3;	// in stato 4 mi seleziona solo nel caso sia libero, se invece purghe mi dà errore
+				buffTX[4]=cmd42_selectJobByNum;	// in stato 4 mi seleziona solo nel caso sia libero, se invece purghe mi dà errore
 				Invia();
 				if(buffRX[0] != 1)
 				{
