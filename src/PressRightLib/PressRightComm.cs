@@ -1788,13 +1788,13 @@ namespace PressRightLib
 
             buffTX[0] = 8;
             buffTX[1] = cmd28;
-            buffTX[2] = (byte)bSecondi;
-            buffTX[3] = (byte)bMinuti;
-            buffTX[4] = (byte)bOra;
-            buffTX[5] = (byte)bGiorno;
+            buffTX[2] = bSecondi;
+            buffTX[3] = bMinuti;
+            buffTX[4] = bOra;
+            buffTX[5] = bGiorno;
             buffTX[6] = (byte)giornoDellaSettimana;
-            buffTX[7] = (byte)bMese;
-            buffTX[8] = (byte)bAnno;
+            buffTX[7] = bMese;
+            buffTX[8] = bAnno;
             Invia();
             if ((buffRX[0] != 1) || (buffRX[1] != 1))
             {   // Risposta errata

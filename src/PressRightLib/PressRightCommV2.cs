@@ -648,9 +648,9 @@ namespace PressRightLib
 
                 buffTX[0] = 4;
                 buffTX[1] = cmd41;
-                buffTX[2] = (byte)Ba[0];
-                buffTX[3] = (byte)Ba[1];
-                buffTX[4] = (byte)Ba[2];
+                buffTX[2] = Ba[0];
+                buffTX[3] = Ba[1];
+                buffTX[4] = Ba[2];
 
                 Invia();
 
@@ -1448,7 +1448,7 @@ namespace PressRightLib
 
 			// The frame plus checksum must fit the 32-byte buffTX, so command and parameters are
 			// limited to 30 bytes.
-			buffTX[(byte)(buffTX[0])] = (byte)checksum;
+			buffTX[buffTX[0]] = (byte)checksum;
 
             SendBytes(buffTX[0]+1);
 
@@ -1642,7 +1642,7 @@ namespace PressRightLib
         /// </summary>
         private void AddMapping(char c, int b)
         {
-            if (b < (int)32 || b > 255)
+            if (b < 32 || b > 255)
             {
                 throw new ArgumentException(string.Format("Code {0} for the character {1} is not allowed.", b, c));
             }

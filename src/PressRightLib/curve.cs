@@ -134,7 +134,7 @@ namespace PressRightLib
             // Tag = 9 --> Electric Press Long Story
             // Tag = 11 --> Quality Control Release 2
             // Tag = 12 --> Quality Control Release 2  Fasi Abilitate        
-            byte tag = (byte)buffer[idx++];
+            byte tag = buffer[idx++];
             // The low six bits hold the curve type, bit 6 selects long job names and bit 7 marks
             // an electric press. For example, tag 0xC7 gives type 7 with a long job name on an
             // electric press.
@@ -172,8 +172,8 @@ namespace PressRightLib
 
             this.basicInfo = new PressRightFirmwareInfo(isLongJobName);
             this.basicInfo.ForElectricPress = (tag & 0x80) != 0;
-            this.basicInfo.Protocol = (byte)buffer[idx++];
-            this.basicInfo.Extensions = (byte)buffer[idx++];
+            this.basicInfo.Protocol = buffer[idx++];
+            this.basicInfo.Extensions = buffer[idx++];
             if (this.basicInfo.Protocol != 0x2a)
             {
                 protocolVersion = 2;
@@ -188,11 +188,11 @@ namespace PressRightLib
             // terminator. idx skips the whole field wherever the terminator falls, so a length of
             // 20 advances idx by 21.
             this.basicInfo.MaxLenDeviceName = buffer[idx++];
-            DeviceName = this.basicInfo.DecodeStringNullTerminated(buffer, idx, (int)this.basicInfo.MaxLenDeviceName);
+            DeviceName = this.basicInfo.DecodeStringNullTerminated(buffer, idx, this.basicInfo.MaxLenDeviceName);
             idx += this.basicInfo.MaxLenDeviceName + 1;
 
             this.basicInfo.MaxLenJobName = buffer[idx++];
-            JobName = this.basicInfo.DecodeStringNullTerminated(buffer, idx, (int)this.basicInfo.MaxLenJobName);
+            JobName = this.basicInfo.DecodeStringNullTerminated(buffer, idx, this.basicInfo.MaxLenJobName);
             idx += this.basicInfo.MaxLenJobName + 1;
 
             // Recupera la dimensione dell'intestazione della curva
@@ -215,7 +215,7 @@ namespace PressRightLib
             }
 
             this.basicInfo.MaxLenPartNumber = buffer[idx++];
-            Serialnumber = this.basicInfo.DecodeStringNullTerminated(buffer, idx, (int)this.basicInfo.MaxLenPartNumber);
+            Serialnumber = this.basicInfo.DecodeStringNullTerminated(buffer, idx, this.basicInfo.MaxLenPartNumber);
             if (Serialnumber != "")
             {
                 protocolVersion = 2;
@@ -264,7 +264,7 @@ namespace PressRightLib
                 // Long-phase and later types add a repetition byte to each phase. Four phases then
                 // take 8 bytes instead of 4.
                 if (tagName >= RightCurve.TAG_ELECTRIC_PRESS_LONG_PHASE)
-                    numRipetMax[i] = (byte)buffer[idx++];
+                    numRipetMax[i] = buffer[idx++];
                 else
                     numRipetMax[i] = 1;
             }
