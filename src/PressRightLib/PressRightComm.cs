@@ -1460,8 +1460,7 @@ namespace PressRightLib
         /// </summary>
         public void DisplayControllerComm(byte[] buffertx, byte lentx, byte[] bufferrx, byte lenrx, bool UlraFast = false)
         {
-            byte lencmd = (byte)(lentx + 4);
-            buffTX[0] = lencmd;
+            buffTX[0] = (byte)(lentx + 4);
             buffTX[1] = cmd43;
             buffTX[2] = 9;
             if (UlraFast) buffTX[2] += 32;
@@ -1535,8 +1534,7 @@ namespace PressRightLib
             // Cancellazione buffer (over IP each exchange has a socket of its own)
             if (ComUsb) DiscardInBuffer();
 
-            byte lencmd = (byte)(lentx + 4);
-            buffTX[0] = lencmd;
+            buffTX[0] = (byte)(lentx + 4);
             buffTX[1] = cmd43;
             buffTX[2] = 33;
             buffTX[3] = lentx;
@@ -1642,8 +1640,7 @@ namespace PressRightLib
                         temp[1] = buffRX[8];
                         temp[2] = buffRX[7];
                         temp[3] = buffRX[6];
-                        UInt32 ret = BitConverter.ToUInt32(temp, 0);
-                        return ret;
+                        return BitConverter.ToUInt32(temp, 0);
                     }
                     else if (buffRX[0] == 15)
                     {   // Accettabile perchè alcune versioni CC non hanno betatonica, quindi invia solo 3 byte
@@ -1652,8 +1649,7 @@ namespace PressRightLib
                         temp[1] = buffRX[7];
                         temp[2] = buffRX[6];
                         temp[3] = buffRX[5];
-                        UInt32 ret = BitConverter.ToUInt32(temp, 0);
-                        return ret;
+                        return BitConverter.ToUInt32(temp, 0);
                     }
                     else
                     {   // Risposta errata
@@ -2123,8 +2119,7 @@ namespace PressRightLib
                 udpClient.Client.ReceiveTimeout = 1000;
 
                 IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                byte[] receivedData = udpClient.Receive(ref remoteEndPoint);
-                return receivedData;
+                return udpClient.Receive(ref remoteEndPoint);
             }
         }
         #endregion

@@ -1256,8 +1256,7 @@ namespace PressRightLib
 		/// </summary>
 		public void DisplayControllerComm(byte[] buffertx, byte lentx, byte[] bufferrx, byte lenrx, bool UlraFast = false)
 		{
-			byte lentmp = (byte)(lentx + 4);
-			buffTX[0] = lentmp;
+			buffTX[0] = (byte)(lentx + 4);
 			buffTX[1] = cmd43;
 			buffTX[2] = 0x09;
 			if(UlraFast) buffTX[2] += 0x20; // se comando speciale XFast, verrò letto in meno di 8ms invece di aspettare 30ms come default

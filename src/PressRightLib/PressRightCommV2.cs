@@ -1341,9 +1341,7 @@ namespace PressRightLib
 		/// </summary>
 		public void DisplayControllerComm(byte[] buffertx, byte lentx, byte[] bufferrx, byte lenrx, bool UlraFast = false)
 		{
-			byte nbuf = (byte)(lentx+4);
-
-			buffTX[0x00]  = nbuf;
+			buffTX[0x00]  = (byte)(lentx+4);
 			buffTX[0x01]  = cmd43;
 			// 0x09 | 0x8 equals 0x09; UlraFast adds 0x20.
 			buffTX[0x02]  = 0x09 | 0x8;		// register x & ack
