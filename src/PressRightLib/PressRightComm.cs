@@ -646,10 +646,10 @@ namespace PressRightLib
             FirmwareInfo.MaxNumCheckPoint = buffRX[4]; // Massimo numero punti check
             FirmwareInfo.MeasuredDataSize = buffRX[5];
             FirmwareInfo.ForElectricPress = (buffRX[6] & 0x08) != 0; // PRESSA ELETTRICA
-            bool DimColoreNV = (buffRX[6] & 0x10) != 0; // PRESSA con scheda SD
+            bool LavoriSuSD = (buffRX[6] & 0x10) != 0; // PRESSA con scheda SD
             FirmwareInfo.NoKeyboard = (buffRX[6] & 0x20) != 0; // PRESSA senza tastiera
             // A controller that stores jobs on SD is refused, after the flags have been recorded.
-            if (DimColoreNV)
+            if (LavoriSuSD)
             {
                 throw new Exception("Saving jobs on SD is not supported.");
             }
@@ -1177,7 +1177,7 @@ namespace PressRightLib
                 buffTX[2] = num[0];
                 buffTX[3] = num[1];
                 // Subcommand 3 equals cmd42_selectJobByNum, sent after the job number bytes.
-                buffTX[4] = 3;
+                buffTX[4] = cmd42_selectJobByNum;
                 Invia();
                 if (buffRX[0] != 1)
                 {   // Risposta errata
@@ -1460,8 +1460,7 @@ namespace PressRightLib
         /// </summary>
         public void DisplayControllerComm(byte[] buffertx, byte lentx, byte[] bufferrx, byte lenrx, bool UlraFast = false)
         {
-            byte lencmd = (byte)(lentx + 4);
-            buffTX[0] = lencmd;
+            buffTX[0] = (byte)(lentx + 4);
             buffTX[1] = cmd43;
             buffTX[2] = 9;
             if (UlraFast) buffTX[2] += 32;
@@ -1535,8 +1534,7 @@ namespace PressRightLib
             // Cancellazione buffer (over IP each exchange has a socket of its own)
             if (ComUsb) DiscardInBuffer();
 
-            byte lencmd = (byte)(lentx + 4);
-            buffTX[0] = lencmd;
+            buffTX[0] = (byte)(lentx + 4);
             buffTX[1] = cmd43;
             buffTX[2] = 33;
             buffTX[3] = lentx;
@@ -1642,8 +1640,7 @@ namespace PressRightLib
                         temp[1] = buffRX[8];
                         temp[2] = buffRX[7];
                         temp[3] = buffRX[6];
-                        UInt32 ret = BitConverter.ToUInt32(temp, 0);
-                        return ret;
+                        return BitConverter.ToUInt32(temp, 0);
                     }
                     else if (buffRX[0] == 15)
                     {   // Accettabile perchè alcune versioni CC non hanno betatonica, quindi invia solo 3 byte
@@ -1652,8 +1649,7 @@ namespace PressRightLib
                         temp[1] = buffRX[7];
                         temp[2] = buffRX[6];
                         temp[3] = buffRX[5];
-                        UInt32 ret = BitConverter.ToUInt32(temp, 0);
-                        return ret;
+                        return BitConverter.ToUInt32(temp, 0);
                     }
                     else
                     {   // Risposta errata
@@ -1788,13 +1784,13 @@ namespace PressRightLib
 
             buffTX[0] = 8;
             buffTX[1] = cmd28;
-            buffTX[2] = (byte)bSecondi;
-            buffTX[3] = (byte)bMinuti;
-            buffTX[4] = (byte)bOra;
-            buffTX[5] = (byte)bGiorno;
+            buffTX[2] = bSecondi;
+            buffTX[3] = bMinuti;
+            buffTX[4] = bOra;
+            buffTX[5] = bGiorno;
             buffTX[6] = (byte)giornoDellaSettimana;
-            buffTX[7] = (byte)bMese;
-            buffTX[8] = (byte)bAnno;
+            buffTX[7] = bMese;
+            buffTX[8] = bAnno;
             Invia();
             if ((buffRX[0] != 1) || (buffRX[1] != 1))
             {   // Risposta errata
@@ -2123,8 +2119,7 @@ namespace PressRightLib
                 udpClient.Client.ReceiveTimeout = 1000;
 
                 IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                byte[] receivedData = udpClient.Receive(ref remoteEndPoint);
-                return receivedData;
+                return udpClient.Receive(ref remoteEndPoint);
             }
         }
         #endregion

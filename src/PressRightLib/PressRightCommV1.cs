@@ -1132,7 +1132,7 @@ namespace PressRightLib
 				buffTX[1] = cmd42;
 				buffTX[2]=val[0];
 				buffTX[3]=val[1];
-				buffTX[4]=3;	// in stato 4 mi seleziona solo nel caso sia libero, se invece purghe mi dà errore
+				buffTX[4]=cmd42_selectJobByNum;	// in stato 4 mi seleziona solo nel caso sia libero, se invece purghe mi dà errore
 				Invia();
 				if(buffRX[0] != 1)
 				{
@@ -1256,8 +1256,7 @@ namespace PressRightLib
 		/// </summary>
 		public void DisplayControllerComm(byte[] buffertx, byte lentx, byte[] bufferrx, byte lenrx, bool UlraFast = false)
 		{
-			byte lentmp = (byte)(lentx + 4);
-			buffTX[0] = lentmp;
+			buffTX[0] = (byte)(lentx + 4);
 			buffTX[1] = cmd43;
 			buffTX[2] = 0x09;
 			if(UlraFast) buffTX[2] += 0x20; // se comando speciale XFast, verrò letto in meno di 8ms invece di aspettare 30ms come default
@@ -1341,11 +1340,11 @@ namespace PressRightLib
 			{
 				throw new Exception("Press-Right communication response too long");
 			}
-			byte[] ttt = new byte[buffRX[0]];
-			Comm1.ReadBytes(ttt, buffRX[0]);
+			byte[] buffer = new byte[buffRX[0]];
+			Comm1.ReadBytes(buffer, buffRX[0]);
 			for(int t=0; t<buffRX[0]-1; t++)
 			{
-				buffRX[t+1] = ttt[t];
+				buffRX[t+1] = buffer[t];
 			}
 			cs=0;
 			// The reply checksum covers the length byte and the data bytes, not the checksum byte
@@ -1356,7 +1355,7 @@ namespace PressRightLib
 			}
 			if (cs==0)cs=1;
 			buffRX[0]--;
-			if(ttt[buffRX[0]] != (byte)(cs & 0xFF))
+			if(buffer[buffRX[0]] != (byte)(cs & 0xFF))
 			{
 				Comm1.DiscardInBuffer();
 				throw new Exception("Press-Right communication response check sum error");

@@ -648,9 +648,9 @@ namespace PressRightLib
 
                 buffTX[0] = 4;
                 buffTX[1] = cmd41;
-                buffTX[2] = (byte)Ba[0];
-                buffTX[3] = (byte)Ba[1];
-                buffTX[4] = (byte)Ba[2];
+                buffTX[2] = Ba[0];
+                buffTX[3] = Ba[1];
+                buffTX[4] = Ba[2];
 
                 Invia();
 
@@ -857,8 +857,8 @@ namespace PressRightLib
             transmittedCheckSum = Comm1.ReadByte();
 
             byte myCheckSum = 0;
-            foreach (byte ASi in points)
-                myCheckSum += ASi;
+            foreach (byte b in points)
+                myCheckSum += b;
 
             if (myCheckSum == 0)
                 myCheckSum = 0x01;
@@ -1341,9 +1341,7 @@ namespace PressRightLib
 		/// </summary>
 		public void DisplayControllerComm(byte[] buffertx, byte lentx, byte[] bufferrx, byte lenrx, bool UlraFast = false)
 		{
-			byte nbuf = (byte)(lentx+4);
-
-			buffTX[0x00]  = nbuf;
+			buffTX[0x00]  = (byte)(lentx+4);
 			buffTX[0x01]  = cmd43;
 			// 0x09 | 0x8 equals 0x09; UlraFast adds 0x20.
 			buffTX[0x02]  = 0x09 | 0x8;		// register x & ack
@@ -1448,7 +1446,7 @@ namespace PressRightLib
 
 			// The frame plus checksum must fit the 32-byte buffTX, so command and parameters are
 			// limited to 30 bytes.
-			buffTX[(byte)(buffTX[0])] = (byte)checksum;
+			buffTX[buffTX[0]] = (byte)checksum;
 
             SendBytes(buffTX[0]+1);
 
@@ -1642,7 +1640,7 @@ namespace PressRightLib
         /// </summary>
         private void AddMapping(char c, int b)
         {
-            if (b < (int)32 || b > 255)
+            if (b < 32 || b > 255)
             {
                 throw new ArgumentException(string.Format("Code {0} for the character {1} is not allowed.", b, c));
             }
@@ -1699,7 +1697,7 @@ namespace PressRightLib
 		// 5 : elaborazione in asta e in esterno . NVRam code 31
 		// 6 : con ethernet/usb, eteso .......... NVRam code 32
 		// 7 : con ethernet/usb, eteso presse elet NVRam code 33
-		public byte xxxFormatoNVRAM
+		public byte FormatoNVRAM
 		{
             // Needs Protocol and Extension from ReadProtocol and PressaElettrica from
             // ReadInfoHardware.
