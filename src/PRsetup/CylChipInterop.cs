@@ -411,13 +411,13 @@ namespace PRsetup
             result = this.Chip.ReadRelease();
             // A zero cylinder release means the chip did not answer. In that case the file is
             // never opened, so it is never closed either.
-            if (((PressRightLib.PressRightCommV1)this.Chip).CylChipRelease > 0L)
+            if (this.Chip.CylChipRelease > 0L)
             {
                 FileSystem.FileOpen(1, NomeFile, OpenMode.Input, OpenAccess.Default, OpenShare.Default, -1);
                 Linea = FileSystem.LineInput(1);
                 // Only the low seven bits identify the device type. The first line of the file
                 // must be exactly "11" for type 1, and every other type is rejected.
-                if ((((PressRightLib.PressRightCommV1)this.Chip).CylChipRelease & 127L) == 1L)
+                if ((this.Chip.CylChipRelease & 127L) == 1L)
                 {
                     result = Operators.CompareString(Linea, "11", false) == 0;
                     num4 = 512u;
@@ -435,7 +435,7 @@ namespace PRsetup
                     });
                     // File handle 1 is closed here on the rejection path. On the success path it
                     // is closed after the write, so every opened path closes it.
-                    Interaction.MsgBox("The update file was not created for this device.\r\nThe code of the instrument is " + Conversions.ToString(((PressRightLib.PressRightCommV1)this.Chip).CylChipRelease & 127L), MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                    Interaction.MsgBox("The update file was not created for this device.\r\nThe code of the instrument is " + Conversions.ToString(this.Chip.CylChipRelease & 127L), MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
                 }
             }
             else
