@@ -200,7 +200,7 @@ namespace PRsetup
                 this.DimFile = num;
                 if (num == 0)
                 {
-                    Interaction.MsgBox("Wrong or empty file", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                    Interaction.MsgBox("Wrong or empty file", MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
                     return result;
                 }
                 StartTransferEventHandler startTransferEvent = this.StartTransferEvent;
@@ -246,7 +246,7 @@ namespace PRsetup
                                 // device answered but was not in update mode.
                                 erroreEvent(4);
                             }
-                            Interaction.MsgBox("Failled", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                            Interaction.MsgBox("Failled", MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
                         }
                     }
                     else if (num2 > 0)
@@ -256,7 +256,7 @@ namespace PRsetup
                         {
                             erroreEvent(5);
                         }
-                        Interaction.MsgBox("Communication error", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                        Interaction.MsgBox("Communication error", MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
                     }
                     else
                     {
@@ -435,13 +435,13 @@ namespace PRsetup
                     });
                     // File handle 1 is closed here on the rejection path. On the success path it
                     // is closed after the write, so every opened path closes it.
-                    Interaction.MsgBox("The update file was not created for this device.\r\nThe code of the instrument is " + Conversions.ToString(this.Chip.CylChipRelease & 127L), MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                    Interaction.MsgBox("The update file was not created for this device.\r\nThe code of the instrument is " + Conversions.ToString(this.Chip.CylChipRelease & 127L), MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
                 }
             }
             else
             {
                 result = false;
-                Interaction.MsgBox("Communication error", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                Interaction.MsgBox("Communication error", MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
             }
             if (result)
             {
