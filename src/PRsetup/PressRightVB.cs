@@ -4,7 +4,6 @@ using System.Text;
 using CommLibrary;
 using System.Net;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace PRsetup
 {
@@ -662,8 +661,8 @@ namespace PRsetup
             buffTX[0] = 4;
             buffTX[1] = cmd13;
             buffTX[2] = (byte)(Addr & 255);
-            buffTX[3] = (byte)(Conversion.Int((Addr & 0xFF00) / 0x100));
-            buffTX[4] = (byte)(Conversion.Int((Addr & 0xFF0000) / 0x10000));
+            buffTX[3] = (byte)((Addr & 0xFF00) / 0x100);
+            buffTX[4] = (byte)((Addr & 0xFF0000) / 0x10000);
             if (Invia())
             {
                 Dato = buffRX[1];
@@ -745,7 +744,7 @@ namespace PRsetup
                         Result = false;
                     }
                 if (byteRX == 13) break;
-                Risposta += Conversions.ToString(Strings.Chr(byteRX));
+                Risposta += Strings.Chr(byteRX);
             }
             return Result;
         }
