@@ -1,7 +1,3 @@
-using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
-using System.Runtime.CompilerServices;
-
 namespace PRsetup
 {
     /// <summary>
