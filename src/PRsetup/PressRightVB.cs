@@ -586,12 +586,12 @@ namespace PRsetup
             bool valido = true;
             UInt32 cont = 0;
             // Row count: Buffer length / 64.
-            UInt32 bank = (UInt32)(FlashInfo.Buffer.Count() >> 6);
+            UInt32 righe = (UInt32)(FlashInfo.Buffer.Count() >> 6);
             uint i, j;
 
             if (!FlashInfo.Aperta | FlashInfo.Chiusa) return false;
 
-            for (i = 0; i < bank; i++)
+            for (i = 0; i < righe; i++)
             {
                 if (FlashInfo.Cambiato[i])
                 {
@@ -638,8 +638,8 @@ namespace PRsetup
             bool valido = true;
             byte dato = 0;
 
-            uint bank = ((uint)FlashInfo.Buffer.Count() - 1);
-            for (uint i = 0; i <= bank; i++)
+            uint ultimo = ((uint)FlashInfo.Buffer.Count() - 1);
+            for (uint i = 0; i <= ultimo; i++)
             {
                 if (FlashInfo.Cambiato[i >> 6])
                 {
