@@ -398,15 +398,15 @@ namespace PRsetup
         private bool WriteCode(string NomeFile, bool UltimoBanco)
         {
             string Linea = "";
-            short num;
-            short num2;
-            uint num3;
+            short SecondoSeparatore;
+            short PrimoSeparatore;
+            uint IndirizzoByte;
             uint Indirizzo;
             short ValoreL;
             short ValoreH;
-            uint num4 = 512u;
-            uint num5 = 2048u;
-            uint num6 = 0u;
+            uint PrimaParola = 512u;
+            uint FineParole = 2048u;
+            uint FineDati = 0u;
             bool result = true;
             result = this.Chip.ReadRelease();
             // A zero cylinder release means the chip did not answer. In that case the file is
@@ -420,8 +420,8 @@ namespace PRsetup
                 if ((this.Chip.CylChipRelease & 127L) == 1L)
                 {
                     result = Operators.CompareString(Linea, "11", false) == 0;
-                    num4 = 512u;
-                    num5 = 2048u;
+                    PrimaParola = 512u;
+                    FineParole = 2048u;
                 }
                 else
                 {
@@ -447,21 +447,21 @@ namespace PRsetup
             {
                 checked
                 {
-                    // The image covers only the range from num4 to num5 at two bytes per word:
+                    // The image covers only the range from PrimaParola to FineParole at two bytes per word:
                     // (2048 - 512) * 2 = 3072 bytes. The array is one byte longer because of how
                     // the bound is written.
-                    num6 = (uint)unchecked((long)(ulong)(num5 - num4) * 2L);
-                    byte[] array = new byte[(int)num6 + 1];
-                    int num7 = (int)(unchecked((long)(ulong)num6) - 1L);
+                    FineDati = (uint)unchecked((long)(ulong)(FineParole - PrimaParola) * 2L);
+                    byte[] Immagine = new byte[(int)FineDati + 1];
+                    int UltimoByte = (int)(unchecked((long)(ulong)FineDati) - 1L);
                     // Unwritten cells stay at 255, so gaps between lines in the file go to the
                     // chip as 0xFF rather than 0x00.
-                    for (int i = 0; i <= num7; i++)
+                    for (int i = 0; i <= UltimoByte; i++)
                     {
-                        array[i] = 255;
+                        Immagine[i] = 255;
                     }
-                    // num6 is reused from here on as the end of the highest byte written so far.
+                    // FineDati is reused from here on as the end of the highest byte written so far.
                     // It no longer holds the buffer size.
-                    num6 = 0u;
+                    FineDati = 0u;
                     while (!FileSystem.EOF(1))
                     {
                         Linea = FileSystem.LineInput(1);
@@ -471,33 +471,33 @@ namespace PRsetup
                         // After decoding, a line is parsed as "address:low:high". Each field is
                         // read with Val, so a missing or non-numeric field becomes 0 rather than
                         // an error: the colons are sought as if two more ended the line.
-                        num2 = (short)Strings.InStr(1, Linea + "::", ":", CompareMethod.Binary);
-                        num3 = (uint)Math.Round(Conversion.Val(Strings.Mid(Linea, 1, (int)((short)-1 + num2))));
-                        num = (short)Strings.InStr(1 + num2, Linea + "::", ":", CompareMethod.Binary);
-                        ValoreL = (short)Math.Round(Conversion.Val(Strings.Mid(Linea, 1 + num2, (int)((short)(0 - num2 + num)))));
-                        ValoreH = (short)Math.Round(Conversion.Val(Strings.Mid(Linea, 1 + num)));
-                        // Byte addresses below num4 * 2 (1024) are dropped. Address 1030 is stored
+                        PrimoSeparatore = (short)Strings.InStr(1, Linea + "::", ":", CompareMethod.Binary);
+                        IndirizzoByte = (uint)Math.Round(Conversion.Val(Strings.Mid(Linea, 1, (int)((short)-1 + PrimoSeparatore))));
+                        SecondoSeparatore = (short)Strings.InStr(1 + PrimoSeparatore, Linea + "::", ":", CompareMethod.Binary);
+                        ValoreL = (short)Math.Round(Conversion.Val(Strings.Mid(Linea, 1 + PrimoSeparatore, (int)((short)(0 - PrimoSeparatore + SecondoSeparatore)))));
+                        ValoreH = (short)Math.Round(Conversion.Val(Strings.Mid(Linea, 1 + SecondoSeparatore)));
+                        // Byte addresses below PrimaParola * 2 (1024) are dropped. Address 1030 is stored
                         // at offset 6, which is word 3 of the image.
-                        if (num3 >= unchecked((long)(ulong)num4) * 2L)
+                        if (IndirizzoByte >= unchecked((long)(ulong)PrimaParola) * 2L)
                         {
-                            num3 = (uint)unchecked((long)num3 - unchecked((long)(ulong)num4) * 2L);
+                            IndirizzoByte = (uint)unchecked((long)IndirizzoByte - unchecked((long)(ulong)PrimaParola) * 2L);
                             // Indirizzo is computed here but not used afterwards.
-                            Indirizzo = (uint)Math.Round((double)num3 / 2.0);
-                            array[(int)(unchecked((long)(ulong)num3) + 0L)] = (byte)ValoreL;
-                            array[(int)(unchecked((long)(ulong)num3) + 1L)] = (byte)ValoreH;
-                            // num6 is set from the last line read, not from the largest address
+                            Indirizzo = (uint)Math.Round((double)IndirizzoByte / 2.0);
+                            Immagine[(int)(unchecked((long)(ulong)IndirizzoByte) + 0L)] = (byte)ValoreL;
+                            Immagine[(int)(unchecked((long)(ulong)IndirizzoByte) + 1L)] = (byte)ValoreH;
+                            // FineDati is set from the last line read, not from the largest address
                             // seen. Lines should therefore be in ascending address order, or the
                             // tail gets cut off.
-                            num6 = (uint)(unchecked((long)(ulong)num3) + 2L);
+                            FineDati = (uint)(unchecked((long)(ulong)IndirizzoByte) + 2L);
                         }
                     }
                     // If no line reached the writable range, nothing is sent and the result stays
                     // true.
-                    if (result && num6 != 0u)
+                    if (result && FineDati != 0u)
                     {
-                        // The length is given in words. For example, num6 = 3072 sends 1536 words,
-                        // starting at word address num4.
-                        result = this.Chip.WriteProgram(array, num4, (uint)Math.Round((double)num6 / 2.0));
+                        // The length is given in words. For example, FineDati = 3072 sends 1536 words,
+                        // starting at word address PrimaParola.
+                        result = this.Chip.WriteProgram(Immagine, PrimaParola, (uint)Math.Round((double)FineDati / 2.0));
                     }
                     FileSystem.FileClose(new int[]
                     {
