@@ -189,16 +189,16 @@ namespace PRsetup
         /// </summary>
         public bool ScriviFirmwareCPU(string Porta, string NomeFile, bool TieniSetup = false)
         {
-            int num;
-            short num2;
+            int LunghezzaFile;
+            short ReleaseChip;
             bool result = false;
             // An empty file name returns false without raising StartTransfer or EndTransfer.
             if (Operators.CompareString(NomeFile, "", false) != 0)
             {
                 // A file larger than int.MaxValue bytes makes this checked cast throw.
-                num = checked((int)FileSystem.FileLen(NomeFile));
-                this.DimFile = num;
-                if (num == 0)
+                LunghezzaFile = checked((int)FileSystem.FileLen(NomeFile));
+                this.DimFile = LunghezzaFile;
+                if (LunghezzaFile == 0)
                 {
                     Interaction.MsgBox("Wrong or empty file", MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
                     return result;
@@ -208,15 +208,15 @@ namespace PRsetup
                 {
                     // The progress total is the file length in hundreds of bytes. For example,
                     // 12345 bytes gives 123 steps.
-                    startTransferEvent(checked((int)Math.Round((double)num / 100.0)));
+                    startTransferEvent(checked((int)Math.Round((double)LunghezzaFile / 100.0)));
                 }
                 // Any value above zero counts as a reply. Only when bit 7 is set does the write
                 // proceed; other positive values raise error 5.
-                num2 = this.StartBootloader(Porta);
-                result = num2 > 0;
+                ReleaseChip = this.StartBootloader(Porta);
+                result = ReleaseChip > 0;
                 if (result)
                 {
-                    if ((num2 & 128) != 0)
+                    if ((ReleaseChip & 128) != 0)
                     {
                         result = true;
                         this.Esegui = true;
@@ -249,7 +249,7 @@ namespace PRsetup
                             Interaction.MsgBox("Failled", MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
                         }
                     }
-                    else if (num2 > 0)
+                    else if (ReleaseChip > 0)
                     {
                         ErroreEventHandler erroreEvent = this.ErroreEvent;
                         if (erroreEvent != null)
