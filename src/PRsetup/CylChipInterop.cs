@@ -574,23 +574,23 @@ namespace PRsetup
         /// </summary>
         private void AddByteCodificato(ref byte Valore, ref short Indice)
         {
-            short num = Valore;
+            short Codificato = Valore;
             if ((8 - Indice & 2) == 0)
             {
-                num ^= 64;
+                Codificato ^= 64;
             }
             // An odd value has 255 added before halving. For example, 3 becomes 258 and then 129
             // after the division by two.
-            if ((num & 1) != 0)
+            if ((Codificato & 1) != 0)
             {
-                num += 256;
-                num -= 1;
+                Codificato += 256;
+                Codificato -= 1;
             }
-            // Math.Round rounds halves to even, but num is always even at this point, so the
+            // Math.Round rounds halves to even, but Codificato is always even at this point, so the
             // division is exact.
-            num = (short)Math.Round((double)num / 2.0);
-            num ^= 4;
-            AddByte(checked((byte)num));
+            Codificato = (short)Math.Round((double)Codificato / 2.0);
+            Codificato ^= 4;
+            AddByte(checked((byte)Codificato));
         }
 
         private void AddByte(byte NewByte)
