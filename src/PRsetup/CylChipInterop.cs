@@ -510,8 +510,7 @@ namespace PRsetup
 
         private bool SendWordToBuffer(ref int Indirizzo, short EraseSize, short CheckSize, byte ByteL, byte ByteH)
         {
-            bool result = true;
-            return result;
+            return true;
         }
 
         /// <summary>
