@@ -189,18 +189,18 @@ namespace PRsetup
         /// </summary>
         public bool ScriviFirmwareCPU(string Porta, string NomeFile, bool TieniSetup = false)
         {
-            int num;
-            short num2;
+            int LunghezzaFile;
+            short ReleaseChip;
             bool result = false;
             // An empty file name returns false without raising StartTransfer or EndTransfer.
             if (Operators.CompareString(NomeFile, "", false) != 0)
             {
                 // A file larger than int.MaxValue bytes makes this checked cast throw.
-                num = checked((int)FileSystem.FileLen(NomeFile));
-                this.DimFile = num;
-                if (num == 0)
+                LunghezzaFile = checked((int)FileSystem.FileLen(NomeFile));
+                this.DimFile = LunghezzaFile;
+                if (LunghezzaFile == 0)
                 {
-                    Interaction.MsgBox("Wrong or empty file", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                    Interaction.MsgBox("Wrong or empty file", MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
                     return result;
                 }
                 StartTransferEventHandler startTransferEvent = this.StartTransferEvent;
@@ -208,15 +208,15 @@ namespace PRsetup
                 {
                     // The progress total is the file length in hundreds of bytes. For example,
                     // 12345 bytes gives 123 steps.
-                    startTransferEvent(checked((int)Math.Round((double)num / 100.0)));
+                    startTransferEvent(checked((int)Math.Round((double)LunghezzaFile / 100.0)));
                 }
                 // Any value above zero counts as a reply. Only when bit 7 is set does the write
                 // proceed; other positive values raise error 5.
-                num2 = this.StartBootloader(Porta);
-                result = num2 > 0;
+                ReleaseChip = this.StartBootloader(Porta);
+                result = ReleaseChip > 0;
                 if (result)
                 {
-                    if ((num2 & 128) != 0)
+                    if ((ReleaseChip & 128) != 0)
                     {
                         result = true;
                         this.Esegui = true;
@@ -246,17 +246,17 @@ namespace PRsetup
                                 // device answered but was not in update mode.
                                 erroreEvent(4);
                             }
-                            Interaction.MsgBox("Failled", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                            Interaction.MsgBox("Failled", MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
                         }
                     }
-                    else if (num2 > 0)
+                    else if (ReleaseChip > 0)
                     {
                         ErroreEventHandler erroreEvent = this.ErroreEvent;
                         if (erroreEvent != null)
                         {
                             erroreEvent(5);
                         }
-                        Interaction.MsgBox("Communication error", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                        Interaction.MsgBox("Communication error", MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
                     }
                     else
                     {
@@ -398,30 +398,30 @@ namespace PRsetup
         private bool WriteCode(string NomeFile, bool UltimoBanco)
         {
             string Linea = "";
-            short num;
-            short num2;
-            uint num3;
+            short SecondoSeparatore;
+            short PrimoSeparatore;
+            uint IndirizzoByte;
             uint Indirizzo;
             short ValoreL;
             short ValoreH;
-            uint num4 = 512u;
-            uint num5 = 2048u;
-            uint num6 = 0u;
+            uint PrimaParola = 512u;
+            uint FineParole = 2048u;
+            uint FineDati = 0u;
             bool result = true;
             result = this.Chip.ReadRelease();
             // A zero cylinder release means the chip did not answer. In that case the file is
             // never opened, so it is never closed either.
-            if (((PressRightLib.PressRightCommV1)this.Chip).CylChipRelease > 0L)
+            if (this.Chip.CylChipRelease > 0L)
             {
                 FileSystem.FileOpen(1, NomeFile, OpenMode.Input, OpenAccess.Default, OpenShare.Default, -1);
                 Linea = FileSystem.LineInput(1);
                 // Only the low seven bits identify the device type. The first line of the file
                 // must be exactly "11" for type 1, and every other type is rejected.
-                if ((((PressRightLib.PressRightCommV1)this.Chip).CylChipRelease & 127L) == 1L)
+                if ((this.Chip.CylChipRelease & 127L) == 1L)
                 {
                     result = Operators.CompareString(Linea, "11", false) == 0;
-                    num4 = 512u;
-                    num5 = 2048u;
+                    PrimaParola = 512u;
+                    FineParole = 2048u;
                 }
                 else
                 {
@@ -435,33 +435,33 @@ namespace PRsetup
                     });
                     // File handle 1 is closed here on the rejection path. On the success path it
                     // is closed after the write, so every opened path closes it.
-                    Interaction.MsgBox("The update file was not created for this device.\r\nThe code of the instrument is " + Conversions.ToString(((PressRightLib.PressRightCommV1)this.Chip).CylChipRelease & 127L), MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                    Interaction.MsgBox("The update file was not created for this device.\r\nThe code of the instrument is " + Conversions.ToString(this.Chip.CylChipRelease & 127L), MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
                 }
             }
             else
             {
                 result = false;
-                Interaction.MsgBox("Communication error", MsgBoxStyle.Exclamation, (object)MyProject.Application.Info.AssemblyName);
+                Interaction.MsgBox("Communication error", MsgBoxStyle.Exclamation, MyProject.Application.Info.AssemblyName);
             }
             if (result)
             {
                 checked
                 {
-                    // The image covers only the range from num4 to num5 at two bytes per word:
+                    // The image covers only the range from PrimaParola to FineParole at two bytes per word:
                     // (2048 - 512) * 2 = 3072 bytes. The array is one byte longer because of how
                     // the bound is written.
-                    num6 = (uint)unchecked((long)(ulong)(num5 - num4) * 2L);
-                    byte[] array = new byte[(int)num6 + 1];
-                    int num7 = (int)(unchecked((long)(ulong)num6) - 1L);
+                    FineDati = (uint)unchecked((long)(ulong)(FineParole - PrimaParola) * 2L);
+                    byte[] Immagine = new byte[(int)FineDati + 1];
+                    int UltimoByte = (int)(unchecked((long)(ulong)FineDati) - 1L);
                     // Unwritten cells stay at 255, so gaps between lines in the file go to the
                     // chip as 0xFF rather than 0x00.
-                    for (int i = 0; i <= num7; i++)
+                    for (int i = 0; i <= UltimoByte; i++)
                     {
-                        array[i] = 255;
+                        Immagine[i] = 255;
                     }
-                    // num6 is reused from here on as the end of the highest byte written so far.
+                    // FineDati is reused from here on as the end of the highest byte written so far.
                     // It no longer holds the buffer size.
-                    num6 = 0u;
+                    FineDati = 0u;
                     while (!FileSystem.EOF(1))
                     {
                         Linea = FileSystem.LineInput(1);
@@ -471,33 +471,33 @@ namespace PRsetup
                         // After decoding, a line is parsed as "address:low:high". Each field is
                         // read with Val, so a missing or non-numeric field becomes 0 rather than
                         // an error: the colons are sought as if two more ended the line.
-                        num2 = (short)Strings.InStr(1, Linea + "::", ":", CompareMethod.Binary);
-                        num3 = (uint)Math.Round(Conversion.Val(Strings.Mid(Linea, 1, (int)((short)-1 + num2))));
-                        num = (short)Strings.InStr(1 + num2, Linea + "::", ":", CompareMethod.Binary);
-                        ValoreL = (short)Math.Round(Conversion.Val(Strings.Mid(Linea, 1 + num2, (int)((short)(0 - num2 + num)))));
-                        ValoreH = (short)Math.Round(Conversion.Val(Strings.Mid(Linea, 1 + num)));
-                        // Byte addresses below num4 * 2 (1024) are dropped. Address 1030 is stored
+                        PrimoSeparatore = (short)Strings.InStr(1, Linea + "::", ":", CompareMethod.Binary);
+                        IndirizzoByte = (uint)Math.Round(Conversion.Val(Strings.Mid(Linea, 1, (int)((short)-1 + PrimoSeparatore))));
+                        SecondoSeparatore = (short)Strings.InStr(1 + PrimoSeparatore, Linea + "::", ":", CompareMethod.Binary);
+                        ValoreL = (short)Math.Round(Conversion.Val(Strings.Mid(Linea, 1 + PrimoSeparatore, (int)((short)(0 - PrimoSeparatore + SecondoSeparatore)))));
+                        ValoreH = (short)Math.Round(Conversion.Val(Strings.Mid(Linea, 1 + SecondoSeparatore)));
+                        // Byte addresses below PrimaParola * 2 (1024) are dropped. Address 1030 is stored
                         // at offset 6, which is word 3 of the image.
-                        if (num3 >= unchecked((long)(ulong)num4) * 2L)
+                        if (IndirizzoByte >= unchecked((long)(ulong)PrimaParola) * 2L)
                         {
-                            num3 = (uint)unchecked((long)num3 - unchecked((long)(ulong)num4) * 2L);
+                            IndirizzoByte = (uint)unchecked((long)IndirizzoByte - unchecked((long)(ulong)PrimaParola) * 2L);
                             // Indirizzo is computed here but not used afterwards.
-                            Indirizzo = (uint)Math.Round((double)num3 / 2.0);
-                            array[(int)(unchecked((long)(ulong)num3) + 0L)] = (byte)ValoreL;
-                            array[(int)(unchecked((long)(ulong)num3) + 1L)] = (byte)ValoreH;
-                            // num6 is set from the last line read, not from the largest address
+                            Indirizzo = (uint)Math.Round((double)IndirizzoByte / 2.0);
+                            Immagine[(int)(unchecked((long)(ulong)IndirizzoByte) + 0L)] = (byte)ValoreL;
+                            Immagine[(int)(unchecked((long)(ulong)IndirizzoByte) + 1L)] = (byte)ValoreH;
+                            // FineDati is set from the last line read, not from the largest address
                             // seen. Lines should therefore be in ascending address order, or the
                             // tail gets cut off.
-                            num6 = (uint)(unchecked((long)(ulong)num3) + 2L);
+                            FineDati = (uint)(unchecked((long)(ulong)IndirizzoByte) + 2L);
                         }
                     }
                     // If no line reached the writable range, nothing is sent and the result stays
                     // true.
-                    if (result && num6 != 0u)
+                    if (result && FineDati != 0u)
                     {
-                        // The length is given in words. For example, num6 = 3072 sends 1536 words,
-                        // starting at word address num4.
-                        result = this.Chip.WriteProgram(array, num4, (uint)Math.Round((double)num6 / 2.0));
+                        // The length is given in words. For example, FineDati = 3072 sends 1536 words,
+                        // starting at word address PrimaParola.
+                        result = this.Chip.WriteProgram(Immagine, PrimaParola, (uint)Math.Round((double)FineDati / 2.0));
                     }
                     FileSystem.FileClose(new int[]
                     {
@@ -510,8 +510,7 @@ namespace PRsetup
 
         private bool SendWordToBuffer(ref int Indirizzo, short EraseSize, short CheckSize, byte ByteL, byte ByteH)
         {
-            bool result = true;
-            return result;
+            return true;
         }
 
         /// <summary>
@@ -574,23 +573,23 @@ namespace PRsetup
         /// </summary>
         private void AddByteCodificato(ref byte Valore, ref short Indice)
         {
-            short num = Valore;
+            short Codificato = Valore;
             if ((8 - Indice & 2) == 0)
             {
-                num ^= 64;
+                Codificato ^= 64;
             }
             // An odd value has 255 added before halving. For example, 3 becomes 258 and then 129
             // after the division by two.
-            if ((num & 1) != 0)
+            if ((Codificato & 1) != 0)
             {
-                num += 256;
-                num -= 1;
+                Codificato += 256;
+                Codificato -= 1;
             }
-            // Math.Round rounds halves to even, but num is always even at this point, so the
+            // Math.Round rounds halves to even, but Codificato is always even at this point, so the
             // division is exact.
-            num = (short)Math.Round((double)num / 2.0);
-            num ^= 4;
-            AddByte(checked((byte)num));
+            Codificato = (short)Math.Round((double)Codificato / 2.0);
+            Codificato ^= 4;
+            AddByte(checked((byte)Codificato));
         }
 
         private void AddByte(byte NewByte)

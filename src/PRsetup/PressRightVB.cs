@@ -4,7 +4,6 @@ using System.Text;
 using CommLibrary;
 using System.Net;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace PRsetup
 {
@@ -587,12 +586,12 @@ namespace PRsetup
             bool valido = true;
             UInt32 cont = 0;
             // Row count: Buffer length / 64.
-            UInt32 bank = (UInt32)(FlashInfo.Buffer.Count() >> 6);
+            UInt32 righe = (UInt32)(FlashInfo.Buffer.Count() >> 6);
             uint i, j;
 
             if (!FlashInfo.Aperta | FlashInfo.Chiusa) return false;
 
-            for (i = 0; i < bank; i++)
+            for (i = 0; i < righe; i++)
             {
                 if (FlashInfo.Cambiato[i])
                 {
@@ -639,8 +638,8 @@ namespace PRsetup
             bool valido = true;
             byte dato = 0;
 
-            uint bank = ((uint)FlashInfo.Buffer.Count() - 1);
-            for (uint i = 0; i <= bank; i++)
+            uint ultimo = ((uint)FlashInfo.Buffer.Count() - 1);
+            for (uint i = 0; i <= ultimo; i++)
             {
                 if (FlashInfo.Cambiato[i >> 6])
                 {
@@ -662,8 +661,8 @@ namespace PRsetup
             buffTX[0] = 4;
             buffTX[1] = cmd13;
             buffTX[2] = (byte)(Addr & 255);
-            buffTX[3] = (byte)(Conversion.Int((Addr & 0xFF00) / 0x100));
-            buffTX[4] = (byte)(Conversion.Int((Addr & 0xFF0000) / 0x10000));
+            buffTX[3] = (byte)((Addr & 0xFF00) / 0x100);
+            buffTX[4] = (byte)((Addr & 0xFF0000) / 0x10000);
             if (Invia())
             {
                 Dato = buffRX[1];
@@ -745,7 +744,7 @@ namespace PRsetup
                         Result = false;
                     }
                 if (byteRX == 13) break;
-                Risposta += Conversions.ToString(Strings.Chr(byteRX));
+                Risposta += Strings.Chr(byteRX);
             }
             return Result;
         }
