@@ -140,7 +140,7 @@ namespace PRsetup2
                 }
                 for (char k = (char)fontLatino[j].first; k <= fontLatino[j].last; k++)
                 {
-                    char carUtf = (char)pressRight.DecodeCharacter((byte)k);
+                    char carUtf = pressRight.DecodeCharacter((byte)k);
                     if (carUtf != k)
                     {
                         // Esiste una differenza fra lo standard e PressRight

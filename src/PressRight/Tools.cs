@@ -698,7 +698,7 @@ namespace PressRight
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
                 long _TR = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, (int)txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, txt2[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     // The cast keeps only the low 8 bits of each UTF-16 character. Characters
@@ -755,7 +755,7 @@ namespace PressRight
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
                 long _TR = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, (int)txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, txt2[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     memory[ptr_Text + ii] = (byte)(msg[ii]);
@@ -804,7 +804,7 @@ namespace PressRight
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
                 long _TR = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, (int)txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, txt2[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     memory[ptr_Text + ii] = (byte)(msg[ii]);
@@ -851,7 +851,7 @@ namespace PressRight
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
                 long _TR = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, (int)txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, txt2[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     memory[ptr_Text + ii] = (byte)(msg[ii]);

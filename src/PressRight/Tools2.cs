@@ -979,7 +979,7 @@ namespace PressRight
 				// NVRamSize 524288, FieldBusMemorySize 1024 and MyBufferSize 2048, the bases are
 				// 524062, 523038 and 520990. The sizes must add up to no more than NVRamSize, or
 				// the uint subtraction wraps.
-				uint TestResultBase = (uint)(NVramSize - 226);
+				uint TestResultBase = NVramSize - 226;
 				uint MemoryBase = (uint)(TestResultBase - Strumento.FieldBusMemorySize);
 				uint MyBufferBase = (uint)(MemoryBase - Strumento.MyBufferSize);
 				uint BufferData = MyBufferBase;    // rimango a decidere se devo salvarmi i dati precedenti o lavorare su un buffer
