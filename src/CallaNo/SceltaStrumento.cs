@@ -283,9 +283,8 @@ private async System.Threading.Tasks.Task RefreshEthernetDevicesAsync()
         try
         {
 				// Non-blocking discovery via the shared client.
-            BeldeBex.LanInstrumentClient tempUDP = Ethernet;
             // If discovery throws, ethernetDevices and the grid rows stay as they were.
-            ethernetDevices = (await tempUDP.InterrogaAsync(null, default(System.Threading.CancellationToken))).ToList();
+            ethernetDevices = (await Ethernet.InterrogaAsync(null, default(System.Threading.CancellationToken))).ToList();
 				
 				// Check if form is being disposed
             if (this.IsDisposed)

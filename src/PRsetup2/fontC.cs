@@ -357,8 +357,7 @@ namespace PRsetup2
         private int CalculateBytesPerLine(int width)
         {
             int bitPerLinea = (width * 2); // 2 bit per pixel x 16 pixel = 32 bit
-            int numeroByte = (bitPerLinea + 7) / 8; // 4bytes = 32 bit/8 bit
-            return numeroByte;
+            return (bitPerLinea + 7) / 8; // 4bytes = 32 bit/8 bit
         }
 
         #endregion
@@ -419,8 +418,7 @@ namespace PRsetup2
         string CreaLineaOffset(int offset, int charNumber)
         {
             string hexOffset = offset.ToString("X6"); // Converti offset in formato esadecimale a 6 cifre
-            string result = $"    0x{hexOffset.Substring(4, 2)}, 0x{hexOffset.Substring(2, 2)}, 0x{hexOffset.Substring(0, 2)},       // Character - {charNumber}, offset (0x{hexOffset})";
-            return result;
+            return $"    0x{hexOffset.Substring(4, 2)}, 0x{hexOffset.Substring(2, 2)}, 0x{hexOffset.Substring(0, 2)},       // Character - {charNumber}, offset (0x{hexOffset})";
         }
 
         /// <summary>

@@ -947,9 +947,7 @@ namespace PressRight
         public static SortedDictionary<char, int> SortByCharacterCode(Dictionary<char, int> charCount)
         {
             // Ordina il dizionario per codice carattere
-            SortedDictionary<char, int> sortedOccurrences = new SortedDictionary<char, int>(charCount);
-
-            return sortedOccurrences;
+            return new SortedDictionary<char, int>(charCount);
         }
 
         /// <summary>

@@ -549,9 +549,7 @@ namespace PressRight
 
 
 			// SortedDictionary orders the characters by their code.
-			SortedDictionary<char, int> sortedOccurrences = new SortedDictionary<char, int>(charCount);
-
-			return sortedOccurrences;
+			return new SortedDictionary<char, int>(charCount);
 		}
 
 		public static void xxWriteToFile(string filename, SortedDictionary<char, int> sortedOccurrences)
