@@ -485,11 +485,11 @@ namespace PRsetup2
                             // 15-11, the top 6 green bits to 10-5, and the top 5 blue bits to 4-0.
                             // Example: r=255, g=128, b=64 gives 0xFC08, stored as 0x08 then 0xFC.
                             // Alpha is copied unchanged.
-                            UInt16 rgb888 = (UInt16)(((r & 0xF8) << 8) | ((gC & 0xFC) << 3) | (b >> 3));
+                            UInt16 rgb565 = (UInt16)(((r & 0xF8) << 8) | ((gC & 0xFC) << 3) | (b >> 3));
                             // primo byte = alpha, poi colore 565.
                             data[p++] = a;                             // Alpha
-                            data[p++] = (Byte)(rgb888 & 0xFF);         // R5G6B5 LSB
-                            data[p++] = (Byte)((rgb888 >> 8) & 0xFF);  // R5G6B5 MSB
+                            data[p++] = (Byte)(rgb565 & 0xFF);         // R5G6B5 LSB
+                            data[p++] = (Byte)((rgb565 >> 8) & 0xFF);  // R5G6B5 MSB
                         }
                     }
                 }
