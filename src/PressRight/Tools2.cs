@@ -167,15 +167,15 @@ namespace PressRight
 				int Index;
 				string Val;
 
-				int a1, a2;
-				a1 = linee[i].IndexOf('\"');
-				a2 = linee[i].LastIndexOf('\"');
-				if (a1 >= 0 && a2 > a1)
+				int primaVirgoletta, ultimaVirgoletta;
+				primaVirgoletta = linee[i].IndexOf('\"');
+				ultimaVirgoletta = linee[i].LastIndexOf('\"');
+				if (primaVirgoletta >= 0 && ultimaVirgoletta > primaVirgoletta)
 				{
-					Val = linee[i].Substring(0, a1);
+					Val = linee[i].Substring(0, primaVirgoletta);
 					if (Int32.TryParse(Val, out Index))
 					{
-						Val = linee[i].Substring(a1 + 1, a2 - a1 - 1);
+						Val = linee[i].Substring(primaVirgoletta + 1, ultimaVirgoletta - primaVirgoletta - 1);
 						// A duplicate index records its details in the static error properties.
 						// The Add that follows then throws ArgumentException for the same key.
 						if (Elenco.ContainsKey(Index))
