@@ -452,11 +452,11 @@ private async void timer1_Tick(object sender, System.EventArgs e)
         riga.CreateCells(this.dataGridViewInstruments);
         riga.Tag = "USB:" + SerialNumber;
 			
-        string myELement = KnowsDevices.InfoDevice("USB:" + SerialNumber);
-        if (string.IsNullOrEmpty(myELement))
-            myELement = ModelName;
+        string deviceName = KnowsDevices.InfoDevice("USB:" + SerialNumber);
+        if (string.IsNullOrEmpty(deviceName))
+            deviceName = ModelName;
 
-        riga.Cells[0].Value = myELement;
+        riga.Cells[0].Value = deviceName;
         riga.Cells[1].Value = "USB";
         riga.Cells[2].Value = SerialNumber;
 			
