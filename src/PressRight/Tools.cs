@@ -696,9 +696,9 @@ namespace PressRight
                 // A text over 100 characters is cut to 99, so at least one zero byte follows it in
                 // its slot. A text of exactly 100 characters fills the slot with no zero after it.
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
-                long _TR = -1;
+                long posUtf7 = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, txt2[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     // The cast keeps only the low 8 bits of each UTF-16 character. Characters
@@ -753,9 +753,9 @@ namespace PressRight
                 string msg = txt2[i4].Text;
                 if (msg == "") msg = " ";
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
-                long _TR = -1;
+                long posUtf7 = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, txt2[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     memory[ptr_Text + ii] = (byte)(msg[ii]);
@@ -802,9 +802,9 @@ namespace PressRight
                 string msg = txt2[i4].Text;
                 if (msg == "") msg = " ";
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
-                long _TR = -1;
+                long posUtf7 = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, txt2[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     memory[ptr_Text + ii] = (byte)(msg[ii]);
@@ -849,9 +849,9 @@ namespace PressRight
                 string msg = txt2[i4].Text;
                 if (msg == "") msg = " ";
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
-                long _TR = -1;
+                long posUtf7 = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref _TR)) ConvertError(testSP1, txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, txt2[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     memory[ptr_Text + ii] = (byte)(msg[ii]);
