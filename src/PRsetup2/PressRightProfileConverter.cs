@@ -299,7 +299,7 @@ namespace PRsetup2
             }
 
             // Bit 2 is set for every preset except the one whose enum value is 0.
-            if (Profilo.TipoMacchina != 0)
+            if (Profilo.TipoMacchina != PressRightProfile.PresetType.SoloCatena)
             {
                 b |= (1 << 2);
             }
@@ -312,7 +312,7 @@ namespace PRsetup2
             byte b = 0;
 
             // Bit 5 is set for electric cylinders, except the SA70 type.
-            if (Profilo.TipoElettroPressa != 0 && Profilo.TipoElettroPressa != PressRightProfile.CylinderType.PressaSA70_until_July2016_P32_P44)
+            if (Profilo.TipoElettroPressa != PressRightProfile.CylinderType.NonElectric && Profilo.TipoElettroPressa != PressRightProfile.CylinderType.PressaSA70_until_July2016_P32_P44)
             {
                 b |= (1 << 5);
             }
@@ -341,7 +341,7 @@ namespace PRsetup2
                 b |= (1 << 0) | (1 << 1);
             }
 
-            if (Profilo.TipoElettroPressa != 0)
+            if (Profilo.TipoElettroPressa != PressRightProfile.CylinderType.NonElectric)
             {
                 b |= (1 << 4);
             }
