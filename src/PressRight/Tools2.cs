@@ -958,7 +958,7 @@ namespace PressRight
         {
 			// 1024 + 768 = 1792 (0x700) bytes of normal configuration data, published through
 			// ConfigSize.
-			ConfigSize = (1024 + 768);
+			ConfigSize = Setup.SizeOfConfig;
 			// From format 30 on, only a signature and the format number are written. The pointer
 			// block is written only for older formats.
 			if (Strumento.FormatoNVRAM > 29)
@@ -990,7 +990,7 @@ namespace PressRight
 				Scrivi3byte(32, MemoryBase);
 				Scrivi3byte(38, TestResultBase);
 				Scrivi3byte(41, BufferData);
-				Scrivi2byte(44, InitData);
+				Scrivi2byte(Setup.PtrSizeStruct, InitData);
 			} 
 
 			return true;
