@@ -674,7 +674,7 @@ namespace PressRight
             long ptr_Text;
             long ptr_Medium;
             long ptr_Long;
-            List<TextData> txt2;
+            List<TextData> langTexts;
             
             // L1 layout, after the configuration block and its units table: a byte 29 at
             // PtrLowerLang1, the big-endian text count in the next two bytes, and 104-byte records
@@ -682,15 +682,15 @@ namespace PressRight
             // medium area and a 2-byte index. The medium area starts 2029 bytes after the records.
             ptr_Text = ptr_Primary + PtrLowerLang1;
 
-            txt2 = Text.Where(word => word.Lang == L1).ToList();
+            langTexts = Text.Where(word => word.Lang == L1).ToList();
             Scrivi1byte(Primary + PtrLowerLang1, 29);
             ptr_Long = ptr_Text + 1;
             ptr_Text = ptr_Primary + PtrLowerLang1 + 3;
             ptr_Medium = ptr_Text + 2029;
             long ptr_CountText = 0;
-            for (int i4 = 0; i4 < txt2.Count; i4++)
+            for (int i4 = 0; i4 < langTexts.Count; i4++)
             {
-                string msg = txt2[i4].Text;
+                string msg = langTexts[i4].Text;
                 // An empty text becomes one space, so every record holds at least one character.
                 if (msg == "") msg = " ";
                 // A text over 100 characters is cut to 99, so at least one zero byte follows it in
@@ -698,7 +698,7 @@ namespace PressRight
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
                 long posUtf7 = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, langTexts[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     // The cast keeps only the low 8 bits of each UTF-16 character. Characters
@@ -710,7 +710,7 @@ namespace PressRight
                 // Scrivi2byte writes low byte first on little-endian Windows, while the counts after
                 // the marker are written high byte first.
                 Scrivi2byte(ptr_Text, ptr_Primary + MediumPtrStr + ptr_CountText);
-                Scrivi2byte(ptr_Text + 2, txt2[i4].Index);
+                Scrivi2byte(ptr_Text + 2, langTexts[i4].Index);
                 ptr_Text += 4;
                 // Each medium slot is CharSize1 + 1 bytes. Longer texts are cut to CharSize1 and
                 // marked with 255 in the last byte. Shorter ones are zero-padded by the cleared
@@ -738,24 +738,24 @@ namespace PressRight
 
             // The count is stored big-endian in two bytes, so more than 65535 texts would lose the
             // upper bits.
-            Scrivi1byte(Primary + PtrLowerLang1 + 1, txt2.Count >> 8);
-            Scrivi1byte(Primary + PtrLowerLang1 + 2, txt2.Count & 0xFF); //numberofstrings L1
+            Scrivi1byte(Primary + PtrLowerLang1 + 1, langTexts.Count >> 8);
+            Scrivi1byte(Primary + PtrLowerLang1 + 2, langTexts.Count & 0xFF); //numberofstrings L1
 
             // L2, L3 and L4 repeat the L1 layout from their own base offsets.
-            txt2 = Text.Where(word => word.Lang == L2).ToList();
+            langTexts = Text.Where(word => word.Lang == L2).ToList();
             Scrivi1byte(Primary + PtrLowerLang2, 29);
             ptr_Long = ptr_Primary + PtrLowerLang2 + 1;
             ptr_Text = ptr_Primary + PtrLowerLang2 + 3 ;
             ptr_Medium = ptr_Primary + PtrMediumLang2;
             ptr_CountText = 0;
-            for (int i4 = 0; i4 < txt2.Count; i4++)
+            for (int i4 = 0; i4 < langTexts.Count; i4++)
             {
-                string msg = txt2[i4].Text;
+                string msg = langTexts[i4].Text;
                 if (msg == "") msg = " ";
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
                 long posUtf7 = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, langTexts[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     memory[ptr_Text + ii] = (byte)(msg[ii]);
@@ -763,7 +763,7 @@ namespace PressRight
                 ptr_Long += 2;
                 ptr_Text += 100;
                 Scrivi2byte(ptr_Text, ptr_Primary + PtrMediumLang2 + ptr_CountText);
-                Scrivi2byte(ptr_Text + 2, txt2[i4].Index);
+                Scrivi2byte(ptr_Text + 2, langTexts[i4].Index);
                 ptr_Text += 4;
                 if (msg.Length <= CharSize1)
                 {
@@ -786,10 +786,10 @@ namespace PressRight
                 }
             }
 
-            Scrivi1byte(Primary + PtrLowerLang2 + 1, txt2.Count >> 8);
-            Scrivi1byte(Primary + PtrLowerLang2 + 2, txt2.Count & 0xFF); //numberofstrings L2
+            Scrivi1byte(Primary + PtrLowerLang2 + 1, langTexts.Count >> 8);
+            Scrivi1byte(Primary + PtrLowerLang2 + 2, langTexts.Count & 0xFF); //numberofstrings L2
 
-            txt2 = Text.Where(word => word.Lang == L3).ToList();
+            langTexts = Text.Where(word => word.Lang == L3).ToList();
             Scrivi1byte(Primary + PtrLowerLang3, 29);
             ptr_Long = ptr_Primary + PtrLowerLang3 + 1;
             ptr_Text = ptr_Primary + PtrLowerLang3 + 3;
@@ -797,14 +797,14 @@ namespace PressRight
             ptr_CountText = 0;
 
             Debug.Print("Start Lang3 1024bytes:" + ptr_Long.ToString("X4"));
-            for (int i4 = 0; i4 < txt2.Count; i4++)
+            for (int i4 = 0; i4 < langTexts.Count; i4++)
             {
-                string msg = txt2[i4].Text;
+                string msg = langTexts[i4].Text;
                 if (msg == "") msg = " ";
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
                 long posUtf7 = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, langTexts[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     memory[ptr_Text + ii] = (byte)(msg[ii]);
@@ -813,7 +813,7 @@ namespace PressRight
                 ptr_Long += 2;
                 ptr_Text += 100;
                 Scrivi2byte(ptr_Text, ptr_Primary + PtrMediumLang3 + ptr_CountText);
-                Scrivi2byte(ptr_Text + 2, txt2[i4].Index);
+                Scrivi2byte(ptr_Text + 2, langTexts[i4].Index);
                 ptr_Text += 4;
                 if (msg.Length <= CharSize1)
                 {
@@ -835,23 +835,23 @@ namespace PressRight
                     ptr_CountText += CharSize1 + 1;
                 }
             }
-            Scrivi1byte(Primary + PtrLowerLang3 + 1, txt2.Count >> 8);
-            Scrivi1byte(Primary + PtrLowerLang3 + 2, txt2.Count & 0xFF);//numberofstrings L3
+            Scrivi1byte(Primary + PtrLowerLang3 + 1, langTexts.Count >> 8);
+            Scrivi1byte(Primary + PtrLowerLang3 + 2, langTexts.Count & 0xFF);//numberofstrings L3
 
-            txt2 = Text.Where(word => word.Lang == L4).ToList();
+            langTexts = Text.Where(word => word.Lang == L4).ToList();
             Scrivi1byte(Primary + PtrLowerLang4, 29);
             ptr_Long = ptr_Primary + PtrLowerLang4 + 1;
             ptr_Text = ptr_Primary + PtrLowerLang4 + 3;
             ptr_Medium = ptr_Primary + PtrMediumLang4;
             ptr_CountText = 0;
-            for (int i4 = 0; i4 < txt2.Count; i4++)
+            for (int i4 = 0; i4 < langTexts.Count; i4++)
             {
-                string msg = txt2[i4].Text;
+                string msg = langTexts[i4].Text;
                 if (msg == "") msg = " ";
                 if (msg.Length > 100) msg = msg.Substring(0, 99);
                 long posUtf7 = -1;
                 int testSP1 = PressRightTools.getSpecialChars(msg);
-                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, txt2[i4].Index);
+                if (testSP1 >= 0 && toUTF7(msg, ref posUtf7)) ConvertError(testSP1, langTexts[i4].Index);
                 for (int ii = 0; ii < msg.Length; ii++)
                 {
                     memory[ptr_Text + ii] = (byte)(msg[ii]);
@@ -859,7 +859,7 @@ namespace PressRight
                 ptr_Long += 2;
                 ptr_Text += 100;
                 Scrivi2byte(ptr_Text, ptr_Primary + PtrMediumLang4 + ptr_CountText);
-                Scrivi2byte(ptr_Text + 2, txt2[i4].Index);
+                Scrivi2byte(ptr_Text + 2, langTexts[i4].Index);
                 ptr_Text += 4;
                 if (msg.Length <= CharSize1)
                 {
@@ -881,8 +881,8 @@ namespace PressRight
                     ptr_CountText += CharSize1 + 1;
                 }
             }
-            Scrivi1byte(Primary + PtrLowerLang4 + 1, txt2.Count >> 8);
-            Scrivi1byte(Primary + PtrLowerLang4 + 2, txt2.Count & 0xFF);//numberofstrings L4
+            Scrivi1byte(Primary + PtrLowerLang4 + 1, langTexts.Count >> 8);
+            Scrivi1byte(Primary + PtrLowerLang4 + 2, langTexts.Count & 0xFF);//numberofstrings L4
             DateTime ora = DateTime.Now;
             string Str_Date, Str_Time;
             // Written as dd.MM.yyyy whatever the current culture, so the substrings below find a
