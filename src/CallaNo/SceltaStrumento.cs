@@ -283,9 +283,8 @@ private async System.Threading.Tasks.Task RefreshEthernetDevicesAsync()
         try
         {
 				// Non-blocking discovery via the shared client.
-            BeldeBex.LanInstrumentClient tempUDP = Ethernet;
             // If discovery throws, ethernetDevices and the grid rows stay as they were.
-            ethernetDevices = (await tempUDP.InterrogaAsync(null, default(System.Threading.CancellationToken))).ToList();
+            ethernetDevices = (await Ethernet.InterrogaAsync(null, default(System.Threading.CancellationToken))).ToList();
 				
 				// Check if form is being disposed
             if (this.IsDisposed)
@@ -453,11 +452,11 @@ private async void timer1_Tick(object sender, System.EventArgs e)
         riga.CreateCells(this.dataGridViewInstruments);
         riga.Tag = "USB:" + SerialNumber;
 			
-        string myELement = KnowsDevices.InfoDevice("USB:" + SerialNumber);
-        if (string.IsNullOrEmpty(myELement))
-            myELement = ModelName;
+        string deviceName = KnowsDevices.InfoDevice("USB:" + SerialNumber);
+        if (string.IsNullOrEmpty(deviceName))
+            deviceName = ModelName;
 
-        riga.Cells[0].Value = myELement;
+        riga.Cells[0].Value = deviceName;
         riga.Cells[1].Value = "USB";
         riga.Cells[2].Value = SerialNumber;
 			

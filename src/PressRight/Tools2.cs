@@ -167,15 +167,15 @@ namespace PressRight
 				int Index;
 				string Val;
 
-				int a1, a2;
-				a1 = linee[i].IndexOf('\"');
-				a2 = linee[i].LastIndexOf('\"');
-				if (a1 >= 0 && a2 > a1)
+				int primaVirgoletta, ultimaVirgoletta;
+				primaVirgoletta = linee[i].IndexOf('\"');
+				ultimaVirgoletta = linee[i].LastIndexOf('\"');
+				if (primaVirgoletta >= 0 && ultimaVirgoletta > primaVirgoletta)
 				{
-					Val = linee[i].Substring(0, a1);
+					Val = linee[i].Substring(0, primaVirgoletta);
 					if (Int32.TryParse(Val, out Index))
 					{
-						Val = linee[i].Substring(a1 + 1, a2 - a1 - 1);
+						Val = linee[i].Substring(primaVirgoletta + 1, ultimaVirgoletta - primaVirgoletta - 1);
 						// A duplicate index records its details in the static error properties.
 						// The Add that follows then throws ArgumentException for the same key.
 						if (Elenco.ContainsKey(Index))
@@ -549,9 +549,7 @@ namespace PressRight
 
 
 			// SortedDictionary orders the characters by their code.
-			SortedDictionary<char, int> sortedOccurrences = new SortedDictionary<char, int>(charCount);
-
-			return sortedOccurrences;
+			return new SortedDictionary<char, int>(charCount);
 		}
 
 		public static void xxWriteToFile(string filename, SortedDictionary<char, int> sortedOccurrences)
@@ -960,7 +958,7 @@ namespace PressRight
         {
 			// 1024 + 768 = 1792 (0x700) bytes of normal configuration data, published through
 			// ConfigSize.
-			ConfigSize = (1024 + 768);
+			ConfigSize = Setup.SizeOfConfig;
 			// From format 30 on, only a signature and the format number are written. The pointer
 			// block is written only for older formats.
 			if (Strumento.FormatoNVRAM > 29)
@@ -979,7 +977,7 @@ namespace PressRight
 				// NVRamSize 524288, FieldBusMemorySize 1024 and MyBufferSize 2048, the bases are
 				// 524062, 523038 and 520990. The sizes must add up to no more than NVRamSize, or
 				// the uint subtraction wraps.
-				uint TestResultBase = (uint)(NVramSize - 226);
+				uint TestResultBase = NVramSize - 226;
 				uint MemoryBase = (uint)(TestResultBase - Strumento.FieldBusMemorySize);
 				uint MyBufferBase = (uint)(MemoryBase - Strumento.MyBufferSize);
 				uint BufferData = MyBufferBase;    // rimango a decidere se devo salvarmi i dati precedenti o lavorare su un buffer
@@ -992,7 +990,7 @@ namespace PressRight
 				Scrivi3byte(32, MemoryBase);
 				Scrivi3byte(38, TestResultBase);
 				Scrivi3byte(41, BufferData);
-				Scrivi2byte(44, InitData);
+				Scrivi2byte(Setup.PtrSizeStruct, InitData);
 			} 
 
 			return true;
