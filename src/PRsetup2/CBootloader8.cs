@@ -195,7 +195,7 @@ namespace PRsetup2
         {
             int check = 0;
             buffTX[0] = 0x02;
-            buffTX[1] = 0x13;
+            buffTX[1] = cmd19;
             if (panicReset)
                 buffTX[2] = 0x80;
             else
@@ -221,7 +221,7 @@ namespace PRsetup2
         {
             int check = 0;
             buffTX[0] = 0x02;
-            buffTX[1] = 0x13;
+            buffTX[1] = cmd19;
             buffTX[2] = 0x01;    // impostazioni di fabbrica oltre a rimettere a posto, calibrazioni e fotok, e numero di serie
             buffTX[0]++;
             for (int i = 0; i < buffTX[0]; i = i + 1)
@@ -246,7 +246,7 @@ namespace PRsetup2
         // Resetta World Control, e a richiesta anche il Bridge, la così detta soft reset
         {
             buffTX[0] = 0x02;
-            buffTX[1] = 0x13;
+            buffTX[1] = cmd19;
             if (AlsoBridge)
                 buffTX[2] = 0x00;    // resetta anche bridge
             else
@@ -346,7 +346,7 @@ namespace PRsetup2
         // Legge il protocollo
         {
             buffTX[0] = 1;
-            buffTX[1] = 1;
+            buffTX[1] = cmd01;
             Invia();
             if (buffRX[0] != 2)
             {
@@ -849,7 +849,7 @@ namespace PRsetup2
             {
                  byte[] buff = BitConverter.GetBytes(addr);
                 buffTX[0] = 14;
-                buffTX[1] = 40;
+                buffTX[1] = cmd40;
                 buffTX[2] = buff[0];
                 buffTX[3] = buff[1];
                 buffTX[4] = buff[2];
@@ -879,7 +879,7 @@ namespace PRsetup2
         {
             byte[] buff = BitConverter.GetBytes(address);
             buffTX[0] = 5;
-            buffTX[1] = 14;
+            buffTX[1] = cmd14;
             buffTX[2] = buff[0];
             buffTX[3] = buff[1];
             buffTX[4] = buff[2];
@@ -928,7 +928,7 @@ namespace PRsetup2
         {
             byte all = (byte)(lentx + 4);
             buffTX[0] = all;
-            buffTX[1] = 43;     // Acces to the modbus
+            buffTX[1] = cmd43;     // Acces to the modbus
             buffTX[2] = 17;     // ulra fast
             buffTX[3] = lentx;
             buffTX[4] = lenrx;
@@ -946,7 +946,7 @@ namespace PRsetup2
             for (int i = 0; i < 100; i++)
             {
                 buffTX[0] = 2;
-                buffTX[1] = 43;     // Acces to the modbus
+                buffTX[1] = cmd43;     // Acces to the modbus
                 buffTX[2] = 0;
                 Invia();
                 if (buffRX[0] != 1)
@@ -962,7 +962,7 @@ namespace PRsetup2
                     // communication is over 
                     // legge le risposte
                     buffTX[0] = 2;
-                    buffTX[1] = 43;    // Acces to the modbus
+                    buffTX[1] = cmd43;    // Acces to the modbus
                     buffTX[2] = 2;
                     Invia();
                     // The answer data starts at payload byte 3, so lenrx + 2 bytes must be there.
@@ -1053,7 +1053,7 @@ namespace PRsetup2
         {
             byte all= (byte)(lentx + 4);
             buffTX[0] = all;
-            buffTX[1] = 43;    // Acces to the modbus
+            buffTX[1] = cmd43;    // Acces to the modbus
             buffTX[2] = 9;  // Fast
             if (UlraFast ) buffTX[2] += 32;
 
@@ -1075,7 +1075,7 @@ namespace PRsetup2
                 for (int i = 0; i < 10; i++)
                 {
                     buffTX[0] = 2;
-                    buffTX[1] = 43;    // Acces to the modbus
+                    buffTX[1] = cmd43;    // Acces to the modbus
                     buffTX[2] = 0;
                     Invia();
                     if (buffRX[0] != 1)
@@ -1088,7 +1088,7 @@ namespace PRsetup2
                     }
 
                     buffTX[0] = 2;
-                    buffTX[1] = 43;    // Acces to the modbus
+                    buffTX[1] = cmd43;    // Acces to the modbus
                     buffTX[2] = 2;
                     Invia();
                     if (buffRX[0] >= lenrx)
