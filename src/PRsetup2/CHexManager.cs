@@ -122,7 +122,7 @@ namespace PRsetup2
             for (int i = 0; i < ascii.Length / 2; i++)
             {
                 string a = new string(ascii.Skip(i * 2).Take(2).ToArray());
-                hex[i] = (byte)Convert.ToByte(a, 16);
+                hex[i] = Convert.ToByte(a, 16);
                 BytesLetti++;
             }
             return BytesLetti;
@@ -138,7 +138,7 @@ namespace PRsetup2
             {
                 if (start + i >= maxBuffLen) break;
                 string a = VdAscii.Substring(i * 2, 2);
-                HexRec[start + i] = (byte)Convert.ToByte(a, 16);
+                HexRec[start + i] = Convert.ToByte(a, 16);
             }
             return Lines;
         }

@@ -653,7 +653,7 @@ namespace PRsetup2
         finally
         {
           if (lettura != null)
-            ((IDisposable)lettura).Dispose();
+            lettura.Dispose();
         }
       }
       // Two passes over the same lines. Pass one erases the block at 2048, then writes addresses
