@@ -109,9 +109,7 @@ namespace PRsetup2
 
             Array.Copy(VdAscii.ToCharArray(), Ascii, VdAscii.Length);
 
-            ushort BytesLetti = ConvertAsciiToHex1(Ascii.Skip(1).Take(VdAscii.Length - 1).ToArray(), HexRec);
-
-            return BytesLetti;
+            return ConvertAsciiToHex1(Ascii.Skip(1).Take(VdAscii.Length - 1).ToArray(), HexRec);
         }
 
         ushort ConvertAsciiToHex1(char[] ascii, byte[] hex)

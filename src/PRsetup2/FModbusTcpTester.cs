@@ -122,8 +122,7 @@ namespace PRsetup2
         private string SalvaFormlocation()
         {
             // The field order must stay the same as in CaricaFormLocation.
-            string formSettings = (int)WindowState + "|" + Location.X + "|" + Location.Y + "|" + Size.Width + "|" + Size.Height;
-            return formSettings;
+            return (int)WindowState + "|" + Location.X + "|" + Location.Y + "|" + Size.Width + "|" + Size.Height;
         }
 
         /// <summary>
@@ -183,8 +182,7 @@ namespace PRsetup2
             StringCollection indirizzi = new StringCollection();
             for (int i = 0; i < modbusTester.registri.Count; i++)
             {
-                string strSetting = modbusTester.registri[i].GetSettingString();
-                indirizzi.Add(strSetting);
+                indirizzi.Add(modbusTester.registri[i].GetSettingString());
             }
 
             return indirizzi;
@@ -206,9 +204,7 @@ namespace PRsetup2
 
             // This gives seven fields joined by '|': id, name, description, size, access, value
             // type, show mode.
-            string strRow = string.Join("|", id.ToString(), name, description, size.ToString(), regtype, valtype, showmode);
-
-            return strRow;
+            return string.Join("|", id.ToString(), name, description, size.ToString(), regtype, valtype, showmode);
         }
 
         #endregion

@@ -222,7 +222,7 @@ namespace PRsetup2
 			string regAccess = Enum.GetName( typeof( FieldBusRegisterInfo.RegAccess ), regInfo.AccessMode );
 			string valType = Enum.GetName( typeof( FieldBusRegisterInfo.ValType ), regInfo.ValueType );
 			var showType = Enum.GetName(typeof(showMode), viewMode );
-			string rr = string.Join("|",
+			return string.Join("|",
 				address.ToString(),
 				registerName,
 				description,
@@ -230,7 +230,6 @@ namespace PRsetup2
 				regAccess,
 				valType, showType
 				);
-			return rr;
 		}
 	}
 }

@@ -208,8 +208,7 @@ namespace PRsetup2
       {
         try
         {
-          var idx = (int)new FileInfo(NomeFile).Length;
-          res = idx > 0;
+          res = (int)new FileInfo(NomeFile).Length > 0;
         }
         catch (Exception)
         {
