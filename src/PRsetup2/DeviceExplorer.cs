@@ -2,9 +2,9 @@ namespace PRsetup2
 {
     public class DeviceExplorer : PressRightLib.PressRightCommV1
     {
-        public delegate void NewPortNumberEventHandler(object sender, NewStatusEventArgs e);
+        public delegate void NewStatusEventHandler(object sender, NewStatusEventArgs e);
 
-        public event NewPortNumberEventHandler NewStatus;
+        public event NewStatusEventHandler NewStatus;
 
         public bool CommunicationOk { get; private set; }
 

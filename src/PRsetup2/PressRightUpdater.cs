@@ -16,8 +16,8 @@ namespace PRsetup2
 {
   public class PressRightUpdater : PressRightCommV1, PressRight.IPressRight
   {
-    public event NewPortNumberEventHandler NewStatus;
-    public delegate void NewPortNumberEventHandler(object sender, NewStatusEventArgs e);
+    public event NewStatusEventHandler NewStatus;
+    public delegate void NewStatusEventHandler(object sender, NewStatusEventArgs e);
 
     public event NewProgressEventHandler UpdateProgress;
     public delegate void NewProgressEventHandler(object sender, NewProgressEventArgs e);
