@@ -621,7 +621,7 @@ namespace PRsetup2
     /// <returns>true se è andato tutto bene</returns>
     public bool WriteCode(string NomeFile, IProgress<float> progress)
     {
-      string lineNumber = "xx";
+      string idDevice = "xx";
       string istruzione;
       bool res = false;
       nfatte = 0;
@@ -637,7 +637,7 @@ namespace PRsetup2
           {
             // The first line is the device code checked in GetCpuInformations and is not decoded.
             // An empty file leaves "xx", which matches no entry.
-            lineNumber = lettura.ReadLine();
+            idDevice = lettura.ReadLine();
           }
 
           // Carica tutto il file in memoria
@@ -660,10 +660,10 @@ namespace PRsetup2
       // 2048 up to 2048 + erase size. With erase size 1024, pass one takes 3072 and up and pass
       // two takes 2048..3071, so that block is written only after everything else has succeeded.
       // Addresses below 2048 are written in neither pass.
-      res = WriteCode2(listaIstr.ToArray(), lineNumber, false, progress);
+      res = WriteCode2(listaIstr.ToArray(), idDevice, false, progress);
       if (res) // Se il primo banco è andato bene procede
       {
-        res = WriteCode2(listaIstr.ToArray(), lineNumber, true, progress);
+        res = WriteCode2(listaIstr.ToArray(), idDevice, true, progress);
       }
 
       return res;
