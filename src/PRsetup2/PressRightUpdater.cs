@@ -38,7 +38,7 @@ namespace PRsetup2
     bool PressRight.IPressRight.ReadTouchCalibrationValue(out ushort xmin, out ushort xmax, out ushort ymin, out ushort ymax) => base.ReadTouchCalibrationValue(out xmin, out xmax, out ymin, out ymax);
     byte[] PressRight.IPressRight.EncodeString(string text) => base.EncodeString(text);
 
-    private CBootloader8 cbase = new CBootloader8();
+    private CBootloader8 bootloader8 = new CBootloader8();
 
     /// <summary>
     /// Why the last WriteResurces or FormatCpuMemory failed, as far as they tell.
@@ -227,7 +227,7 @@ namespace PRsetup2
         NewStatus?.Invoke(this, new NewStatusEventArgs(UpdateSections.CpuFirmwareUpdate, commPort, Info.TryConnectCpuBootloader));
         status.Report(Info.TryConnectCpuBootloader);
 
-        var connessione = cbase.StartBootloader(commPort);
+        var connessione = bootloader8.StartBootloader(commPort);
 
         // 0xFF means no connection. Bit 7 set means the bootloader answered. Any other nonzero
         // value shows a message box, and zero fails silently.
@@ -255,14 +255,14 @@ namespace PRsetup2
 
             // Order matters: the code is written, the bootloader is told to reset, and then a
             // reply of 1 confirms the restart.
-            if (res) res = cbase.ResetCpuBootloader();
+            if (res) res = bootloader8.ResetCpuBootloader();
             
             status.Report(Info.RestartCpu);
 
             if (res)
             {
               byte cc;
-              res = cbase.RiceviByte(out cc);
+              res = bootloader8.RiceviByte(out cc);
               if (res) res = cc == 1;
             }
           }
@@ -598,7 +598,7 @@ namespace PRsetup2
       // Closes only the 8-bit bootloader connection, not the base instrument port.
       try
       {
-        cbase.CloseCommPort();
+        bootloader8.CloseCommPort();
       }
       catch (Exception)
       {
@@ -695,8 +695,8 @@ namespace PRsetup2
       int PrevenCounter = 0;
       bool PrimaVoltaBattFrom = false;
 
-      cbase.DiscardInBuffer();
-      byte CodDevice = cbase.ReadCpuBootloaderVersion();
+      bootloader8.DiscardInBuffer();
+      byte CodDevice = bootloader8.ReadCpuBootloaderVersion();
       if (CodDevice == 0) return false;
 
 
@@ -716,7 +716,7 @@ namespace PRsetup2
       {
         if (!UltimoBanco)
         {
-          res = cbase.EraseBanco(2048, VolumeCancellazione, VolumeCheckSum);
+          res = bootloader8.EraseBanco(2048, VolumeCancellazione, VolumeCheckSum);
         }
         if (res)
         {
@@ -797,17 +797,17 @@ namespace PRsetup2
                   // that the user chooses Retry or Cancel, and Cancel leaves res false.
                   for (var ii = 0; ii < 2; ii++)
                   {
-                    res = cbase.EraseBanco(Address, VolumeCancellazione, VolumeCheckSum);
+                    res = bootloader8.EraseBanco(Address, VolumeCancellazione, VolumeCheckSum);
                     if (res)
                       break;
-                    cbase.RiceviByte(out var risp);
+                    bootloader8.RiceviByte(out var risp);
                   }
 
                   if (res)
                     break;
                   if (MessageBox.Show("Erase block command failed", "Error", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) == DialogResult.Cancel)
                     break;
-                  cbase.RiceviByte(out var risp2);
+                  bootloader8.RiceviByte(out var risp2);
                 }
               }
               if (pos1 == -1)
@@ -831,8 +831,8 @@ namespace PRsetup2
               {
                 while (true)
                 {
-                  cbase.FirstByte(16);
-                  res = cbase.SendIndirizzo(Address);
+                  bootloader8.FirstByte(16);
+                  res = bootloader8.SendIndirizzo(Address);
                   if (res)
                     break;
                   if (MessageBox.Show("Communication error", "Error", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) == DialogResult.Cancel)
@@ -843,8 +843,8 @@ namespace PRsetup2
 
 
 
-              cbase.AddByteCodificato((byte)(val1 & 0xff), indbase * 2);
-              cbase.AddByteCodificato((byte)(val2 & 0xff), (indbase * 2) + 1);
+              bootloader8.AddByteCodificato((byte)(val1 & 0xff), indbase * 2);
+              bootloader8.AddByteCodificato((byte)(val2 & 0xff), (indbase * 2) + 1);
               // The checksum uses each byte rotated left by one bit within 8 bits and then XORed
               // with 0x20. For 0x81, doubling gives 0x102, folding bit 8 back gives 0x03, and the
               // XOR gives 0x23. AddByteCodificato receives the untransformed low bytes.
@@ -866,11 +866,11 @@ namespace PRsetup2
               {
                 if (res)
                 {
-                  res = cbase.InviaPacchetto();
+                  res = bootloader8.InviaPacchetto();
                 }
                 if (res)
                 {
-                  res = cbase.RiceviByte(out var risposta);
+                  res = bootloader8.RiceviByte(out var risposta);
                   if (res)
                     res = risposta == 1;
                 }
@@ -891,15 +891,15 @@ namespace PRsetup2
                     // byte is compared with the low 8 bits of the running sum.
                     for (var ii = 1; ii <= 10; ii++)
                     {
-                      cbase.FirstByte(18);    // Acknowledge richiesta checksum
-                      res = cbase.SendIndirizzo(PrevenCounter);
+                      bootloader8.FirstByte(18);    // Acknowledge richiesta checksum
+                      res = bootloader8.SendIndirizzo(PrevenCounter);
                       if (res)
                         break;
                     }
                   }
                   if (res)
                   {
-                    res = cbase.RiceviByte(out tmp);
+                    res = bootloader8.RiceviByte(out tmp);
                   }
                   if (res)
                   {
@@ -907,7 +907,7 @@ namespace PRsetup2
                   }
                   if (MessageBox.Show("Communication error", "Error", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) == DialogResult.Cancel)
                     break;
-                  cbase.DiscardInBuffer();
+                  bootloader8.DiscardInBuffer();
                   res = true;
                 }
 
