@@ -130,15 +130,15 @@ namespace PRsetup2
         {
             // The count includes pairs dropped by the maxBuffLen limit below, so the return value
             // can exceed what was stored.
-            int Lines = VdAscii.Length / 2;
+            int NumBytes = VdAscii.Length / 2;
 
-            for (int i = 0; i < Lines; i++)
+            for (int i = 0; i < NumBytes; i++)
             {
                 if (start + i >= maxBuffLen) break;
                 string a = VdAscii.Substring(i * 2, 2);
                 HexRec[start + i] = Convert.ToByte(a, 16);
             }
-            return Lines;
+            return NumBytes;
         }
 
         /// <summary>
