@@ -88,9 +88,9 @@ namespace PRsetup2
         /// Reordering a row in the table moves the register in the list. The grid is then
         /// rearranged by ModbusCore_ElementoSpostato.
         /// </summary>
-        private void GestoreTabella_SwapRows(int arg1, int arg2)
+        private void GestoreTabella_SwapRows(int riga, int arrivo)
         {
-            modbusTester.SwapRegisters(arg1, arg2);
+            modbusTester.SwapRegisters(riga, arrivo);
         }
 
         private void InitStatusBitBox()
@@ -179,13 +179,13 @@ namespace PRsetup2
         private StringCollection SalvaElencoRegistri()
         {
             // Salva l'elenco dei registri attivi (per caricarlo quando si riapre il tester).
-            StringCollection indirizzi = new StringCollection();
+            StringCollection elenco = new StringCollection();
             for (int i = 0; i < modbusTester.registri.Count; i++)
             {
-                indirizzi.Add(modbusTester.registri[i].GetSettingString());
+                elenco.Add(modbusTester.registri[i].GetSettingString());
             }
 
-            return indirizzi;
+            return elenco;
         }
 
         private string GetRegisterSetting(FieldBusRegisterTester regdata)
