@@ -109,9 +109,7 @@ namespace PRsetup2
 
             Array.Copy(VdAscii.ToCharArray(), Ascii, VdAscii.Length);
 
-            ushort BytesLetti = ConvertAsciiToHex1(Ascii.Skip(1).Take(VdAscii.Length - 1).ToArray(), HexRec);
-
-            return BytesLetti;
+            return ConvertAsciiToHex1(Ascii.Skip(1).Take(VdAscii.Length - 1).ToArray(), HexRec);
         }
 
         ushort ConvertAsciiToHex1(char[] ascii, byte[] hex)
@@ -122,7 +120,7 @@ namespace PRsetup2
             for (int i = 0; i < ascii.Length / 2; i++)
             {
                 string a = new string(ascii.Skip(i * 2).Take(2).ToArray());
-                hex[i] = (byte)Convert.ToByte(a, 16);
+                hex[i] = Convert.ToByte(a, 16);
                 BytesLetti++;
             }
             return BytesLetti;
@@ -132,15 +130,15 @@ namespace PRsetup2
         {
             // The count includes pairs dropped by the maxBuffLen limit below, so the return value
             // can exceed what was stored.
-            int Lines = VdAscii.Length / 2;
+            int NumBytes = VdAscii.Length / 2;
 
-            for (int i = 0; i < Lines; i++)
+            for (int i = 0; i < NumBytes; i++)
             {
                 if (start + i >= maxBuffLen) break;
                 string a = VdAscii.Substring(i * 2, 2);
-                HexRec[start + i] = (byte)Convert.ToByte(a, 16);
+                HexRec[start + i] = Convert.ToByte(a, 16);
             }
-            return Lines;
+            return NumBytes;
         }
 
         /// <summary>

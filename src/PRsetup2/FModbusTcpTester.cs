@@ -88,9 +88,9 @@ namespace PRsetup2
         /// Reordering a row in the table moves the register in the list. The grid is then
         /// rearranged by ModbusCore_ElementoSpostato.
         /// </summary>
-        private void GestoreTabella_SwapRows(int arg1, int arg2)
+        private void GestoreTabella_SwapRows(int riga, int arrivo)
         {
-            modbusTester.SwapRegisters(arg1, arg2);
+            modbusTester.SwapRegisters(riga, arrivo);
         }
 
         private void InitStatusBitBox()
@@ -122,8 +122,7 @@ namespace PRsetup2
         private string SalvaFormlocation()
         {
             // The field order must stay the same as in CaricaFormLocation.
-            string formSettings = (int)WindowState + "|" + Location.X + "|" + Location.Y + "|" + Size.Width + "|" + Size.Height;
-            return formSettings;
+            return (int)WindowState + "|" + Location.X + "|" + Location.Y + "|" + Size.Width + "|" + Size.Height;
         }
 
         /// <summary>
@@ -180,14 +179,13 @@ namespace PRsetup2
         private StringCollection SalvaElencoRegistri()
         {
             // Salva l'elenco dei registri attivi (per caricarlo quando si riapre il tester).
-            StringCollection indirizzi = new StringCollection();
+            StringCollection elenco = new StringCollection();
             for (int i = 0; i < modbusTester.registri.Count; i++)
             {
-                string strSetting = modbusTester.registri[i].GetSettingString();
-                indirizzi.Add(strSetting);
+                elenco.Add(modbusTester.registri[i].GetSettingString());
             }
 
-            return indirizzi;
+            return elenco;
         }
 
         private string GetRegisterSetting(FieldBusRegisterTester regdata)
@@ -206,9 +204,7 @@ namespace PRsetup2
 
             // This gives seven fields joined by '|': id, name, description, size, access, value
             // type, show mode.
-            string strRow = string.Join("|", id.ToString(), name, description, size.ToString(), regtype, valtype, showmode);
-
-            return strRow;
+            return string.Join("|", id.ToString(), name, description, size.ToString(), regtype, valtype, showmode);
         }
 
         #endregion
