@@ -314,7 +314,7 @@ namespace PRsetup2
 
           NewStatus?.Invoke(this, new NewStatusEventArgs(UpdateSections.FormatMemory, commPort, Info.WriteConfiguration));
 
-          res = crt.xxCreaConfigurazione(this, Profilo);
+          res = crt.CreaConfigurazione(this, Profilo);
           if (res)
           {
             try

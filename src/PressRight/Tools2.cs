@@ -604,7 +604,7 @@ namespace PressRight
 		#endregion
 
 		#region via USB manual upgrade
-		public bool xxCreaConfigurazione(IPressRight Strumento, PressRightProfile Profilo)
+		public bool CreaConfigurazione(IPressRight Strumento, PressRightProfile Profilo)
         {
 			PressRightProfileConverter Converter = new PressRightProfileConverter(Strumento.Protocol, Strumento.Extension, Profilo);
 
