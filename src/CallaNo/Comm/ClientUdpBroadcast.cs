@@ -265,12 +265,12 @@ namespace CallaNo.Comm
          bool concluso = false;
 
          // Receive replaces this with the sender, and that address is stored as the device IP.
-         var brocastIP = new IPEndPoint(IPAddress.Any, 65535);
+         var mittente = new IPEndPoint(IPAddress.Any, 65535);
 
          byte[] buffer = new byte[0];
 
          try {
-            this.ReadBytes(ref buffer, 1, ref brocastIP);
+            this.ReadBytes(ref buffer, 1, ref mittente);
          }
          catch (Exception) {
             // niente
@@ -294,7 +294,7 @@ namespace CallaNo.Comm
                      // value over 255 or a non-number drops the reply in the handlers below.
                      var macparse = Array.ConvertAll(split[0].Split('.'), byte.Parse);
 
-                     AddNewDevice(new PhysicalAddress(macparse), brocastIP.Address.ToString(), true, split[4], split[5], 0, 0, 0);
+                     AddNewDevice(new PhysicalAddress(macparse), mittente.Address.ToString(), true, split[4], split[5], 0, 0, 0);
                   }
                }
 
@@ -310,11 +310,11 @@ namespace CallaNo.Comm
                   // read.
                   if (split.Length > 7) {    // devo avere quattro stringhe definite 
                      var macparse = Array.ConvertAll(split[0].Split('.'), byte.Parse);
-                     AddNewDevice(new PhysicalAddress(macparse), brocastIP.Address.ToString(), false, split[4], split[5], Convert.ToInt16(split[2]), Convert.ToInt16(split[6]), Convert.ToInt16(split[7]));
+                     AddNewDevice(new PhysicalAddress(macparse), mittente.Address.ToString(), false, split[4], split[5], Convert.ToInt16(split[2]), Convert.ToInt16(split[6]), Convert.ToInt16(split[7]));
                   }
                   else if (split.Length > 5) {    // devo avere quattro stringhe definite 
                      var macparse = Array.ConvertAll(split[0].Split('.'), byte.Parse);
-                     AddNewDevice(new PhysicalAddress(macparse), brocastIP.Address.ToString(), false, split[4], split[5], Convert.ToInt16(split[2]), 0, 0);
+                     AddNewDevice(new PhysicalAddress(macparse), mittente.Address.ToString(), false, split[4], split[5], Convert.ToInt16(split[2]), 0, 0);
                   }
 
                }
